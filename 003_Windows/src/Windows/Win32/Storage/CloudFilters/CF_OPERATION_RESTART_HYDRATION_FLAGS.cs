@@ -1,0 +1,12 @@
+using System;
+using System.CodeDom.Compiler;
+
+namespace Windows.Win32.Storage.CloudFilters;
+
+[Flags]
+[GeneratedCode("Microsoft.Windows.CsWin32", "0.3.321+b0f1e799e6.RR")]
+internal enum CF_OPERATION_RESTART_HYDRATION_FLAGS
+{
+CF_OPERATION_RESTART_HYDRATION_FLAG_NONE = 0,
+CF_OPERATION_RESTART_HYDRATION_FLAG_MARK_IN_SYNC = 0x1,
+}

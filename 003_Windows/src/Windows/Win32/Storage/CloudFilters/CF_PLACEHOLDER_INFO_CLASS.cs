@@ -1,0 +1,10 @@
+using System.CodeDom.Compiler;
+
+namespace Windows.Win32.Storage.CloudFilters;
+
+[GeneratedCode("Microsoft.Windows.CsWin32", "0.3.321+b0f1e799e6.RR")]
+internal enum CF_PLACEHOLDER_INFO_CLASS
+{
+CF_PLACEHOLDER_INFO_BASIC = 0,
+CF_PLACEHOLDER_INFO_STANDARD = 1,
+}

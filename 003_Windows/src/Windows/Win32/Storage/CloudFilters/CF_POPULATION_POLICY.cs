@@ -1,0 +1,12 @@
+using System.CodeDom.Compiler;
+using System.Runtime.InteropServices;
+
+namespace Windows.Win32.Storage.CloudFilters;
+
+[StructLayout(LayoutKind.Sequential)]
+[GeneratedCode("Microsoft.Windows.CsWin32", "0.3.321+b0f1e799e6.RR")]
+internal partial struct CF_POPULATION_POLICY
+{
+internal CF_POPULATION_POLICY_PRIMARY Primary;
+internal CF_POPULATION_POLICY_MODIFIER Modifier;
+}

@@ -1,0 +1,20 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace PellaFen.GoogleDrive.Authentication;
+
+public sealed class GoogleOAuthOptions
+{
+    public const string SectionName = "GoogleDrive:OAuth";
+
+    public string ClientId { get; set; } = string.Empty;
+    public string ClientSecret { get; set; } = string.Empty;
+    /// <summary>
+    /// The full Drive scope is requested along with OpenID identity scopes; the identity scopes are
+    /// needed for the userinfo lookup.
+    /// </summary>
+    public string[] Scopes { get; set; } = ["openid", "email", "profile", "https://www.googleapis.com/auth/drive"];
+    /// <summary>
+    /// Both id and secret must be non-blank for the client to count as configured.
+    /// </summary>
+    public bool IsConfigured => !string.IsNullOrWhiteSpace(ClientId) && !string.IsNullOrWhiteSpace(ClientSecret);
+}

@@ -1,0 +1,22 @@
+namespace PellaFen.Domain;
+
+/// <summary>
+/// Members are stored by name only, so no explicit numeric values are assigned; inserting a member
+/// mid-list shifts the values of all later members if they are persisted as integers.
+/// </summary>
+public enum AccessAuditAction
+{
+    ResolvePrincipal,
+    ListFolders,
+    ListFiles,
+    SearchFolders,
+    SearchFiles,
+    ListSharedRoot,
+    ListFolderPermissions,
+    ListDrivePermissions,
+    CreatePrivateFolder,
+    GrantFolderAccess,
+    UpdateFolderAccess,
+    RevokeFolderAccess,
+    UpsertRole
+}
