@@ -18,5 +18,8 @@ public enum AccessAuditAction
     GrantFolderAccess,
     UpdateFolderAccess,
     RevokeFolderAccess,
-    UpsertRole
+    UpsertRole,
+    Granted, Revoked, RoleChanged, FetchAllowed, FetchDenied, UploadAllowed, UploadDenied,
+    RestrictedFolderCreated, NamespaceAllowed, NamespaceDenied, AccessRevokedDetected,
+    ExternalRoleChanged, RevokedLocalChangesPreserved
 }

@@ -26,12 +26,6 @@ public enum SyncJobOperation
 /// </summary>
 public enum SyncJobStatus { Pending, Running, RetryScheduled, Succeeded, Failed, Cancelled }
 public enum AccessOperation { Read, Write, Delete, Rename, Move, ManageAccess }
-public enum AccessAuditAction
-{
-    Granted, Revoked, RoleChanged, FetchAllowed, FetchDenied, UploadAllowed, UploadDenied,
-    RestrictedFolderCreated, NamespaceAllowed, NamespaceDenied, AccessRevokedDetected,
-    ExternalRoleChanged, RevokedLocalChangesPreserved
-}
 public enum CloudPermissionRole { Owner, Editor, Viewer }
 public enum PermissionPrincipalType { User, Group, Domain, Anyone }
 /// <summary>

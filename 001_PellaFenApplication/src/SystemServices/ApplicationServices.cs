@@ -45,19 +45,6 @@ public interface ISensitiveDataRedactor
     bool IsSensitiveProperty(string propertyName);
 }
 
-public interface IRuntimeAvailabilityService
-{
-    RuntimeAvailabilityStatus Status { get; }
-
-    /// <summary>
-    /// Completes once the runtime reports ready; a user pause set through SetUserPausedAsync is
-    /// part of that status.
-    /// </summary>
-    Task WaitUntilReadyAsync(CancellationToken cancellationToken);
-
-    Task SetUserPausedAsync(bool paused, CancellationToken cancellationToken);
-}
-
 public interface ISecureCredentialStore
 {
     Task StoreAsync(

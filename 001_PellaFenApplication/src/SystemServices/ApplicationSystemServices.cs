@@ -24,10 +24,16 @@ public interface IStartupRegistrationService
     Task SetEnabledAsync(bool enabled, CancellationToken cancellationToken);
 }
 
+/// <summary>
+/// Минимальный ручной контракт проверки обновлений. Автоустановка и фоновые
+/// таймеры вне области первого каркаса: запрос выполняется явным действием, а
+/// отсутствие канала обновления возвращается как достоверный отказ.
+/// </summary>
 public interface IUpdateService
 {
     /// <summary>
     /// Checks whether a newer build can be installed.
+    /// A missing update channel is a valid answer with IsAvailable false, not an exception.
     /// </summary>
     Task<UpdateAvailability> CheckAsync(CancellationToken cancellationToken);
 }

@@ -23,6 +23,8 @@ public interface IRuntimeAvailabilityService
     RuntimeAvailabilityStatus Status { get; }
     /// <summary>
     /// Completes once the status is ready; cancellation ends the wait by throwing.
+    /// Completes once the runtime reports ready; a user pause set through SetUserPausedAsync is
+    /// part of that status.
     /// </summary>
     Task WaitUntilReadyAsync(CancellationToken cancellationToken);
 
