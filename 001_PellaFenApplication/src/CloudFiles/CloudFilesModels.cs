@@ -56,11 +56,14 @@ public interface ICloudFilesPlatform
         CancellationToken cancellationToken)
         => Task.FromException(new NotSupportedException("Placeholder pinning is not supported."));
 
-    Task<CloudFilesPlaceholderState> GetPlaceholderStateAsync(
+    /// <summary>
+    /// Null when no placeholder stands at the path.
+    /// </summary>
+    Task<CloudFilesPlaceholderState?> GetPlaceholderStateAsync(
         string syncRootPath,
         string relativePath,
         CancellationToken cancellationToken)
-        => Task.FromException<CloudFilesPlaceholderState>(
+        => Task.FromException<CloudFilesPlaceholderState?>(
             new NotSupportedException("Placeholder inspection is not supported."));
 
     /// <summary>

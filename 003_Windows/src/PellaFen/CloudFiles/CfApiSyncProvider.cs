@@ -23,6 +23,12 @@ public sealed class CfApiSyncProvider : IDisposable
         checked((uint)(Marshal.OffsetOf<CF_OPERATION_PARAMETERS>(nameof(CF_OPERATION_PARAMETERS.Anonymous)).ToInt64() +
             Unsafe.SizeOf<CF_OPERATION_PARAMETERS._Anonymous_e__Union._TransferData_e__Struct>()));
 
+    /// <summary>
+    /// Pinned for the process lifetime, since the platform keeps using the table after connecting;
+    /// the NONE entry ends it.
+    /// </summary>
+    private static readonly CF_CALLBACK_REGISTRATION[] CallbackTable = CreateCallbackTable();
+
     private readonly IMockCloudProvider _cloudProvider;
     private readonly IPlaceholderHydrationSource _hydrationSource;
     private readonly string _providerDisplayName;
@@ -114,6 +120,77 @@ public sealed class CfApiSyncProvider : IDisposable
                 pointer,
                 checked((uint)buffer.Length)).Succeeded;
         }
+    }
+
+    /// <summary>
+    /// Registers the sync root with the provider's name, version and id; a root that is already
+    /// registered is updated. The program creates every placeholder itself, so population is
+    /// always full and placeholders may be created, converted and updated without restriction.
+    /// </summary>
+    public unsafe void Register()
+    {
+        ThrowIfDisposed();
+        ThrowIfNotWindows();
+        Directory.CreateDirectory(SyncRootPath);
+        CF_REGISTER_FLAGS flags = CF_REGISTER_FLAGS.CF_REGISTER_FLAG_DISABLE_ON_DEMAND_POPULATION_ON_ROOT |
+            CF_REGISTER_FLAGS.CF_REGISTER_FLAG_MARK_IN_SYNC_ON_ROOT |
+            (IsRegistered() ? CF_REGISTER_FLAGS.CF_REGISTER_FLAG_UPDATE : CF_REGISTER_FLAGS.CF_REGISTER_FLAG_NONE);
+
+        fixed (char* name = _providerDisplayName)
+        fixed (char* version = _providerVersion)
+        {
+            CF_SYNC_REGISTRATION registration = new()
+            {
+                StructSize = checked((uint)Unsafe.SizeOf<CF_SYNC_REGISTRATION>()),
+                ProviderName = name,
+                ProviderVersion = version,
+                ProviderId = _providerGuid
+            };
+            CF_SYNC_POLICIES policies = new()
+            {
+                StructSize = checked((uint)Unsafe.SizeOf<CF_SYNC_POLICIES>()),
+                Hydration = new CF_HYDRATION_POLICY { Primary = CF_HYDRATION_POLICY_PRIMARY.CF_HYDRATION_POLICY_FULL },
+                Population = new CF_POPULATION_POLICY { Primary = CF_POPULATION_POLICY_PRIMARY.CF_POPULATION_POLICY_ALWAYS_FULL },
+                InSync = CF_INSYNC_POLICY.CF_INSYNC_POLICY_TRACK_ALL,
+                HardLink = CF_HARDLINK_POLICY.CF_HARDLINK_POLICY_NONE,
+                PlaceholderManagement = CF_PLACEHOLDER_MANAGEMENT_POLICY.CF_PLACEHOLDER_MANAGEMENT_POLICY_CREATE_UNRESTRICTED |
+                    CF_PLACEHOLDER_MANAGEMENT_POLICY.CF_PLACEHOLDER_MANAGEMENT_POLICY_CONVERT_TO_UNRESTRICTED |
+                    CF_PLACEHOLDER_MANAGEMENT_POLICY.CF_PLACEHOLDER_MANAGEMENT_POLICY_UPDATE_UNRESTRICTED
+            };
+            ThrowIfFailed(CfNative.CfRegisterSyncRoot(SyncRootPath, registration, policies, flags), "CfRegisterSyncRoot");
+        }
+
+        Log?.Invoke("Sync root registered: " + SyncRootPath);
+    }
+
+    /// <summary>
+    /// Connects the FETCH_DATA and CANCEL_FETCH_DATA callbacks; the callback context is a handle
+    /// to this provider, which TryGetProvider resolves and Disconnect frees.
+    /// </summary>
+    public unsafe void Connect()
+    {
+        ThrowIfDisposed();
+        ThrowIfNotWindows();
+        if (_connected)
+        {
+            return;
+        }
+
+        _callbackContext = GCHandle.Alloc(this);
+        HRESULT result = CfNative.CfConnectSyncRoot(
+            SyncRootPath,
+            CallbackTable,
+            (void*)GCHandle.ToIntPtr(_callbackContext),
+            CF_CONNECT_FLAGS.CF_CONNECT_FLAG_REQUIRE_FULL_FILE_PATH,
+            out _connectionKey);
+        if (result.Failed)
+        {
+            _callbackContext.Free();
+            ThrowIfFailed(result, "CfConnectSyncRoot");
+        }
+
+        _connected = true;
+        Log?.Invoke("CfAPI callback channel connected.");
     }
 
     public void CreateOrUpdatePlaceholders()
@@ -538,8 +615,8 @@ public sealed class CfApiSyncProvider : IDisposable
                 callbackInfo->ConnectionKey,
                 callbackInfo->TransferKey,
                 callbackInfo->RequestKey,
-                callbackParameters->FetchData.RequiredFileOffset,
-                callbackParameters->FetchData.RequiredLength,
+                callbackParameters->Anonymous.FetchData.RequiredFileOffset,
+                callbackParameters->Anonymous.FetchData.RequiredLength,
                 identity);
 
             // Work is handed off to a task so the native callback returns immediately; any throw
@@ -564,6 +641,15 @@ public sealed class CfApiSyncProvider : IDisposable
         {
             transfer.Cancel();
         }
+    }
+
+    private static unsafe CF_CALLBACK_REGISTRATION[] CreateCallbackTable()
+    {
+        CF_CALLBACK_REGISTRATION[] table = GC.AllocateArray<CF_CALLBACK_REGISTRATION>(3, pinned: true);
+        table[0] = new() { Type = CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_FETCH_DATA, Callback = &FetchDataCallback };
+        table[1] = new() { Type = CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_CANCEL_FETCH_DATA, Callback = &CancelFetchDataCallback };
+        table[2] = new() { Type = CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_NONE };
+        return table;
     }
 
     private static unsafe bool TryGetProvider(CF_CALLBACK_INFO* callbackInfo, out CfApiSyncProvider? provider)

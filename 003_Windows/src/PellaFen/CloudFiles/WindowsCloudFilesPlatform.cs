@@ -358,7 +358,7 @@ public sealed partial class WindowsCloudFilesPlatform : ICloudFilesPlatform, IDi
             throw new FileNotFoundException("Placeholder does not exist.", path);
         }
 
-        if (dehydrate && placeholder.ItemType == CloudItemType.Directory)
+        if (dehydrate && placeholder.ItemType == CloudItemType.Folder)
         {
             throw new ArgumentException("Folder placeholder updates cannot dehydrate data.", nameof(dehydrate));
         }
@@ -376,7 +376,7 @@ public sealed partial class WindowsCloudFilesPlatform : ICloudFilesPlatform, IDi
         ArgumentNullException.ThrowIfNull(placeholder);
         cancellationToken.ThrowIfCancellationRequested();
         // Folders have no data stream, so discarding local changes only applies to files.
-        if (placeholder.ItemType == CloudItemType.Directory)
+        if (placeholder.ItemType == CloudItemType.Folder)
         {
             throw new ArgumentException("Folder content cannot be discarded.", nameof(placeholder));
         }
@@ -798,10 +798,10 @@ public sealed partial class WindowsCloudFilesPlatform : ICloudFilesPlatform, IDi
                     LastAccessTime = placeholder.ModifiedUtc.ToFileTime(),
                     LastWriteTime = placeholder.ModifiedUtc.ToFileTime(),
                     ChangeTime = placeholder.ModifiedUtc.ToFileTime(),
-                    FileAttributes = placeholder.ItemType == CloudItemType.Directory ? 0x10u : 0x80u
+                    FileAttributes = placeholder.ItemType == CloudItemType.Folder ? 0x10u : 0x80u
                 };
                 // Folders always get a size of zero, whatever LogicalSize holds.
-                metadata.FileSize = placeholder.ItemType == CloudItemType.Directory
+                metadata.FileSize = placeholder.ItemType == CloudItemType.Folder
                     ? 0
                     : placeholder.LogicalSize;
 
