@@ -4,7 +4,7 @@ namespace PellaFen.Domain;
 /// Permission record for a restricted folder.
 /// </summary>
 public sealed record FolderPermission(
-    string PrincipalEmail,
+    string? PrincipalEmail,
     CloudPermissionRole Role,
     string ProviderPermissionId,
     DateTimeOffset VerifiedUtc)
@@ -20,7 +20,7 @@ public sealed record FolderPermission(
 
     public PermissionPrincipalType PrincipalType { get; init; }
 
-    public string PrincipalId { get; init; }
+    public string? PrincipalId { get; init; }
 
     /// <summary>
     /// Defaults to true while IsInherited defaults to false, and the two are set independently of

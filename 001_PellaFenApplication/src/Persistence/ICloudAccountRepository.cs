@@ -4,13 +4,13 @@ namespace PellaFen.Application.Persistence;
 
 public interface ICloudAccountRepository
 {
-    Task<CloudAccount> GetAsync(Guid id, CancellationToken cancellationToken);
+    Task<CloudAccount?> GetAsync(Guid id, CancellationToken cancellationToken);
 
     /// <summary>
     /// Looks up an account by the provider's own subject id, so one provider account maps to one
     /// stored account.
     /// </summary>
-    Task<CloudAccount> GetByProviderSubjectAsync(
+    Task<CloudAccount?> GetByProviderSubjectAsync(
         string provider,
         string subjectId,
         CancellationToken cancellationToken);

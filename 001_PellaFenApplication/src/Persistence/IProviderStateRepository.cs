@@ -5,7 +5,7 @@ public interface IProviderStateRepository
     /// <summary>
     /// State is keyed by account, provider and stateKey together; values are plain strings.
     /// </summary>
-    Task<string> GetAsync(
+    Task<string?> GetAsync(
         Guid accountId,
         string provider,
         string stateKey,

@@ -2,7 +2,7 @@ namespace PellaFen.Application.Persistence;
 
 public interface ISettingsRepository
 {
-    Task<string> GetAsync(string key, CancellationToken cancellationToken);
+    Task<string?> GetAsync(string key, CancellationToken cancellationToken);
 
     /// <summary>
     /// Writes a value under the key; DeleteAsync removes the key entirely.

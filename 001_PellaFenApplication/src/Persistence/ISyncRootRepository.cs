@@ -4,7 +4,7 @@ namespace PellaFen.Application.Persistence;
 
 public interface ISyncRootRepository
 {
-    Task<SyncRoot> GetAsync(Guid id, CancellationToken cancellationToken);
+    Task<SyncRoot?> GetAsync(Guid id, CancellationToken cancellationToken);
 
     /// <summary>
     /// Returns only roots that are enabled, for startup and resume paths.
@@ -14,7 +14,7 @@ public interface ISyncRootRepository
     /// <summary>
     /// Finds the single root for an account and provider pair.
     /// </summary>
-    Task<SyncRoot> GetByAccountProviderAsync(
+    Task<SyncRoot?> GetByAccountProviderAsync(
         Guid accountId,
         string provider,
         CancellationToken cancellationToken);

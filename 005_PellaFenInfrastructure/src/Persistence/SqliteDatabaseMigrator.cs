@@ -256,6 +256,45 @@ CREATE INDEX IX_FolderAccess_LastVerifiedUtc ON FolderAccess (LastVerifiedUtc);
 CREATE INDEX IX_RestrictedFolders_ItemId ON RestrictedFolders (ItemId);
 """;
 
+    /// <summary>
+    /// Permissions granted to a domain or to anyone have no e-mail address, so the access cache is
+    /// rebuilt keyed by its own Id with a nullable PrincipalEmail; rows carry over unchanged.
+    /// </summary>
+    private const string EmaillessPermissionsSql = """
+CREATE TABLE FolderAccessByPermission (
+    Id TEXT NOT NULL PRIMARY KEY,
+    RestrictedFolderId TEXT NOT NULL,
+    RemoteFolderId TEXT NULL,
+    PrincipalEmail TEXT NULL,
+    PrincipalType INTEGER NOT NULL DEFAULT 0,
+    PrincipalId TEXT NULL,
+    Role INTEGER NOT NULL,
+    ProviderPermissionId TEXT NULL,
+    IsDirect INTEGER NOT NULL DEFAULT 1,
+    IsInherited INTEGER NOT NULL DEFAULT 0,
+    VerifiedUtc TEXT NOT NULL,
+    LastVerifiedUtc TEXT NULL,
+    CreatedUtc TEXT NULL,
+    UpdatedUtc TEXT NULL,
+    FOREIGN KEY (RestrictedFolderId) REFERENCES RestrictedFolders(Id) ON DELETE CASCADE
+);
+
+INSERT INTO FolderAccessByPermission
+    (Id, RestrictedFolderId, RemoteFolderId, PrincipalEmail, PrincipalType, PrincipalId, Role,
+     ProviderPermissionId, IsDirect, IsInherited, VerifiedUtc, LastVerifiedUtc, CreatedUtc, UpdatedUtc)
+SELECT COALESCE(Id, lower(hex(randomblob(16)))), RestrictedFolderId, RemoteFolderId, PrincipalEmail,
+       PrincipalType, PrincipalId, Role, ProviderPermissionId, IsDirect, IsInherited, VerifiedUtc,
+       LastVerifiedUtc, CreatedUtc, UpdatedUtc
+FROM FolderAccess;
+
+DROP TABLE FolderAccess;
+ALTER TABLE FolderAccessByPermission RENAME TO FolderAccess;
+
+CREATE INDEX IX_FolderAccess_RestrictedFolderId ON FolderAccess (RestrictedFolderId);
+CREATE INDEX IX_FolderAccess_RemoteFolderId ON FolderAccess (RemoteFolderId);
+CREATE INDEX IX_FolderAccess_LastVerifiedUtc ON FolderAccess (LastVerifiedUtc);
+""";
+
     private readonly SqliteConnectionFactory _connectionFactory;
     private readonly ILogger<SqliteDatabaseMigrator> _logger;
     /// <summary>
@@ -266,7 +305,8 @@ CREATE INDEX IX_RestrictedFolders_ItemId ON RestrictedFolders (ItemId);
     [
         new(1, "Initial foundation schema", InitialSchemaSql),
         new(2, "Deduplicate active local sync jobs", ActiveJobUniquenessSql),
-        new(3, "Expand restricted-folder ACL cache", AccessControlSql)
+        new(3, "Expand restricted-folder ACL cache", AccessControlSql),
+        new(4, "Key folder access by permission", EmaillessPermissionsSql)
     ];
     private sealed record Migration(int Version, string Name, string Sql);
 

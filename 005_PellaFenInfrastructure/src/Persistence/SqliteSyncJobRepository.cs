@@ -90,7 +90,7 @@ public sealed class SqliteSyncJobRepository : ISyncJobRepository
         AddJobParameters(command, job);
         command.Parameters.AddWithValue("$pending", (int)SyncJobStatus.Pending);
         command.Parameters.AddWithValue("$running", (int)SyncJobStatus.Running);
-        command.Parameters.AddWithValue("$retrying", (int)SyncJobStatus.Retrying);
+        command.Parameters.AddWithValue("$retrying", (int)SyncJobStatus.RetryScheduled);
 
         var inserted = await command.ExecuteNonQueryAsync(cancellationToken)
             .ConfigureAwait(false);
@@ -109,9 +109,9 @@ public sealed class SqliteSyncJobRepository : ISyncJobRepository
         // checked against placeholder jobs instead of its own kind.
         if (!job.ItemId.HasValue ||
             job.Operation is not (
-                SyncJobOperation.CreateRemotePlaceholder or
-                SyncJobOperation.UpdateRemotePlaceholder or
-                SyncJobOperation.DeleteRemotePlaceholder))
+                SyncJobOperation.CreatePlaceholder or
+                SyncJobOperation.UpdatePlaceholder or
+                SyncJobOperation.DeletePlaceholder))
         {
             throw new ArgumentException(
                 "Remote change jobs require an item and a placeholder operation.",
@@ -143,16 +143,16 @@ public sealed class SqliteSyncJobRepository : ISyncJobRepository
         AddJobParameters(command, job);
         command.Parameters.AddWithValue(
             "$createPlaceholder",
-            (int)SyncJobOperation.CreateRemotePlaceholder);
+            (int)SyncJobOperation.CreatePlaceholder);
         command.Parameters.AddWithValue(
             "$updatePlaceholder",
-            (int)SyncJobOperation.UpdateRemotePlaceholder);
+            (int)SyncJobOperation.UpdatePlaceholder);
         command.Parameters.AddWithValue(
             "$deletePlaceholder",
-            (int)SyncJobOperation.DeleteRemotePlaceholder);
+            (int)SyncJobOperation.DeletePlaceholder);
         command.Parameters.AddWithValue("$pending", (int)SyncJobStatus.Pending);
         command.Parameters.AddWithValue("$running", (int)SyncJobStatus.Running);
-        command.Parameters.AddWithValue("$retrying", (int)SyncJobStatus.Retrying);
+        command.Parameters.AddWithValue("$retrying", (int)SyncJobStatus.RetryScheduled);
 
         var inserted = await command.ExecuteNonQueryAsync(cancellationToken)
             .ConfigureAwait(false);
@@ -192,10 +192,10 @@ public sealed class SqliteSyncJobRepository : ISyncJobRepository
             SqliteValue.Guid(itemId));
         command.Parameters.AddWithValue(
             "$upload",
-            (int)SyncJobOperation.UploadFile);
+            (int)SyncJobOperation.Upload);
         command.Parameters.AddWithValue(
             "$updateRemote",
-            (int)SyncJobOperation.UpdateRemoteMetadata);
+            (int)SyncJobOperation.UpdateRemote);
         command.Parameters.AddWithValue(
             "$pending",
             (int)SyncJobStatus.Pending);
@@ -204,7 +204,7 @@ public sealed class SqliteSyncJobRepository : ISyncJobRepository
             (int)SyncJobStatus.Running);
         command.Parameters.AddWithValue(
             "$retrying",
-            (int)SyncJobStatus.Retrying);
+            (int)SyncJobStatus.RetryScheduled);
 
         // EXISTS yields 0 or 1 as a SQLite integer, read as Int64 and compared with 1.
         var value = await command.ExecuteScalarAsync(cancellationToken)
@@ -244,7 +244,7 @@ public sealed class SqliteSyncJobRepository : ISyncJobRepository
         command.Parameters.AddWithValue("$operation", (int)operation);
         command.Parameters.AddWithValue("$pending", (int)SyncJobStatus.Pending);
         command.Parameters.AddWithValue("$running", (int)SyncJobStatus.Running);
-        command.Parameters.AddWithValue("$retrying", (int)SyncJobStatus.Retrying);
+        command.Parameters.AddWithValue("$retrying", (int)SyncJobStatus.RetryScheduled);
 
         var value = await command.ExecuteScalarAsync(cancellationToken)
             .ConfigureAwait(false);
@@ -277,7 +277,7 @@ public sealed class SqliteSyncJobRepository : ISyncJobRepository
             WHERE Status = $running;
             """;
 
-        command.Parameters.AddWithValue("$retrying", (int)SyncJobStatus.Retrying);
+        command.Parameters.AddWithValue("$retrying", (int)SyncJobStatus.RetryScheduled);
         command.Parameters.AddWithValue("$running", (int)SyncJobStatus.Running);
         command.Parameters.AddWithValue(
             "$utcNow",
@@ -318,7 +318,7 @@ public sealed class SqliteSyncJobRepository : ISyncJobRepository
             """;
 
         command.Parameters.AddWithValue("$pending", (int)SyncJobStatus.Pending);
-        command.Parameters.AddWithValue("$retrying", (int)SyncJobStatus.Retrying);
+        command.Parameters.AddWithValue("$retrying", (int)SyncJobStatus.RetryScheduled);
         command.Parameters.AddWithValue(
             "$utcNow",
             SqliteValue.DateTime(utcNow));
@@ -407,7 +407,7 @@ public sealed class SqliteSyncJobRepository : ISyncJobRepository
             WHERE Id = $id AND Status = $running;
             """;
 
-        command.Parameters.AddWithValue("$status", (int)SyncJobStatus.Retrying);
+        command.Parameters.AddWithValue("$status", (int)SyncJobStatus.RetryScheduled);
         // The attempt count supplied by the caller replaces the stored one; it is not incremented
         // here.
         command.Parameters.AddWithValue("$attemptCount", attemptCount);
@@ -519,7 +519,7 @@ public sealed class SqliteSyncJobRepository : ISyncJobRepository
             SqliteValue.DateTime(utcNow));
         command.Parameters.AddWithValue("$pending", (int)SyncJobStatus.Pending);
         command.Parameters.AddWithValue("$running", (int)SyncJobStatus.Running);
-        command.Parameters.AddWithValue("$retrying", (int)SyncJobStatus.Retrying);
+        command.Parameters.AddWithValue("$retrying", (int)SyncJobStatus.RetryScheduled);
 
         // Binding follows the same enumeration order used to build the parameter names, so each
         // index gets the value its name was made for.
@@ -629,7 +629,7 @@ public sealed class SqliteSyncJobRepository : ISyncJobRepository
         return new SyncJobStatistics(
             Pending: counts[(int)SyncJobStatus.Pending],
             Running: counts[(int)SyncJobStatus.Running],
-            Retrying: counts[(int)SyncJobStatus.Retrying],
+            RetryScheduled: counts[(int)SyncJobStatus.RetryScheduled],
             Succeeded: counts[(int)SyncJobStatus.Succeeded],
             Failed: counts[(int)SyncJobStatus.Failed],
             Cancelled: counts[(int)SyncJobStatus.Cancelled]);
@@ -668,7 +668,7 @@ public sealed class SqliteSyncJobRepository : ISyncJobRepository
         command.Parameters.AddWithValue("$id", SqliteValue.Guid(jobId));
         command.Parameters.AddWithValue("$pending", (int)SyncJobStatus.Pending);
         command.Parameters.AddWithValue("$running", (int)SyncJobStatus.Running);
-        command.Parameters.AddWithValue("$retrying", (int)SyncJobStatus.Retrying);
+        command.Parameters.AddWithValue("$retrying", (int)SyncJobStatus.RetryScheduled);
 
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
     }
@@ -701,7 +701,7 @@ public sealed class SqliteSyncJobRepository : ISyncJobRepository
         command.Parameters.AddWithValue("$id", SqliteValue.Guid(jobId));
         // Only $pending and $retrying are bound, so the predicate may use no other parameters.
         command.Parameters.AddWithValue("$pending", (int)SyncJobStatus.Pending);
-        command.Parameters.AddWithValue("$retrying", (int)SyncJobStatus.Retrying);
+        command.Parameters.AddWithValue("$retrying", (int)SyncJobStatus.RetryScheduled);
 
         var updated = await command.ExecuteNonQueryAsync(cancellationToken)
             .ConfigureAwait(false);
