@@ -11,7 +11,10 @@ public interface ICloudProvider
 
     Task AuthenticateAsync(CancellationToken cancellationToken);
 
-    Task<CloudItem> GetItemAsync(string remoteId, CancellationToken cancellationToken);
+    /// <summary>
+    /// Null when the item is gone or trashed.
+    /// </summary>
+    Task<CloudItem?> GetItemAsync(string remoteId, CancellationToken cancellationToken);
     Task<IReadOnlyList<CloudItem>> ListChildrenAsync(string parentId, CancellationToken cancellationToken);
 
     Task<Stream> OpenReadAsync(string remoteId, CancellationToken cancellationToken);

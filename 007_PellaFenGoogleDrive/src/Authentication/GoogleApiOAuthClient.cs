@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Reflection;
 using System.Text.Json.Serialization;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Auth.OAuth2.Flows;
@@ -17,7 +18,6 @@ public sealed class GoogleApiOAuthClient : IGoogleOAuthClient
 {
     private SecureGoogleDataStore _dataStore;
     private IHttpClientFactory _httpClientFactory;
-    private const string UserInfoEndpoint = "https://openidconnect.googleapis.com/v1/userinfo";
     private readonly GoogleOAuthOptions _options;
 
     public GoogleApiOAuthClient(IOptions<GoogleOAuthOptions> options, SecureGoogleDataStore dataStore, IHttpClientFactory httpClientFactory)
@@ -168,16 +168,16 @@ public sealed class GoogleApiOAuthClient : IGoogleOAuthClient
 
     private Task<UserCredential> AuthorizeWithBrowserAsync(string sessionKey, CancellationToken cancellationToken)
     {
-        var initializer = new GoogleAuthorizationCodeFlow.Initializer
+        var initializer = WithEndpoints(new GoogleAuthorizationCodeFlow.Initializer
         {
             ClientSecrets = new ClientSecrets
             {
                 ClientId = _options.ClientId,
                 ClientSecret = _options.ClientSecret
             }
-        };
+        });
 
-        // The fourth argument sets the broker's prompt behaviour; the data store holds the
+        // The fourth argument turns on PKCE; the data store holds the
         // resulting token under the session key.
         return GoogleWebAuthorizationBroker.AuthorizeAsync(
             initializer,
@@ -190,7 +190,7 @@ public sealed class GoogleApiOAuthClient : IGoogleOAuthClient
 
     private GoogleAuthorizationCodeFlow CreateFlow()
     {
-        var initializer = new GoogleAuthorizationCodeFlow.Initializer
+        var initializer = WithEndpoints(new GoogleAuthorizationCodeFlow.Initializer
         {
             ClientSecrets = new ClientSecrets
             {
@@ -199,9 +199,28 @@ public sealed class GoogleApiOAuthClient : IGoogleOAuthClient
             },
             Scopes = _options.Scopes,
             DataStore = _dataStore
-        };
+        });
 
         return new GoogleAuthorizationCodeFlow(initializer);
+    }
+
+    /// <summary>
+    /// The flow's addresses can only be set through the library's internal constructor meant for
+    /// alternative OAuth endpoints, so it is reached by reflection; the settings default to
+    /// Google's own addresses.
+    /// </summary>
+    private GoogleAuthorizationCodeFlow.Initializer WithEndpoints(GoogleAuthorizationCodeFlow.Initializer settings)
+    {
+        var initializer = (GoogleAuthorizationCodeFlow.Initializer)Activator.CreateInstance(
+            typeof(GoogleAuthorizationCodeFlow.Initializer),
+            BindingFlags.Instance | BindingFlags.NonPublic,
+            null,
+            [_options.AuthorizationEndpoint, _options.TokenEndpoint, _options.RevokeEndpoint],
+            null)!;
+        initializer.ClientSecrets = settings.ClientSecrets;
+        initializer.Scopes = settings.Scopes;
+        initializer.DataStore = settings.DataStore;
+        return initializer;
     }
 
     private async Task<GoogleOAuthGrant> GetGrantAsync(UserCredential credential, CancellationToken cancellationToken)
@@ -210,7 +229,7 @@ public sealed class GoogleApiOAuthClient : IGoogleOAuthClient
         // returned expiry match the token actually in use.
         var accessToken = await credential.GetAccessTokenForRequestAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
 
-        using var request = new HttpRequestMessage(HttpMethod.Get, UserInfoEndpoint);
+        using var request = new HttpRequestMessage(HttpMethod.Get, _options.UserInfoEndpoint);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
         using var client = _httpClientFactory.CreateClient(nameof(GoogleApiOAuthClient));
         using var response = await client.SendAsync(request, cancellationToken).ConfigureAwait(false);

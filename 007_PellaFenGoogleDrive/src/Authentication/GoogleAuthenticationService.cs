@@ -38,7 +38,7 @@ public sealed class GoogleAuthenticationService : ICloudAuthenticationService
             var account = context is null
                 ? null
                 : await _accounts.GetAsync(context.AccountId, cancellationToken).ConfigureAwait(false);
-            return CreateStatus(CloudAuthenticationState.ClientNotConfigured, account, safeMessage: "Google OAuth client belum dikonfigurasi untuk Windows user ini.");
+            return CreateStatus(CloudAuthenticationState.NotConfigured, account, safeMessage: "Google OAuth client belum dikonfigurasi untuk Windows user ini.");
         }
 
         if (context is null) return CreateStatus(CloudAuthenticationState.Disconnected);
@@ -46,15 +46,15 @@ public sealed class GoogleAuthenticationService : ICloudAuthenticationService
         var accountModel = await _accounts.GetAsync(context.AccountId, cancellationToken).ConfigureAwait(false);
         var stored = await _oauthClient.GetStoredStatusAsync(context.SessionKey, cancellationToken).ConfigureAwait(false);
         if (accountModel is null || !stored.Exists)
-            return CreateStatus(CloudAuthenticationState.CredentialUnavailable, accountModel, stored.AccessTokenExpiresUtc, "Credential aman tidak ditemukan; hubungkan kembali akun Google.");
+            return CreateStatus(CloudAuthenticationState.ReconnectRequired, accountModel, stored.AccessTokenExpiresUtc, "Credential aman tidak ditemukan; hubungkan kembali akun Google.");
 
         // Treated as expired only when the token runs out within a minute and has no refresh
         // token. A null expiry compares false, so it counts as connected.
         var state = stored.AccessTokenExpiresUtc <= _timeProvider.GetUtcNow().AddMinutes(1) && !stored.CanRefresh
-            ? CloudAuthenticationState.CredentialUnavailable
+            ? CloudAuthenticationState.ReconnectRequired
             : CloudAuthenticationState.Connected;
 
-        return CreateStatus(state, accountModel, stored.AccessTokenExpiresUtc, state == CloudAuthenticationState.CredentialUnavailable ? "Sesi Google telah kedaluwarsa dan perlu dihubungkan kembali." : null);
+        return CreateStatus(state, accountModel, stored.AccessTokenExpiresUtc, state == CloudAuthenticationState.ReconnectRequired ? "Sesi Google telah kedaluwarsa dan perlu dihubungkan kembali." : null);
     }
 
     public async Task<CloudAuthenticationStatus> ConnectAsync(CancellationToken cancellationToken)

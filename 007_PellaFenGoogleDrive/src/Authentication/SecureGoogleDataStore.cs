@@ -27,12 +27,12 @@ public sealed class SecureGoogleDataStore : IDataStore
     /// </summary>
     public Task ClearAsync()
     {
-        return _credentialStore.DeleteNamespaceAsync(CredentialNamespace);
+        return _credentialStore.DeleteNamespaceAsync(CredentialNamespace, CancellationToken.None);
     }
 
     public Task DeleteAsync<T>(string key)
     {
-        return _credentialStore.DeleteAsync(CredentialNamespace, GetStoredKey<T>(key));
+        return _credentialStore.DeleteAsync(CredentialNamespace, GetStoredKey<T>(key), CancellationToken.None);
     }
 
     /// <summary>
@@ -43,7 +43,7 @@ public sealed class SecureGoogleDataStore : IDataStore
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(key);
 
-        var payload = await _credentialStore.RetrieveAsync(CredentialNamespace, GetStoredKey<T>(key))
+        var payload = await _credentialStore.RetrieveAsync(CredentialNamespace, GetStoredKey<T>(key), CancellationToken.None)
             .ConfigureAwait(false);
         if (payload is null)
         {
@@ -70,7 +70,7 @@ public sealed class SecureGoogleDataStore : IDataStore
         var payload = JsonSerializer.SerializeToUtf8Bytes(value, SerializerOptions);
         try
         {
-            await _credentialStore.StoreAsync(CredentialNamespace, GetStoredKey<T>(key), payload)
+            await _credentialStore.StoreAsync(CredentialNamespace, GetStoredKey<T>(key), payload, CancellationToken.None)
                 .ConfigureAwait(false);
         }
         finally

@@ -25,16 +25,16 @@ public static class GoogleDriveFileMapper
             : CloudItemType.File;
 
         return new CloudItem(
-            ProviderId: "google-drive",
+            Provider: "google-drive",
             RemoteId: file.Id,
-            ParentRemoteId: file.Parents?.FirstOrDefault(),
+            RemoteParentId: file.Parents?.FirstOrDefault(),
             Name: file.Name,
             ItemType: itemType,
-            Size: file.Size ?? 0,
-            ContentHash: file.Md5Checksum ?? file.HeadRevisionId,
-            Revision: file.Version?.ToString(CultureInfo.InvariantCulture),
-            CreatedTime: file.CreatedTimeDateTimeOffset,
-            ModifiedTime: file.ModifiedTimeDateTimeOffset);
+            LogicalSize: file.Size ?? 0,
+            ETag: file.Md5Checksum ?? file.HeadRevisionId,
+            Version: file.Version?.ToString(CultureInfo.InvariantCulture),
+            CreatedUtc: file.CreatedTimeDateTimeOffset,
+            ModifiedUtc: file.ModifiedTimeDateTimeOffset);
     }
 
     public static string EscapeQueryLiteral(string value)
