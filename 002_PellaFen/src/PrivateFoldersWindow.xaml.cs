@@ -33,8 +33,8 @@ public partial class PrivateFoldersWindow : Window
         // Both combo boxes share one array of choices; Viewer maps to Reader and Editor to Writer.
         RoleChoice[] editorOrViewer =
         [
-            new("Viewer", CloudPermissionRole.Reader),
-            new("Editor", CloudPermissionRole.Writer)
+            new("Viewer", CloudPermissionRole.Viewer),
+            new("Editor", CloudPermissionRole.Editor)
         ];
         NewMemberRoleComboBox.ItemsSource = editorOrViewer;
         ManageRoleComboBox.ItemsSource = editorOrViewer;

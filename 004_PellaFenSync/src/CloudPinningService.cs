@@ -57,7 +57,7 @@ public sealed class CloudPinningService : ICloudPinningService
                 // Authorization runs before the pin state changes, so an item that fails it is
                 // counted as skipped and left untouched.
                 await authorizationService.EnsureItemAuthorizedAsync(item, AccessOperation.Read, cancellationToken).ConfigureAwait(false);
-                await cloudFilesPlatform.SetPinStateAsync(root.LocalPath, item.RelativePath, PinState.PinnedLocally, recursive: false, cancellationToken).ConfigureAwait(false);
+                await cloudFilesPlatform.SetPinStateAsync(root.LocalPath, item.RelativePath, PinState.Pinned, recurse: false, cancellationToken).ConfigureAwait(false);
                 // Reading the whole file to the end is what forces a full download after pinning;
                 // the bytes read are thrown away.
                 await HydrateFullyAsync(Path.Combine(root.LocalPath, item.RelativePath), cancellationToken).ConfigureAwait(false);
@@ -65,8 +65,8 @@ public sealed class CloudPinningService : ICloudPinningService
                 // never leaves it marked Hydrated.
                 await itemRepository.UpsertAsync(item with
                 {
-                    PinState = PinState.PinnedLocally,
-                    PlaceholderState = PlaceholderState.Hydrated,
+                    PinState = PinState.Pinned,
+                    PlaceholderState = PlaceholderState.AvailableLocally,
                     InSyncState = InSyncState.InSync,
                     UpdatedUtc = timeProvider.GetUtcNow()
                 }, cancellationToken).ConfigureAwait(false);
@@ -90,16 +90,16 @@ public sealed class CloudPinningService : ICloudPinningService
         var unpinned = 0;
         // Only files whose stored state is PinnedLocally are unpinned; the rest are left to the
         // dehydration pass.
-        foreach (var item in items.Where(static value => value.ItemType == CloudItemType.File && value.PinState == PinState.PinnedLocally))
+        foreach (var item in items.Where(static value => value.ItemType == CloudItemType.File && value.PinState == PinState.Pinned))
         {
             cancellationToken.ThrowIfCancellationRequested();
             try
             {
-                await cloudFilesPlatform.SetPinStateAsync(root.LocalPath, item.RelativePath, PinState.Online, recursive: false, cancellationToken).ConfigureAwait(false);
+                await cloudFilesPlatform.SetPinStateAsync(root.LocalPath, item.RelativePath, PinState.Unpinned, recurse: false, cancellationToken).ConfigureAwait(false);
                 await itemRepository.UpsertAsync(item with
                 {
-                    PinState = PinState.Online,
-                    PlaceholderState = item.PlaceholderState == PlaceholderState.Hydrated ? PlaceholderState.Dehydratable : item.PlaceholderState,
+                    PinState = PinState.Unpinned,
+                    PlaceholderState = item.PlaceholderState == PlaceholderState.AvailableLocally ? PlaceholderState.AvailableLocally : item.PlaceholderState,
                     UpdatedUtc = timeProvider.GetUtcNow()
                 }, cancellationToken).ConfigureAwait(false);
                 unpinned++;

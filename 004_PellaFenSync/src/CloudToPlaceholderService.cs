@@ -12,7 +12,7 @@ namespace PellaFen.Sync;
 /// </summary>
 public sealed class CloudToPlaceholderService : ICloudToPlaceholderService
 {
-    private static readonly Guid ProviderGuid = new("7550F9B5-4AC8-48C7-91E8-9D5695985D80");
+    internal static readonly Guid ProviderGuid = new("7550F9B5-4AC8-48C7-91E8-9D5695985D80");
     private static readonly Action<ILogger, string, Exception?> LogUnsafeUpdate =
         LoggerMessage.Define<string>(LogLevel.Warning, new EventId(4001, nameof(LogUnsafeUpdate)), "Skipped cloud metadata update for {RemoteId}; local item is not safely replaceable.");
     private static readonly Action<ILogger, string, string, Exception?> LogProjectionFailure =
@@ -22,7 +22,7 @@ public sealed class CloudToPlaceholderService : ICloudToPlaceholderService
 
     public const string ChangesCursorStateKey = "changes.cursor";
 
-    private const string ProviderVersion = "1.0.1";
+    internal const string ProviderVersion = "1.0.1";
 
     private readonly ICloudAccountRepository _accountRepository;
     private readonly ISyncRootRepository _syncRootRepository;
@@ -211,7 +211,7 @@ public sealed class CloudToPlaceholderService : ICloudToPlaceholderService
                     item.Version,
                     item.ModifiedUtc,
                     existing?.LocalModifiedUtc,
-                    PlaceholderState.Sparse,
+                    PlaceholderState.CloudOnly,
                     existing?.PinState ?? PinState.Unspecified,
                     InSyncState.NotInSync,
                     existing?.CreatedUtc ?? timestamp,
@@ -261,7 +261,7 @@ public sealed class CloudToPlaceholderService : ICloudToPlaceholderService
                     // without an exception.
                     var committed = domain with
                     {
-                        PlaceholderState = PlaceholderState.Full,
+                        PlaceholderState = PlaceholderState.CloudOnly,
                         InSyncState = InSyncState.InSync,
                         UpdatedUtc = _timeProvider.GetUtcNow(),
                     };
@@ -353,8 +353,8 @@ public sealed class CloudToPlaceholderService : ICloudToPlaceholderService
     /// </summary>
     private static bool CanReplacePlaceholder(SyncItem? item) => item is not null && item.InSyncState switch
     {
-        InSyncState.NotInSync => item.PlaceholderState == PlaceholderState.Sparse && item.LocalModifiedUtc is null,
-        InSyncState.InSync => item.PlaceholderState == PlaceholderState.Full,
+        InSyncState.NotInSync => item.PlaceholderState == PlaceholderState.CloudOnly && item.LocalModifiedUtc is null,
+        InSyncState.InSync => item.PlaceholderState == PlaceholderState.CloudOnly,
         _ => false,
     };
 }

@@ -55,7 +55,7 @@ public sealed class ConflictResolutionService : IConflictResolutionService
     {
         // None is rejected before any lookup, so an undecided request changes no file, item or
         // job.
-        if (resolution == ConflictResolution.None)
+        if (resolution == ConflictResolution.Unresolved)
         {
             throw new ArgumentException("Choose Keep Local, Keep Cloud, or Keep Both.", nameof(resolution));
         }
@@ -102,8 +102,8 @@ public sealed class ConflictResolutionService : IConflictResolutionService
                 item with
                 {
                     LocalModifiedUtc = null,
-                    PlaceholderState = PlaceholderState.OnlineOnly,
-                    InSyncState = InSyncState.Synced,
+                    PlaceholderState = PlaceholderState.CloudOnly,
+                    InSyncState = InSyncState.InSync,
                     UpdatedUtc = _timeProvider.GetUtcNow()
                 },
                 cancellationToken).ConfigureAwait(false);
@@ -158,8 +158,8 @@ public sealed class ConflictResolutionService : IConflictResolutionService
                 RemoteVersion = null,
                 RemoteModifiedUtc = null,
                 LocalModifiedUtc = now,
-                PlaceholderState = PlaceholderState.Hydrated,
-                InSyncState = InSyncState.PendingUpload,
+                PlaceholderState = PlaceholderState.AvailableLocally,
+                InSyncState = InSyncState.NotInSync,
                 UpdatedUtc = now
             };
             await _itemRepository.UpsertAsync(restored, cancellationToken).ConfigureAwait(false);
@@ -170,7 +170,7 @@ public sealed class ConflictResolutionService : IConflictResolutionService
                 Path.GetFileName(item.RelativePath));
             await _jobRepository.EnqueueIfNotActiveAsync(
                 SyncJob.Create(
-                    SyncJobOperation.Create,
+                    SyncJobOperation.Upload,
                     item.Id,
                     item.AccountId,
                     JsonSerializer.Serialize(localPayload),
@@ -198,8 +198,8 @@ public sealed class ConflictResolutionService : IConflictResolutionService
             RemoteVersion = remote.Version,
             RemoteModifiedUtc = remote.ModifiedUtc,
             LocalModifiedUtc = now,
-            PlaceholderState = PlaceholderState.Hydrated,
-            InSyncState = InSyncState.PendingUpload,
+            PlaceholderState = PlaceholderState.AvailableLocally,
+            InSyncState = InSyncState.NotInSync,
             UpdatedUtc = now
         };
         await _itemRepository.UpsertAsync(baseline, cancellationToken).ConfigureAwait(false);
@@ -223,17 +223,17 @@ public sealed class ConflictResolutionService : IConflictResolutionService
 
         if (!string.Equals(remote.Name, targetName, StringComparison.Ordinal))
         {
-            await EnqueueAsync(SyncJobOperation.Rename, item, remotePayload, now, cancellationToken).ConfigureAwait(false);
+            await EnqueueAsync(SyncJobOperation.RenameRemote, item, remotePayload, now, cancellationToken).ConfigureAwait(false);
         }
 
         if (!string.Equals(remote.RemoteParentId, targetParentId, StringComparison.Ordinal))
         {
-            await EnqueueAsync(SyncJobOperation.Move, item, remotePayload, now, cancellationToken).ConfigureAwait(false);
+            await EnqueueAsync(SyncJobOperation.MoveRemote, item, remotePayload, now, cancellationToken).ConfigureAwait(false);
         }
 
         // A directory restore is complete immediately when the cloud item
         // already has the same name and parent.
-        if (item.ItemType == CloudItemType.Directory
+        if (item.ItemType == CloudItemType.Folder
             && string.Equals(remote.Name, targetName, StringComparison.Ordinal)
             && string.Equals(remote.RemoteParentId, targetParentId, StringComparison.Ordinal))
         {
@@ -241,8 +241,8 @@ public sealed class ConflictResolutionService : IConflictResolutionService
                 baseline with
                 {
                     LocalModifiedUtc = null,
-                    PlaceholderState = PlaceholderState.None,
-                    InSyncState = InSyncState.Synced
+                    PlaceholderState = PlaceholderState.CloudOnly,
+                    InSyncState = InSyncState.InSync
                 },
                 cancellationToken).ConfigureAwait(false);
         }

@@ -43,8 +43,8 @@ public sealed class FolderAccessService(
         }
 
         var provider = providerFactory.Create(folder.Provider);
-        EnsureCapability(provider, AccessOperation.PermissionManage);
-        _ = await provider.AuthenticateAsync(cancellationToken).ConfigureAwait(false);
+        EnsureCapability(provider, AccessOperation.ManageAccess);
+        await provider.AuthenticateAsync(cancellationToken).ConfigureAwait(false);
         var permissionService = permissionServiceFactory.Create(folder.Provider);
         // A restricted folder must still have provider inheritance disabled. Otherwise parent
         // grants could reach it, so the refresh fails instead of caching.
@@ -79,7 +79,7 @@ public sealed class FolderAccessService(
         }).ToArray();
         // The stored set is replaced as a whole and every entry gets the same verification time,
         // which is what the all-entries freshness check at the top relies on.
-        _ = await folderAccessRepository.ReplaceAsync(folder.Id, folder.RemoteId, refreshed, now, cancellationToken).ConfigureAwait(false);
+        await folderAccessRepository.ReplaceAsync(folder.Id, folder.RemoteId, refreshed, now, cancellationToken).ConfigureAwait(false);
         return refreshed;
     }
 
@@ -97,7 +97,7 @@ public sealed class FolderAccessService(
             var created = await permissions.GrantUserAccessAsync(folder.RemoteId, email, role, cancellationToken).ConfigureAwait(false);
             // Invalidated before the forced refresh so no stale cache survives, even if the
             // refresh itself fails.
-            _ = await folderAccessRepository.InvalidateAsync(folder.Id, cancellationToken).ConfigureAwait(false);
+            await folderAccessRepository.InvalidateAsync(folder.Id, cancellationToken).ConfigureAwait(false);
             var refreshed = await GetPermissionsAsync(accountId, remoteFolderId, true, cancellationToken).ConfigureAwait(false);
             // Success requires the new permission id to show up as a direct grant with the
             // requested role and a case-insensitively matching email. A grant the provider
@@ -109,13 +109,13 @@ public sealed class FolderAccessService(
                 throw new IOException("The provider did not verify the newly granted access.");
             }
 
-            await WriteMutationAuditAsync(folder, actor, AccessAuditAction.PermissionGranted, email, null, role, created.PermissionId, true, null, cancellationToken).ConfigureAwait(false);
+            await WriteMutationAuditAsync(folder, actor, AccessAuditAction.Granted, email, null, role, created.PermissionId, true, null, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception exception)
         {
             // Failures are audited with no permission id, even when the provider created one
             // before verification failed, and then rethrown unchanged.
-            await WriteMutationAuditAsync(folder, actor, AccessAuditAction.PermissionGranted, email, null, role, null, false, exception.GetType().Name, cancellationToken).ConfigureAwait(false);
+            await WriteMutationAuditAsync(folder, actor, AccessAuditAction.Granted, email, null, role, null, false, exception.GetType().Name, cancellationToken).ConfigureAwait(false);
             throw;
         }
     }
@@ -137,7 +137,7 @@ public sealed class FolderAccessService(
         try
         {
             await permissionServiceFactory.Create(folder.Provider).RevokeAccessAsync(folder.RemoteId, permissionId, cancellationToken).ConfigureAwait(false);
-            _ = await folderAccessRepository.InvalidateAsync(folder.Id, cancellationToken).ConfigureAwait(false);
+            await folderAccessRepository.InvalidateAsync(folder.Id, cancellationToken).ConfigureAwait(false);
             var refreshed = await GetPermissionsAsync(accountId, remoteFolderId, true, cancellationToken).ConfigureAwait(false);
             // Revocation counts as done only when the id is absent after a forced reload.
             if (refreshed.Any(permission => permission.ProviderPermissionId == permissionId))
@@ -145,12 +145,12 @@ public sealed class FolderAccessService(
                 throw new IOException("The provider did not verify access revocation.");
             }
 
-            await WriteMutationAuditAsync(folder, actor, AccessAuditAction.PermissionRevoked, target.PrincipalEmail, target.Role, null, permissionId, true, null, cancellationToken).ConfigureAwait(false);
+            await WriteMutationAuditAsync(folder, actor, AccessAuditAction.Revoked, target.PrincipalEmail, target.Role, null, permissionId, true, null, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception exception)
         {
             // Revoke failures are audited with the previous role, then rethrown.
-            await WriteMutationAuditAsync(folder, actor, AccessAuditAction.PermissionRevoked, target.PrincipalEmail, target.Role, null, permissionId, false, exception.GetType().Name, cancellationToken).ConfigureAwait(false);
+            await WriteMutationAuditAsync(folder, actor, AccessAuditAction.Revoked, target.PrincipalEmail, target.Role, null, permissionId, false, exception.GetType().Name, cancellationToken).ConfigureAwait(false);
             throw;
         }
     }
@@ -170,7 +170,7 @@ public sealed class FolderAccessService(
         try
         {
             await permissionServiceFactory.Create(folder.Provider).ChangeRoleAsync(folder.RemoteId, permissionId, role, cancellationToken).ConfigureAwait(false);
-            _ = await folderAccessRepository.InvalidateAsync(folder.Id, cancellationToken).ConfigureAwait(false);
+            await folderAccessRepository.InvalidateAsync(folder.Id, cancellationToken).ConfigureAwait(false);
             var refreshed = await GetPermissionsAsync(accountId, remoteFolderId, true, cancellationToken).ConfigureAwait(false);
             // The change counts as done only when the refreshed entry carries the requested role.
             if (!refreshed.Any(permission => permission.ProviderPermissionId == permissionId && permission.Role == role))
@@ -205,7 +205,7 @@ public sealed class FolderAccessService(
     public async Task InvalidateAsync(Guid accountId, string remoteFolderId, CancellationToken cancellationToken)
     {
         var folder = await GetFolderAsync(accountId, remoteFolderId, cancellationToken).ConfigureAwait(false);
-        _ = await folderAccessRepository.InvalidateAsync(folder.Id, cancellationToken).ConfigureAwait(false);
+        await folderAccessRepository.InvalidateAsync(folder.Id, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -338,7 +338,7 @@ public sealed class FolderAccessService(
         var account = await GetActiveAccountAsync(folder.AccountId, cancellationToken).ConfigureAwait(false);
         // This authorization writes its own audit record, in addition to any mutation record
         // written later.
-        var authorization = await AuthorizeRestrictedAsync(folder, AccessOperation.PermissionManage, cancellationToken).ConfigureAwait(false);
+        var authorization = await AuthorizeRestrictedAsync(folder, AccessOperation.ManageAccess, cancellationToken).ConfigureAwait(false);
         // Allowed alone is not enough here. For personal folders the Owner role is already
         // required, but restricted and shared folders also allow writers, so the effective role
         // must be checked as Owner separately.
@@ -381,7 +381,7 @@ public sealed class FolderAccessService(
             account.Id,
             folder.RemoteId,
             account.SubjectId,
-            isDecision ? result.Allowed ? AccessAuditAction.AuthorizationAllowed : AccessAuditAction.AuthorizationDenied : result.Allowed ? AccessAuditAction.PermissionChecked : AccessAuditAction.PermissionCheckFailed,
+            isDecision ? result.Allowed ? AccessAuditAction.FetchAllowed : AccessAuditAction.FetchDenied : result.Allowed ? AccessAuditAction.PermissionChecked : AccessAuditAction.PermissionCheckFailed,
             result.Allowed,
             result.SafeReason,
             result.VerifiedUtc)
@@ -425,8 +425,8 @@ public sealed class FolderAccessService(
     private static bool RoleAllows(CloudPermissionRole role, AccessOperation operation) => role switch
     {
         CloudPermissionRole.Owner => true,
-        CloudPermissionRole.Writer => operation is AccessOperation.Add or AccessOperation.Read or AccessOperation.Remove or AccessOperation.Rename or AccessOperation.Move,
-        CloudPermissionRole.Reader => operation is AccessOperation.Read,
+        CloudPermissionRole.Editor => operation is AccessOperation.Write or AccessOperation.Read or AccessOperation.Delete or AccessOperation.Rename or AccessOperation.Move,
+        CloudPermissionRole.Viewer => operation is AccessOperation.Read,
         _ => false
     };
 
@@ -434,12 +434,12 @@ public sealed class FolderAccessService(
     {
         var required = operation switch
         {
-            AccessOperation.Read => CloudProviderCapabilities.Download,
-            AccessOperation.Add => CloudProviderCapabilities.Upload,
-            AccessOperation.Remove => CloudProviderCapabilities.Delete,
+            AccessOperation.Read => CloudProviderCapabilities.Read,
+            AccessOperation.Write => CloudProviderCapabilities.Write,
+            AccessOperation.Delete => CloudProviderCapabilities.Delete,
             AccessOperation.Rename => CloudProviderCapabilities.Rename,
             AccessOperation.Move => CloudProviderCapabilities.Move,
-            AccessOperation.PermissionManage => CloudProviderCapabilities.PermissionRead,
+            AccessOperation.ManageAccess => CloudProviderCapabilities.Permissions,
             _ => CloudProviderCapabilities.None
         };
         // Operations with no mapped capability are refused outright rather than allowed.

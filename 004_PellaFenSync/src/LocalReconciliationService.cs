@@ -89,7 +89,7 @@ public sealed class LocalReconciliationService : ILocalReconciliationService
         // beneath them is marked matched and skipped, so no rename, move, update or delete is
         // queued for that subtree.
         var revokedPrefixes = originalItems
-            .Where(item => item.PlaceholderState is PlaceholderState.UpdateBlocked or PlaceholderState.Stale)
+            .Where(item => item.PlaceholderState is PlaceholderState.AccessRevoked or PlaceholderState.AccessRevokedWithUnsyncedChanges)
             .Where(item => item.ItemType == CloudItemType.Folder)
             .Select(item => item.RelativePath)
             .ToArray()
@@ -195,8 +195,8 @@ public sealed class LocalReconciliationService : ILocalReconciliationService
                 {
                     RelativePath = entry.RelativePath,
                     Name = Path.GetFileName(entry.RelativePath),
-                    PlaceholderState = changed ? PlaceholderState.DirtyLocallyModified : item.PlaceholderState,
-                    InSyncState = changed ? Domain.InSyncState.SyncPending : item.InSyncState,
+                    PlaceholderState = changed ? PlaceholderState.NotInSync : item.PlaceholderState,
+                    InSyncState = changed ? Domain.InSyncState.NotInSync : item.InSyncState,
                     LocalModifiedUtc = changed ? timeProvider.GetUtcNow() : item.LocalModifiedUtc,
                     UpdatedUtc = timeProvider.GetUtcNow()
                 };
@@ -212,10 +212,10 @@ public sealed class LocalReconciliationService : ILocalReconciliationService
                 string.IsNullOrEmpty(newParentPath) ? null : newParentPath,
                 current.Name);
 
-            if (renamed && await QueueAsync(current, SyncJobOperation.Rename, payload, cancellationToken)
+            if (renamed && await QueueAsync(current, SyncJobOperation.RenameRemote, payload, cancellationToken)
                     .ConfigureAwait(false))
                 renames++;
-            if (moved && await QueueAsync(current, SyncJobOperation.Move, payload, cancellationToken)
+            if (moved && await QueueAsync(current, SyncJobOperation.MoveRemote, payload, cancellationToken)
                     .ConfigureAwait(false))
                 moves++;
 
@@ -246,12 +246,12 @@ public sealed class LocalReconciliationService : ILocalReconciliationService
                 current = current with
                 {
                     LocalModifiedUtc = new DateTimeOffset(localInfo.LastWriteTimeUtc, TimeSpan.Zero),
-                    PlaceholderState = PlaceholderState.DirtyLocallyModified,
-                    InSyncState = Domain.InSyncState.SyncPending,
+                    PlaceholderState = PlaceholderState.NotInSync,
+                    InSyncState = Domain.InSyncState.NotInSync,
                     UpdatedUtc = timeProvider.GetUtcNow()
                 };
                 await itemRepository.UpsertAsync(current, cancellationToken).ConfigureAwait(false);
-                if (await QueueAsync(current, SyncJobOperation.Update, payload, cancellationToken)
+                if (await QueueAsync(current, SyncJobOperation.UpdateRemote, payload, cancellationToken)
                         .ConfigureAwait(false))
                     updates++;
             }
@@ -302,9 +302,9 @@ public sealed class LocalReconciliationService : ILocalReconciliationService
                 entry.ItemType == CloudItemType.File
                     ? new DateTimeOffset(File.GetLastWriteTimeUtc(entry.FullPath), TimeSpan.Zero)
                     : now,
-                PlaceholderState.DirtyLocallyModified,
+                PlaceholderState.NotInSync,
                 PinState.Unspecified,
-                Domain.InSyncState.SyncPending,
+                Domain.InSyncState.NotInSync,
                 now,
                 now);
             await itemRepository.UpsertAsync(item, cancellationToken).ConfigureAwait(false);
@@ -359,14 +359,14 @@ public sealed class LocalReconciliationService : ILocalReconciliationService
                 var item = missingItem with
                 {
                     LocalModifiedUtc = timeProvider.GetUtcNow(),
-                    PlaceholderState = PlaceholderState.DirtyLocallyModified,
-                    InSyncState = Domain.InSyncState.SyncPending,
+                    PlaceholderState = PlaceholderState.NotInSync,
+                    InSyncState = Domain.InSyncState.NotInSync,
                     UpdatedUtc = timeProvider.GetUtcNow()
                 };
                 await itemRepository.UpsertAsync(item, cancellationToken).ConfigureAwait(false);
                 if (await QueueAsync(
                         item,
-                        SyncJobOperation.Delete,
+                        SyncJobOperation.DeleteRemote,
                         new LocalSyncJobPayload(item.RelativePath, null, null),
                         cancellationToken).ConfigureAwait(false))
                     deletes++;
@@ -506,7 +506,7 @@ public sealed class LocalReconciliationService : ILocalReconciliationService
 
     private static bool IsRevoked(SyncItem item)
     {
-        return item.PlaceholderState is PlaceholderState.UpdateBlocked or PlaceholderState.Stale;
+        return item.PlaceholderState is PlaceholderState.AccessRevoked or PlaceholderState.AccessRevokedWithUnsyncedChanges;
     }
 
     private static bool IsUnderRevokedPath(string relativePath, IReadOnlyList<string> prefixes)

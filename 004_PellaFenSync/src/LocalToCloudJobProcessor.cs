@@ -58,7 +58,7 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
     {
         for (var processed = 0; processed < maximumCount; processed++)
         {
-            var job = await _jobRepository.ClaimNextAsync(cancellationToken).ConfigureAwait(false);
+            var job = await ClaimNextAsync(cancellationToken).ConfigureAwait(false);
             if (job is null)
             {
                 // An empty queue ends the batch early, and the return value is the number of jobs
@@ -74,7 +74,7 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
             try
             {
                 await ExecuteAsync(job, cancellationToken).ConfigureAwait(false);
-                await _jobRepository.MarkCompletedAsync(job.Id, cancellationToken).ConfigureAwait(false);
+                await _jobRepository.MarkSucceededAsync(job.Id, _timeProvider.GetUtcNow(), cancellationToken).ConfigureAwait(false);
             }
             catch (SyncConflictDetectedException exception)
             {
@@ -82,10 +82,12 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
                     "Remote conflict detected for local-to-cloud job {JobId}: {SafeError}",
                     job.Id,
                     SafeError(exception));
-                await _jobRepository.DeferAsync(
+                await _jobRepository.ScheduleRetryAsync(
                         job.Id,
-                        SafeError(exception),
+                        job.AttemptCount + 1,
                         _timeProvider.GetUtcNow().AddMinutes(5),
+                        SafeError(exception),
+                        _timeProvider.GetUtcNow(),
                         cancellationToken)
                     .ConfigureAwait(false);
             }
@@ -95,19 +97,24 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
                     "Remote filesystem conflict detected for local-to-cloud job {JobId}: {SafeError}",
                     job.Id,
                     SafeError(exception));
-                await _jobRepository.DeferAsync(
+                await _jobRepository.ScheduleRetryAsync(
                         job.Id,
-                        SafeError(exception),
+                        job.AttemptCount + 1,
                         _timeProvider.GetUtcNow().AddMinutes(5),
+                        SafeError(exception),
+                        _timeProvider.GetUtcNow(),
                         cancellationToken)
                     .ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (
                 cancellationToken.IsCancellationRequested)
             {
-                await _jobRepository.MarkSkippedAsync(
+                await _jobRepository.ScheduleRetryAsync(
                         job.Id,
+                        job.AttemptCount,
+                        _timeProvider.GetUtcNow(),
                         "Cancelled during service cancellation.",
+                        _timeProvider.GetUtcNow(),
                         cancellationToken)
                     .ConfigureAwait(false);
                 throw;
@@ -115,7 +122,7 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
             catch (OperationCanceledException exception) when (
                 exception.Message == "Transfer cancelled.")
             {
-                await _jobRepository.MarkCancelledAsync(job.Id, cancellationToken).ConfigureAwait(false);
+                await _jobRepository.MarkCancelledAsync(job.Id, exception.Message, _timeProvider.GetUtcNow(), cancellationToken).ConfigureAwait(false);
                 await MarkItemErrorAsync(job.ItemId, cancellationToken).ConfigureAwait(false);
             }
             catch (Exception exception)
@@ -129,15 +136,17 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
                 // Error unless it is already in Conflict.
                 if (!IsTransient(exception) || attempts >= MaximumAttempts)
                 {
-                    await _jobRepository.MarkFailedAsync(job.Id, safeError, cancellationToken).ConfigureAwait(false);
+                    await _jobRepository.MarkFailedAsync(job.Id, safeError, _timeProvider.GetUtcNow(), cancellationToken).ConfigureAwait(false);
                     await MarkItemErrorAsync(job.ItemId, cancellationToken).ConfigureAwait(false);
                 }
                 else
                 {
-                    await _jobRepository.DeferAsync(
+                    await _jobRepository.ScheduleRetryAsync(
                             job.Id,
-                            safeError,
+                            attempts,
                             _timeProvider.GetUtcNow().Add(RetryDelay(attempts)),
+                            safeError,
+                            _timeProvider.GetUtcNow(),
                             cancellationToken)
                         .ConfigureAwait(false);
                 }
@@ -152,19 +161,43 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
         return maximumCount;
     }
 
+    /// <summary>
+    /// Claims the oldest due job; when another worker wins a claim, the next due job is tried.
+    /// </summary>
+    private async Task<SyncJob?> ClaimNextAsync(CancellationToken cancellationToken)
+    {
+        while (true)
+        {
+            var now = _timeProvider.GetUtcNow();
+            var due = await _jobRepository.GetRecoverableAsync(16, now, cancellationToken).ConfigureAwait(false);
+            if (due.Count == 0)
+            {
+                return null;
+            }
+
+            foreach (var job in due)
+            {
+                if (await _jobRepository.TryMarkRunningAsync(job.Id, now, cancellationToken).ConfigureAwait(false))
+                {
+                    return job with { Status = SyncJobStatus.Running };
+                }
+            }
+        }
+    }
+
     private static bool IsCloudMutation(SyncJobOperation operation)
     {
         return operation is SyncJobOperation.Upload or
-            SyncJobOperation.Update or SyncJobOperation.Rename or
-            SyncJobOperation.Move or SyncJobOperation.Delete;
+            SyncJobOperation.UpdateRemote or SyncJobOperation.RenameRemote or
+            SyncJobOperation.MoveRemote or SyncJobOperation.DeleteRemote;
     }
 
     private async Task ExecuteAsync(SyncJob job, CancellationToken cancellationToken)
     {
         // Remote-originated operations are handed off before the item, account, authorization and
         // payload checks below, so these jobs do not need a local-to-cloud payload.
-        if (job.Operation is SyncJobOperation.RemoteCreate or
-            SyncJobOperation.RemoteUpdate or SyncJobOperation.RemoteDelete)
+        if (job.Operation is SyncJobOperation.CreatePlaceholder or
+            SyncJobOperation.UpdatePlaceholder or SyncJobOperation.DeletePlaceholder)
         {
             await _remoteToLocalProcessor.ProcessAsync(job, cancellationToken).ConfigureAwait(false);
             return;
@@ -195,16 +228,16 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
             case SyncJobOperation.Upload:
                 await UploadAsync(item, root, payload, provider, cancellationToken).ConfigureAwait(false);
                 break;
-            case SyncJobOperation.Update:
+            case SyncJobOperation.UpdateRemote:
                 await UpdateAsync(item, root, payload, provider, cancellationToken).ConfigureAwait(false);
                 break;
-            case SyncJobOperation.Rename:
+            case SyncJobOperation.RenameRemote:
                 await RenameAsync(item, payload, provider, cancellationToken).ConfigureAwait(false);
                 break;
-            case SyncJobOperation.Move:
+            case SyncJobOperation.MoveRemote:
                 await MoveAsync(item, root, payload, provider, cancellationToken).ConfigureAwait(false);
                 break;
-            case SyncJobOperation.Delete:
+            case SyncJobOperation.DeleteRemote:
                 await DeleteAsync(item, provider, cancellationToken).ConfigureAwait(false);
                 break;
             default:
@@ -252,7 +285,7 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
             // creating the item again.
             item = ApplyRemoteMetadata(item, remote) with
             {
-                PlaceholderState = PlaceholderState.UploadInProgress,
+                PlaceholderState = PlaceholderState.Uploading,
                 InSyncState = InSyncState.NotInSync,
                 UpdatedUtc = _timeProvider.GetUtcNow()
             };
@@ -277,7 +310,7 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
             .ConvertLocalItemToPlaceholderAsync(
                 root.LocalPath,
                 placeholder,
-                replaceMaterializedData: true,
+                markInSync: true,
                 cancellationToken)
             .ConfigureAwait(false);
         // After conversion the placeholder is updated with the remote metadata, and only then is
@@ -288,8 +321,8 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
         {
             LocalModifiedUtc = null,
             PlaceholderState = item.ItemType == CloudItemType.File
-                ? PlaceholderState.FullyDownloaded
-                : PlaceholderState.Placeholder,
+                ? PlaceholderState.AvailableLocally
+                : PlaceholderState.CloudOnly,
             InSyncState = InSyncState.InSync,
             UpdatedUtc = _timeProvider.GetUtcNow()
         };
@@ -312,7 +345,7 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
 
         var uploading = item with
         {
-            PlaceholderState = PlaceholderState.UploadInProgress,
+            PlaceholderState = PlaceholderState.Uploading,
             UpdatedUtc = _timeProvider.GetUtcNow()
         };
         // UploadInProgress is saved before the provider call so that an interrupted update is
@@ -322,7 +355,7 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
             .ConfigureAwait(false);
         var uploaded = ApplyRemoteMetadata(item, remote) with
         {
-            PlaceholderState = PlaceholderState.UploadInProgress,
+            PlaceholderState = PlaceholderState.Uploading,
             InSyncState = InSyncState.NotInSync,
             UpdatedUtc = _timeProvider.GetUtcNow()
         };
@@ -339,7 +372,7 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
                 uploaded with
                 {
                     LocalModifiedUtc = null,
-                    PlaceholderState = PlaceholderState.FullyDownloaded,
+                    PlaceholderState = PlaceholderState.AvailableLocally,
                     InSyncState = InSyncState.InSync,
                     UpdatedUtc = _timeProvider.GetUtcNow()
                 },
@@ -396,7 +429,7 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
         // are removed.
         if (remote is not null && !RemoteMatches(item, remote))
         {
-            await RecordConflictAsync(item, SyncConflictType.VersionConflict, cancellationToken)
+            await RecordConflictAsync(item, SyncConflictType.LocalAndRemoteModified, cancellationToken)
                 .ConfigureAwait(false);
         }
 
@@ -425,13 +458,13 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
         var remote = await provider.GetItemAsync(item.RemoteId, cancellationToken).ConfigureAwait(false);
         if (remote is null)
         {
-            await RecordConflictAsync(item, SyncConflictType.DeleteEditConflict, cancellationToken).ConfigureAwait(false);
+            await RecordConflictAsync(item, SyncConflictType.RemoteDeletedLocalModified, cancellationToken).ConfigureAwait(false);
         }
         // RecordConflictAsync always throws, so when remote is null control never reaches here and
         // the null-forgiving operator is not dereferenced.
         if (!RemoteMatches(item, remote!))
         {
-            await RecordConflictAsync(item, SyncConflictType.VersionConflict, cancellationToken).ConfigureAwait(false);
+            await RecordConflictAsync(item, SyncConflictType.LocalAndRemoteModified, cancellationToken).ConfigureAwait(false);
         }
     }
 
@@ -439,7 +472,7 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
     {
         var now = _timeProvider.GetUtcNow();
         await _conflictRepository.AddAsync(
-                new SyncConflict(Guid.NewGuid(), item.Id, type, ConflictResolution.None,
+                new SyncConflict(Guid.NewGuid(), item.Id, type, ConflictResolution.Unresolved,
                                  item.RelativePath, item.RemoteId, now, null),
                 cancellationToken)
             .ConfigureAwait(false);
@@ -455,7 +488,7 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
 
     private async Task FinalizeMetadataOperationAsync(Guid itemId, CancellationToken cancellationToken)
     {
-        foreach (var operation in new[] { SyncJobOperation.Upload, SyncJobOperation.Update, SyncJobOperation.Rename, SyncJobOperation.Move })
+        foreach (var operation in new[] { SyncJobOperation.Upload, SyncJobOperation.UpdateRemote, SyncJobOperation.RenameRemote, SyncJobOperation.MoveRemote })
         {
             if (await _jobRepository.HasActiveOperationAsync(itemId, operation, cancellationToken).ConfigureAwait(false))
             {
@@ -503,8 +536,8 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
                 item with
                 {
                     PlaceholderState = item.ItemType == CloudItemType.Folder || state.OnDiskDataSize == 0
-                        ? PlaceholderState.Placeholder
-                        : PlaceholderState.FullyDownloaded,
+                        ? PlaceholderState.CloudOnly
+                        : PlaceholderState.AvailableLocally,
                     InSyncState = InSyncState.InSync,
                     LocalModifiedUtc = null,
                     UpdatedUtc = _timeProvider.GetUtcNow()
@@ -624,10 +657,10 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
     {
         return operation switch
         {
-            SyncJobOperation.Upload or SyncJobOperation.Update => AccessOperation.FileUpload,
-            SyncJobOperation.Delete => AccessOperation.FileDelete,
-            SyncJobOperation.Rename => AccessOperation.ItemRename,
-            SyncJobOperation.Move => AccessOperation.ItemMove,
+            SyncJobOperation.Upload or SyncJobOperation.UpdateRemote => AccessOperation.Write,
+            SyncJobOperation.DeleteRemote => AccessOperation.Delete,
+            SyncJobOperation.RenameRemote => AccessOperation.Rename,
+            SyncJobOperation.MoveRemote => AccessOperation.Move,
             _ => throw new NotSupportedException($"Sync operation '{operation}' has no access-control mapping.")
         };
     }

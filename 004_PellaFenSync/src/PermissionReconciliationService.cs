@@ -39,10 +39,10 @@ public sealed class PermissionReconciliationService : IPermissionReconciliationS
     private static readonly SyncJobOperation[] MutationOperations =
     [
         SyncJobOperation.Upload,
-        SyncJobOperation.Overwrite,
-        SyncJobOperation.Rename,
-        SyncJobOperation.Move,
-        SyncJobOperation.Delete
+        SyncJobOperation.UpdateRemote,
+        SyncJobOperation.RenameRemote,
+        SyncJobOperation.MoveRemote,
+        SyncJobOperation.DeleteRemote
     ];
     private static readonly Action<ILogger, string, Exception?> LogCleanupFailure =
         LoggerMessage.Define<string>(LogLevel.Warning, new EventId(7401, nameof(LogCleanupFailure)),
@@ -208,7 +208,7 @@ public sealed class PermissionReconciliationService : IPermissionReconciliationS
         // remains, ListWarningsAsync can still report the kept data under it.
         if (unsafeItems.Count == 0) await restrictedFolderRepository.DeleteAsync(restricted.Id, cancellationToken).ConfigureAwait(false);
         await auditRepository.AddAsync(new(Guid.NewGuid(), account.Id, restricted.RemoteId, account.SubjectId,
-            unsafeItems.Count == 0 ? AccessAuditAction.Revoked : AccessAuditAction.RevokedCleanupFailed, false,
+            unsafeItems.Count == 0 ? AccessAuditAction.Revoked : AccessAuditAction.RevokedLocalChangesPreserved, false,
             unsafeItems.Count == 0 ? providerReason : $"{providerReason} {unsafeItems.Count} local item(s) were preserved.", now) { FolderId = restricted.Id }, cancellationToken).ConfigureAwait(false);
         return (removed, unsafeItems.Count);
     }
@@ -220,12 +220,12 @@ public sealed class PermissionReconciliationService : IPermissionReconciliationS
         if (!exists) return false;
         // Any tracked state other than Synced or Placeholder means the file may hold local
         // changes, so it is treated as unsynced without asking the platform.
-        if (item.PlaceholderState != PlaceholderState.Synced && item.PlaceholderState != PlaceholderState.Placeholder) return true;
-        var state = await cloudFilesPlatform.GetPlaceholderAsync(root.LocalPath, item.RelativePath, cancellationToken).ConfigureAwait(false);
+        if (item.PlaceholderState != PlaceholderState.AvailableLocally && item.PlaceholderState != PlaceholderState.CloudOnly) return true;
+        var state = await cloudFilesPlatform.GetPlaceholderStateAsync(root.LocalPath, item.RelativePath, cancellationToken).ConfigureAwait(false);
         // A local entry is kept unless the platform confirms a dehydrated, unmodified placeholder.
         // A missing platform state, hydrated content or modification all count as data that
         // removal would lose.
-        return !state.Exists || state.IsHydrated || state.IsModified || state.IsPlaceholder is not true;
+        return state is null || state.OnDiskDataSize > 0 || state.ModifiedDataSize > 0 || state.InSyncState != InSyncState.InSync;
     }
 
     private async Task<IReadOnlyList<SyncItem>> GetSubtreeAsync(SyncItem folderItem, CancellationToken cancellationToken) =>

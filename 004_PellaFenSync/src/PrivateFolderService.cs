@@ -57,7 +57,7 @@ public sealed class PrivateFolderService(
         var result = new List<PrivateFolderSummary>();
         // Only PrivateFolder entries are listed. Folders without a matching sync item are skipped
         // silently.
-        foreach (var folder in folders.Where(static value => value.FolderType == FolderType.PrivateFolder))
+        foreach (var folder in folders.Where(static value => value.FolderType == FolderType.Restricted))
         {
             // Lookup is by ItemId when it is set; otherwise it falls back to the remote id within
             // the same account and provider.
@@ -203,8 +203,8 @@ public sealed class PrivateFolderService(
                 created.Version,
                 created.ModifiedUtc,
                 null,
-                PlaceholderState.VirtualOnly,
-                PinState.Unknown,
+                PlaceholderState.CloudOnly,
+                PinState.Unspecified,
                 InSyncState.Unknown,
                 now,
                 now);
@@ -214,7 +214,7 @@ public sealed class PrivateFolderService(
                 account.Provider,
                 created.RemoteId,
                 created.Name,
-                FolderType.PrivateFolder,
+                FolderType.Restricted,
                 account.SubjectId,
                 now,
                 now,
@@ -250,7 +250,7 @@ public sealed class PrivateFolderService(
             // upserted again.
             persistedItem = persistedItem with
             {
-                PlaceholderState = PlaceholderState.Placeholder,
+                PlaceholderState = PlaceholderState.CloudOnly,
                 InSyncState = InSyncState.InSync,
                 UpdatedUtc = timeProvider.GetUtcNow()
             };
@@ -260,7 +260,7 @@ public sealed class PrivateFolderService(
                 account.Id,
                 created.RemoteId,
                 account.SubjectId,
-                AccessAuditAction.ProviderPermissionProbe,
+                AccessAuditAction.RestrictedFolderCreated,
                 true,
                 "Limited access and explicit ACL verified.",
                 timeProvider.GetUtcNow())
@@ -417,7 +417,7 @@ public sealed class PrivateFolderService(
         IReadOnlyList<PrivateFolderMember> members,
         IReadOnlyList<CloudFolderPermission> acl)
     {
-        if (acl.Any(permission => permission.PrincipalType != CloudPermissionPrincipalType.User))
+        if (acl.Any(permission => permission.PrincipalType != PermissionPrincipalType.User))
         {
             throw new UnauthorizedAccessException("ACL folder restricted memuat principal non-user dan ditolak.");
         }
@@ -506,7 +506,7 @@ public sealed class PrivateFolderService(
     private static void EnsureCapabilities(ICloudProvider provider)
     {
         const CloudProviderCapabilities required =
-            CloudProviderCapabilities.CreateFolder |
+            CloudProviderCapabilities.Write |
             CloudProviderCapabilities.Delete |
             CloudProviderCapabilities.Permissions;
         // All three flags are required because creation, rollback deletion and ACL changes each

@@ -39,7 +39,7 @@ public sealed class ProductDashboardService(
         var cloudFiles = items.Where(value => value.ItemType == CloudItemType.File).ToArray();
         // Device storage counts every file that is not PlaceholderOnly, so Hydrating and Conflict
         // files add their full logical size.
-        var localStorage = cloudFiles.Where(value => value.PlaceholderState != PlaceholderState.PlaceholderOnly).Sum(value => value.LogicalSize);
+        var localStorage = cloudFiles.Where(value => value.PlaceholderState != PlaceholderState.CloudOnly).Sum(value => value.LogicalSize);
         var status = _runtimeAvailability.Status;
         // Placeholder and pin counts cover every item type, while both storage totals come from
         // files only; with no items every count and total is zero.
@@ -52,8 +52,8 @@ public sealed class ProductDashboardService(
             localStorage,
             cloudFiles.Length,
             items.Count - cloudFiles.Length,
-            items.Count(value => value.PlaceholderState == PlaceholderState.PlaceholderOnly),
-            items.Count(value => value.PinState == PinState.AlwaysKeepOnDevice),
+            items.Count(value => value.PlaceholderState == PlaceholderState.CloudOnly),
+            items.Count(value => value.PinState == PinState.Pinned),
             jobs,
             unresolved.Count,
             permissionWarnings.Count,

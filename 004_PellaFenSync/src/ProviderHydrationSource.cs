@@ -26,14 +26,14 @@ public sealed class ProviderHydrationSource(
         var (accountId, item) = await AuthorizeAsync(identity, cancellationToken).ConfigureAwait(false);
         if (item.ItemType != CloudItemType.File)
             throw new InvalidOperationException("Folders cannot be hydrated as file content.");
-        if (item.PlaceholderState is PlaceholderState.Ignored or PlaceholderState.MovePending or PlaceholderState.DeletePending or PlaceholderState.PermissionDenied or PlaceholderState.RemoteMissing)
+        if (item.PlaceholderState is PlaceholderState.Ignored or PlaceholderState.MovePending or PlaceholderState.DeletePending or PlaceholderState.AccessRevoked or PlaceholderState.AccessRevokedWithUnsyncedChanges or PlaceholderState.RemoteMissing)
             throw new UnauthorizedAccessException("The local item state does not permit cloud hydration.");
         // checked makes an overflowing offset plus length throw OverflowException rather than wrap
         // past the size check; for example, offset 90 and length 20 on a 100-byte file end at 110
         // and are rejected.
         if (checked(offset + length) > item.LogicalSize)
             throw new EndOfStreamException("Hydration range exceeds the known logical file size.");
-        await authorizationService.EnsureItemAuthorizedAsync(item, AccessOperation.ReadFileContent, cancellationToken).ConfigureAwait(false);
+        await authorizationService.EnsureItemAuthorizedAsync(item, AccessOperation.Read, cancellationToken).ConfigureAwait(false);
         // The item is marked Hydrating before the provider opens, so a failed open leaves it
         // Hydrating until a NotifyFailed or NotifyCancelled call sets its final state.
         await itemRepository.UpsertAsync(item with { PlaceholderState = PlaceholderState.Hydrating, UpdatedUtc = timeProvider.GetUtcNow() }, cancellationToken).ConfigureAwait(false);
@@ -64,7 +64,7 @@ public sealed class ProviderHydrationSource(
             return;
         await itemRepository.UpsertAsync(item with
         {
-            PlaceholderState = PlaceholderState.Hydrated,
+            PlaceholderState = PlaceholderState.AvailableLocally,
             InSyncState = InSyncState.InSync,
             UpdatedUtc = timeProvider.GetUtcNow()
         }, cancellationToken).ConfigureAwait(false);
@@ -86,7 +86,7 @@ public sealed class ProviderHydrationSource(
             return;
         // A cancelled download returns the item to PlaceholderOnly, so it counts as cloud-only
         // again.
-        await itemRepository.UpsertAsync(item with { PlaceholderState = PlaceholderState.PlaceholderOnly, UpdatedUtc = timeProvider.GetUtcNow() }, cancellationToken).ConfigureAwait(false);
+        await itemRepository.UpsertAsync(item with { PlaceholderState = PlaceholderState.CloudOnly, UpdatedUtc = timeProvider.GetUtcNow() }, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -109,5 +109,5 @@ public sealed class ProviderHydrationSource(
     }
 
     private static bool IsRevoked(SyncItem item)
-        => item.PlaceholderState is PlaceholderState.PermissionDenied or PlaceholderState.RemoteMissing;
+        => item.PlaceholderState is PlaceholderState.AccessRevoked or PlaceholderState.AccessRevokedWithUnsyncedChanges or PlaceholderState.RemoteMissing;
 }

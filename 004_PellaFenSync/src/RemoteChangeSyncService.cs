@@ -104,7 +104,7 @@ public sealed class RemoteChangeSyncService : IRemoteChangeSyncService
         {
             // A delete for an item never recorded locally has nothing to remove. A change without
             // item metadata cannot be placed.
-            if (change.ChangeType == CloudChangeType.Delete || change.Item is null) return false;
+            if (change.ChangeType == CloudChangeType.Deleted || change.Item is null) return false;
             var relativePath = await ResolveRemotePathAsync(account, root, provider, change.Item, cancellationToken).ConfigureAwait(false);
             // A null path means the parent is neither the sync root nor a known local folder, so
             // the item is ignored. A child arriving before its parent folder is skipped on this
@@ -122,7 +122,7 @@ public sealed class RemoteChangeSyncService : IRemoteChangeSyncService
             }
             item = new SyncItem(Guid.NewGuid(), account.Id, account.Provider, remote.RemoteId, remote.RemoteParentId,
                 relativePath, remote.Name, remote.ItemType, remote.LogicalSize, remote.ETag, remote.Version,
-                remote.ModifiedUtc, null, PlaceholderState.PendingScan, PinState.Unspecified, InSyncState.Unknown, now, now);
+                remote.ModifiedUtc, null, PlaceholderState.NotInSync, PinState.Unspecified, InSyncState.Unknown, now, now);
             await items.UpsertAsync(item, cancellationToken).ConfigureAwait(false);
             // Registration happens after the upsert because it takes the stored item.
             if (folderAuthorization?.IsRestricted == true)
@@ -131,11 +131,11 @@ public sealed class RemoteChangeSyncService : IRemoteChangeSyncService
         // The item counts as having local state if it was edited locally, is marked in sync, or is
         // hydrated. That flag travels in the job payload.
         var localChanged = item.LocalModifiedUtc is not null || item.InSyncState == InSyncState.InSync
-            || item.PlaceholderState is PlaceholderState.HydratedPinned or PlaceholderState.HydratedLocal;
-        var operation = change.ChangeType == CloudChangeType.Delete ? SyncJobOperation.RemoteDelete
-            : item.InSyncState == InSyncState.Unknown ? SyncJobOperation.RemoteCreate : SyncJobOperation.RemoteUpdate;
+            || item.PlaceholderState is PlaceholderState.Pinned or PlaceholderState.AvailableLocally;
+        var operation = change.ChangeType == CloudChangeType.Deleted ? SyncJobOperation.DeletePlaceholder
+            : item.InSyncState == InSyncState.Unknown ? SyncJobOperation.CreatePlaceholder : SyncJobOperation.UpdatePlaceholder;
 
-        var pending = item with { PlaceholderState = PlaceholderState.PendingScan, UpdatedUtc = clock.GetUtcNow() };
+        var pending = item with { PlaceholderState = PlaceholderState.NotInSync, UpdatedUtc = clock.GetUtcNow() };
         await items.UpsertAsync(pending, cancellationToken).ConfigureAwait(false);
         // The return value decides the queued/ignored count. False means a matching job was
         // already active, and the item stays marked PendingScan regardless.
@@ -146,8 +146,8 @@ public sealed class RemoteChangeSyncService : IRemoteChangeSyncService
 
     internal static readonly SyncJobOperation[] LocalMutationOperations =
     [
-        SyncJobOperation.Hydrate, SyncJobOperation.Dehydrate, SyncJobOperation.Delete,
-        SyncJobOperation.Rename, SyncJobOperation.Upload
+        SyncJobOperation.Hydrate, SyncJobOperation.Dehydrate, SyncJobOperation.DeleteRemote,
+        SyncJobOperation.RenameRemote, SyncJobOperation.Upload
     ];
 
     private async Task<bool> HasActiveLocalMutationAsync(Guid itemId, CancellationToken cancellationToken)

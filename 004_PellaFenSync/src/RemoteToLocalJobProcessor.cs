@@ -68,20 +68,20 @@ public sealed class RemoteToLocalJobProcessor : IRemoteToLocalJobProcessor
         var existsLocally = File.Exists(currentPath) || Directory.Exists(currentPath);
         // No sync baseline exists yet: the item was never synced and has no recorded local edit
         // time.
-        var baselineWasNever = item.InSyncState == InSyncState.NeverSynced && item.LocalModifiedUtc is null;
+        var baselineWasNever = item.InSyncState == InSyncState.Unknown && item.LocalModifiedUtc is null;
         // Something already sits at the path but is not a placeholder, while the cloud also has an
         // item there. Both sides created content independently, so this is a convergent-content
         // conflict unless the job forces the cloud copy. RecordConflictAsync always throws, so
         // processing stops here.
         if (!payload.ForceCloud && baselineWasNever && existsLocally && localState is null)
         {
-            await RecordConflictAsync(item, SyncConflictType.ConvergentContent, cancellationToken).ConfigureAwait(false);
+            await RecordConflictAsync(item, SyncConflictType.NameCollision, cancellationToken).ConfigureAwait(false);
         }
 
         // Never synced, no local edit time, no placeholder and nothing on disk means the item is
         // simply new from the cloud. Without this flag, the missing local file would count as a
         // local deletion and turn a first download into a conflict.
-        var createConflictProof = item.InSyncState == InSyncState.NeverSynced
+        var createConflictProof = item.InSyncState == InSyncState.Unknown
             && item.LocalModifiedUtc is null
             && localState is null
             && !existsLocally;
@@ -105,7 +105,7 @@ public sealed class RemoteToLocalJobProcessor : IRemoteToLocalJobProcessor
             // otherwise. RecordConflictAsync throws, so nothing below runs for a conflict.
             await RecordConflictAsync(
                 item,
-                remote is null ? SyncConflictType.EditDelete : SyncConflictType.EditEdit,
+                remote is null ? SyncConflictType.RemoteDeletedLocalModified : SyncConflictType.LocalAndRemoteModified,
                 cancellationToken).ConfigureAwait(false);
         }
 
@@ -113,7 +113,7 @@ public sealed class RemoteToLocalJobProcessor : IRemoteToLocalJobProcessor
         {
             // The local copy wins: nothing is downloaded, and the item is flagged as having local
             // changes pending.
-            await _items.UpsertAsync(item with { PlaceholderState = PlaceholderState.LocalChangesPending, InSyncState = InSyncState.HasConflicts, UpdatedUtc = _time.GetUtcNow() }, cancellationToken).ConfigureAwait(false);
+            await _items.UpsertAsync(item with { PlaceholderState = PlaceholderState.NotInSync, InSyncState = InSyncState.NotInSync, UpdatedUtc = _time.GetUtcNow() }, cancellationToken).ConfigureAwait(false);
             return;
         }
         if (remote is null)
@@ -172,7 +172,7 @@ public sealed class RemoteToLocalJobProcessor : IRemoteToLocalJobProcessor
                     || (item.RemoteETag is null && remote.ETag is null && !string.Equals(item.RemoteVersion, remote.Version, StringComparison.Ordinal)));
             // Pinned items must stay fully local, so the new content is downloaded over the file
             // rather than dehydrating it.
-            if ((contentChanged || forceCloud) && localState is { PinState: PinState.AlwaysKeepOnThisDevice })
+            if ((contentChanged || forceCloud) && localState is { PinState: PinState.Pinned })
             {
                 await using var stream = await provider.OpenReadAsync(remote.RemoteId, cancellationToken).ConfigureAwait(false);
                 // FileMode.Create truncates an existing file, so longer stale content cannot
@@ -188,10 +188,10 @@ public sealed class RemoteToLocalJobProcessor : IRemoteToLocalJobProcessor
             }
             else
             {
-                await _cloudFiles.UpdatePlaceholderFromCloudAsync(root.LocalPath, placeholder, dehydrateRegularFile: contentChanged, cancellationToken).ConfigureAwait(false);
+                await _cloudFiles.UpdatePlaceholderFromCloudAsync(root.LocalPath, placeholder, dehydrate: contentChanged, cancellationToken).ConfigureAwait(false);
             }
         }
-        var pinned = localState is { PinState: PinState.AlwaysKeepOnThisDevice };
+        var pinned = localState is { PinState: PinState.Pinned };
         // An item stays hydrated only if it held data on disk and its content is unchanged.
         // Changed files were dehydrated above, so they become online-only.
         var hydrated = !pinned
@@ -209,7 +209,7 @@ public sealed class RemoteToLocalJobProcessor : IRemoteToLocalJobProcessor
             RemoteVersion = remote.Version,
             RemoteModifiedUtc = remote.ModifiedUtc,
             LocalModifiedUtc = null,
-            PlaceholderState = pinned ? PlaceholderState.AlwaysAvailableLocally : hydrated ? PlaceholderState.Hydrated : PlaceholderState.OnlineOnly,
+            PlaceholderState = pinned ? PlaceholderState.Pinned : hydrated ? PlaceholderState.AvailableLocally : PlaceholderState.CloudOnly,
             PinState = localState?.PinState ?? item.PinState,
             InSyncState = InSyncState.InSync,
             UpdatedUtc = now,
@@ -237,10 +237,10 @@ public sealed class RemoteToLocalJobProcessor : IRemoteToLocalJobProcessor
             if (descendant.LocalModifiedUtc is not null
                 || descendant.InSyncState != InSyncState.InSync
                 || (existsLocally && state is null)
-                || state?.InSyncState == InSyncState.HasConflicts
+                || state?.InSyncState == InSyncState.NotInSync
                 || state?.ModifiedDataSize > 0)
             {
-                await RecordConflictAsync(descendant, SyncConflictType.EditDelete, cancellationToken).ConfigureAwait(false);
+                await RecordConflictAsync(descendant, SyncConflictType.RemoteDeletedLocalModified, cancellationToken).ConfigureAwait(false);
             }
             await _cloudFiles.RemovePlaceholderAsync(root.LocalPath, descendant.RelativePath, cancellationToken).ConfigureAwait(false);
         }
@@ -288,9 +288,9 @@ public sealed class RemoteToLocalJobProcessor : IRemoteToLocalJobProcessor
     {
         await _items.UpsertAsync(item with
         {
-            PlaceholderState = state?.PinState == PinState.AlwaysKeepOnThisDevice
-                ? PlaceholderState.AlwaysAvailableLocally
-                : state?.OnDiskDataSize > 0 ? PlaceholderState.Hydrated : PlaceholderState.OnlineOnly,
+            PlaceholderState = state?.PinState == PinState.Pinned
+                ? PlaceholderState.Pinned
+                : state?.OnDiskDataSize > 0 ? PlaceholderState.AvailableLocally : PlaceholderState.CloudOnly,
             PinState = state?.PinState ?? item.PinState,
             InSyncState = InSyncState.InSync,
             UpdatedUtc = _time.GetUtcNow(),
@@ -302,7 +302,7 @@ public sealed class RemoteToLocalJobProcessor : IRemoteToLocalJobProcessor
         var now = _time.GetUtcNow();
         // New conflicts default to keep-both and carry no resolution time.
         await _conflicts.AddAsync(new SyncConflict(Guid.NewGuid(), item.Id, type, ConflictResolution.KeepBoth, item.RelativePath, item.RemoteId, now, null), cancellationToken).ConfigureAwait(false);
-        await _items.UpsertAsync(item with { PlaceholderState = PlaceholderState.Conflicted, InSyncState = InSyncState.HasConflicts, UpdatedUtc = now }, cancellationToken).ConfigureAwait(false);
+        await _items.UpsertAsync(item with { PlaceholderState = PlaceholderState.Conflict, InSyncState = InSyncState.NotInSync, UpdatedUtc = now }, cancellationToken).ConfigureAwait(false);
         throw new RemoteSyncConflictException("Local and cloud changes conflict; neither side was overwritten.");
     }
 

@@ -21,5 +21,6 @@ public enum AccessAuditAction
     UpsertRole,
     Granted, Revoked, RoleChanged, FetchAllowed, FetchDenied, UploadAllowed, UploadDenied,
     RestrictedFolderCreated, NamespaceAllowed, NamespaceDenied, AccessRevokedDetected,
-    ExternalRoleChanged, RevokedLocalChangesPreserved
+    ExternalRoleChanged, RevokedLocalChangesPreserved,
+    PermissionChecked, PermissionCheckFailed
 }

@@ -10,7 +10,11 @@ public enum PlaceholderState
     /// Two revoked states separate plain revocation from revocation where local edits still await
     /// upload.
     /// </summary>
-    Conflict, Error, AccessRevoked, AccessRevokedWithUnsyncedChanges
+    Conflict, Error, AccessRevoked, AccessRevokedWithUnsyncedChanges,
+    /// <summary>
+    /// States the sync code tests for but never sets.
+    /// </summary>
+    Deleted, Ignored, MovePending, DeletePending, RemoteMissing
 }
 public enum PinState { Unspecified, Unpinned, Pinned }
 public enum InSyncState { Unknown, InSync, NotInSync }
@@ -26,7 +30,7 @@ public enum SyncJobOperation
 /// </summary>
 public enum SyncJobStatus { Pending, Running, RetryScheduled, Succeeded, Failed, Cancelled }
 public enum AccessOperation { Read, Write, Delete, Rename, Move, ManageAccess }
-public enum CloudPermissionRole { Owner, Editor, Viewer }
+public enum CloudPermissionRole { Owner, Editor, Viewer, None }
 public enum PermissionPrincipalType { User, Group, Domain, Anyone }
 /// <summary>
 /// Each capability is a distinct power of two, so values combine with bitwise OR, for example Read

@@ -48,7 +48,9 @@ public sealed class InfrastructureTests
     [Fact]
     public async Task JobQueueClaimsRetriesRecoversAndCounts()
     {
-        await using var host = await ProgramHost.StartAsync();
+        // The queue is driven by hand here, so the worker that would run it is left out.
+        await using var host = await ProgramHost.StartAsync(replace: services =>
+            services.RemoveAll(descriptor => descriptor.ImplementationType == typeof(PellaFen.Sync.LocalToCloudWorker)));
         var account = await AddAccountAsync(host);
         var item = await AddItemAsync(host, account, "a.txt");
         var jobs = host.Get<ISyncJobRepository>();

@@ -4,12 +4,14 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
 using PellaFen.Application;
 using PellaFen.Application.Cloud;
+using PellaFen.Application.CloudFiles;
 using PellaFen.Application.SystemServices;
 using PellaFen.CloudFiles;
 using PellaFen.GoogleDrive;
 using PellaFen.Infrastructure;
 using PellaFen.Stubs;
 using PellaFen.Stubs.GoogleStandIn;
+using PellaFen.Sync;
 using PellaFen.WindowsIntegration;
 
 namespace PellaFen.Tests;
@@ -49,6 +51,8 @@ public sealed class ProgramHost : IAsyncDisposable
     public IServiceProvider Services => Host.Services;
 
     public T Get<T>() where T : notnull => Host.Services.GetRequiredService<T>();
+
+    public FileSystemCloudFilesPlatform Platform => (FileSystemCloudFilesPlatform)Get<ICloudFilesPlatform>();
 
     /// <summary>
     /// Starts the host. With a stand-in, the OAuth client is configured unless configureClient is
@@ -91,6 +95,7 @@ public sealed class ProgramHost : IAsyncDisposable
             .AddPellaFenApplication()
             .AddPellaFenInfrastructure(builder.Configuration)
             .AddPellaFenCloudFiles()
+            .AddPellaFenSync()
             .AddPellaFenGoogleDrive(builder.Configuration)
             .AddPellaFenWindowsIntegration();
         ReplaceWindowsPieces(builder.Services, Path.Combine(directory, "Credentials"));
@@ -130,6 +135,8 @@ public sealed class ProgramHost : IAsyncDisposable
 
     private static void ReplaceWindowsPieces(IServiceCollection services, string credentialsDirectory)
     {
+        services.Replace(ServiceDescriptor.Singleton<ICloudFilesPlatform>(provider =>
+            new FileSystemCloudFilesPlatform(provider.GetRequiredService<ICloudFileHydrationSource>())));
         services.Replace(ServiceDescriptor.Singleton<ISecureCredentialStore>(new FileCredentialStore(credentialsDirectory)));
         services.Replace(ServiceDescriptor.Singleton<IRuntimeAvailabilityService, AlwaysAvailableRuntimeService>());
         // The runtime service's hosted start subscribes to Windows power events; it is left out.
