@@ -49,7 +49,7 @@ public partial class App : System.Windows.Application, IDisposable
             builder.Configuration.SetBasePath(AppContext.BaseDirectory).AddJsonFile("appsettings.json", optional: false, reloadOnChange: true).AddEnvironmentVariables("PELLAFEN_");
             // TrayIconService is one singleton registered as a hosted service, so the host starts
             // and stops the same instance that DI hands out.
-            builder.Services.AddPellaFenApplication().AddPellaFenInfrastructure(builder.Configuration).AddPellaFenCloudFiles().AddPellaFenSync().AddPellaFenGoogleDrive().AddPellaFenWindowsIntegration().AddTransient<PrivateFoldersWindow>().AddSingleton<MainWindow>().AddSingleton<TrayIconService>().AddHostedService(provider => provider.GetRequiredService<TrayIconService>());
+            builder.Services.AddPellaFenApplication().AddPellaFenInfrastructure(builder.Configuration).AddPellaFenCloudFiles().AddPellaFenSync().AddPellaFenGoogleDrive(builder.Configuration).AddPellaFenWindowsIntegration().AddTransient<PrivateFoldersWindow>().AddSingleton<MainWindow>().AddSingleton<TrayIconService>().AddHostedService(provider => provider.GetRequiredService<TrayIconService>());
             _host = builder.Build();
             await _host.StartAsync().ConfigureAwait(true);
             MainWindow = _host.Services.GetRequiredService<MainWindow>();

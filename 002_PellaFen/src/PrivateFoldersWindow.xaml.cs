@@ -30,7 +30,7 @@ public partial class PrivateFoldersWindow : Window
 
         InitializeComponent();
 
-        // Both combo boxes share one array of choices; Viewer maps to Reader and Editor to Writer.
+        // Both combo boxes share one array of choices, Viewer and Editor.
         RoleChoice[] editorOrViewer =
         [
             new("Viewer", CloudPermissionRole.Viewer),
@@ -48,7 +48,7 @@ public partial class PrivateFoldersWindow : Window
 
     private async void HandleLoadedAsync(object sender, RoutedEventArgs e)
     {
-        var status = await _authenticationService.GetStatusAsync();
+        var status = await _authenticationService.GetStatusAsync(CancellationToken.None);
         if (!status.IsConnected || status.AccountId is null)
         {
             SetStatus("Hubungkan akun Google terlebih dahulu.");
@@ -111,7 +111,7 @@ public partial class PrivateFoldersWindow : Window
             var created = await _privateFolderService.CreateAsync(new CreatePrivateFolderRequest(
                 accountId,
                 FolderNameTextBox.Text,
-                [.. _stagedMembers.Select(value => new PrivateFolderMember(value.Email, value.Role))]));
+                [.. _stagedMembers.Select(value => new PrivateFolderMember(value.Email, value.Role))]), CancellationToken.None);
             // Inputs are cleared only after the service returns; on failure the name and staged
             // members stay for a retry.
             FolderNameTextBox.Clear();
@@ -154,7 +154,7 @@ public partial class PrivateFoldersWindow : Window
 
         await RunMutationAsync(async () =>
         {
-            await _folderAccessService.GrantAccessAsync(accountId, folder.RemoteId, ManageEmailTextBox.Text, role.Role);
+            await _folderAccessService.GrantAccessAsync(accountId, folder.RemoteId, ManageEmailTextBox.Text, role.Role, CancellationToken.None);
             // The list is reloaded after every change so the shown entries come from the server,
             // not from local guesses.
             await RefreshPermissionsAsync();
@@ -177,7 +177,7 @@ public partial class PrivateFoldersWindow : Window
 
         await RunMutationAsync(async () =>
         {
-            await _folderAccessService.ChangeRoleAsync(accountId, folder.RemoteId, permission.PermissionId, role.Role);
+            await _folderAccessService.ChangeRoleAsync(accountId, folder.RemoteId, permission.PermissionId, role.Role, CancellationToken.None);
             await RefreshPermissionsAsync();
             SetStatus("Role pengguna berhasil diubah dan diverifikasi.");
         });
@@ -199,7 +199,7 @@ public partial class PrivateFoldersWindow : Window
 
         await RunMutationAsync(async () =>
         {
-            await _folderAccessService.RevokeAccessAsync(accountId, folder.RemoteId, permission.PermissionId);
+            await _folderAccessService.RevokeAccessAsync(accountId, folder.RemoteId, permission.PermissionId, CancellationToken.None);
             await RefreshPermissionsAsync();
             SetStatus("Akses pengguna berhasil dihapus dan diverifikasi.");
         });
@@ -215,7 +215,7 @@ public partial class PrivateFoldersWindow : Window
         if (_accountId is not { } accountId)
             return;
 
-        var folders = await _privateFolderService.ListAsync(accountId);
+        var folders = await _privateFolderService.ListAsync(accountId, CancellationToken.None);
         _folders.Clear();
         foreach (var folder in folders)
             _folders.Add(new FolderChoice(folder));
@@ -243,7 +243,7 @@ public partial class PrivateFoldersWindow : Window
 
         try
         {
-            var permissions = await _folderAccessService.GetPermissionsAsync(accountId, folder.RemoteId, true);
+            var permissions = await _folderAccessService.GetPermissionsAsync(accountId, folder.RemoteId, true, CancellationToken.None);
             // Owners sort by enum order of the role, then by email ignoring case; entries with a
             // null email sort together under the string comparer.
             foreach (var permission in permissions

@@ -98,6 +98,7 @@ public sealed class ProgramHost : IAsyncDisposable
             .AddPellaFenSync()
             .AddPellaFenGoogleDrive(builder.Configuration)
             .AddPellaFenWindowsIntegration();
+        builder.ConfigureContainer(new DefaultServiceProviderFactory(new ServiceProviderOptions { ValidateOnBuild = true, ValidateScopes = true }));
         ReplaceWindowsPieces(builder.Services, Path.Combine(directory, "Credentials"));
         replace?.Invoke(builder.Services);
         var host = builder.Build();
