@@ -1,9 +1,13 @@
 // Stand-in for the Windows Cloud Files API (WindowsCloudFilesPlatform), which needs Windows.
 // Placeholders are plain files and folders under the sync root; what Windows keeps in the
-// placeholder (identity, pin state, in-sync state, on-disk size) is kept beside, in memory. A
+// placeholder (identity, pin state, in-sync state, on-disk size) is kept beside the root, in a
+// "<root>.placeholders.json" file next to it, so it survives a restart of the program. A
 // cloud-only file is a sparse file of its logical size. Where Windows would hydrate (a pinned file,
 // or a file a test opens through HydrateAsync) the content is read from the ICloudFileHydrationSource
-// the program registers, as the OS would. A write to a file clears its in-sync state, as on Windows.
+// the program registers, as the OS would. A write to a file clears its in-sync state, and a rename
+// or move made by someone else keeps the placeholder's identity (followed by inode), as on Windows.
+using System.Runtime.InteropServices;
+using System.Text.Json;
 using PellaFen.Application.CloudFiles;
 using PellaFen.Domain;
 
@@ -14,6 +18,7 @@ public sealed class FileSystemCloudFilesPlatform(ICloudFileHydrationSource hydra
     private readonly object _gate = new();
     private readonly Dictionary<string, Placeholder> _placeholders = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _registered = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _loaded = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _connected = new(StringComparer.OrdinalIgnoreCase);
 
     public Task<CloudFilesPlatformVersion> GetVersionAsync(CancellationToken cancellationToken) =>
@@ -23,7 +28,9 @@ public sealed class FileSystemCloudFilesPlatform(ICloudFileHydrationSource hydra
     {
         lock (_gate)
         {
-            return Task.FromResult(_registered.Contains(Path.GetFullPath(syncRootPath)));
+            var root = Path.GetFullPath(syncRootPath);
+            Load(root);
+            return Task.FromResult(_registered.Contains(root));
         }
     }
 
@@ -33,7 +40,9 @@ public sealed class FileSystemCloudFilesPlatform(ICloudFileHydrationSource hydra
         Directory.CreateDirectory(root);
         lock (_gate)
         {
+            Load(root);
             _registered.Add(root);
+            Save(root);
         }
 
         return Task.CompletedTask;
@@ -43,7 +52,10 @@ public sealed class FileSystemCloudFilesPlatform(ICloudFileHydrationSource hydra
     {
         lock (_gate)
         {
-            _registered.Remove(Path.GetFullPath(syncRootPath));
+            var root = Path.GetFullPath(syncRootPath);
+            Load(root);
+            _registered.Remove(root);
+            Save(root);
         }
 
         return Task.CompletedTask;
@@ -54,6 +66,7 @@ public sealed class FileSystemCloudFilesPlatform(ICloudFileHydrationSource hydra
         lock (_gate)
         {
             var root = Path.GetFullPath(syncRootPath);
+            Load(root);
             if (!_registered.Contains(root))
             {
                 throw new IOException("The sync root is not registered.");
@@ -80,6 +93,7 @@ public sealed class FileSystemCloudFilesPlatform(ICloudFileHydrationSource hydra
         var path = Resolve(syncRootPath, placeholder.RelativePath);
         lock (_gate)
         {
+            using var save = Saving(syncRootPath);
             if (File.Exists(path) || Directory.Exists(path))
             {
                 Update(path, placeholder, verifyInSync: true, dehydrate: false);
@@ -89,11 +103,13 @@ public sealed class FileSystemCloudFilesPlatform(ICloudFileHydrationSource hydra
             if (placeholder.ItemType == CloudItemType.Folder)
             {
                 Directory.CreateDirectory(path);
-                _placeholders[path] = new Placeholder(placeholder.Identity, placeholder.LogicalSize) { InSync = true };
+                _placeholders[path] = new Placeholder(placeholder.Identity, placeholder.LogicalSize) { InSync = true, FileId = FileIdOf(path) };
             }
             else
             {
                 WriteSparse(path, placeholder.LogicalSize);
+                // A placeholder carries the cloud item's times, as the metadata Windows is given.
+                File.SetLastWriteTimeUtc(path, placeholder.ModifiedUtc.UtcDateTime);
                 _placeholders[path] = Track(path, new Placeholder(placeholder.Identity, placeholder.LogicalSize) { InSync = true });
             }
         }
@@ -107,6 +123,7 @@ public sealed class FileSystemCloudFilesPlatform(ICloudFileHydrationSource hydra
         var target = Resolve(syncRootPath, newRelativePath);
         lock (_gate)
         {
+            using var save = Saving(syncRootPath);
             if (!File.Exists(current) && !Directory.Exists(current))
             {
                 return Task.CompletedTask;
@@ -142,6 +159,7 @@ public sealed class FileSystemCloudFilesPlatform(ICloudFileHydrationSource hydra
         var path = Resolve(syncRootPath, relativePath);
         lock (_gate)
         {
+            using var save = Saving(syncRootPath);
             if (Directory.Exists(path))
             {
                 Require(path);
@@ -164,6 +182,7 @@ public sealed class FileSystemCloudFilesPlatform(ICloudFileHydrationSource hydra
         var path = Resolve(syncRootPath, relativePath);
         lock (_gate)
         {
+            using var save = Saving(syncRootPath);
             var placeholder = Require(path);
             if (placeholder.Pin == PinState.Pinned)
             {
@@ -192,6 +211,7 @@ public sealed class FileSystemCloudFilesPlatform(ICloudFileHydrationSource hydra
         string[] targets;
         lock (_gate)
         {
+            using var save = Saving(syncRootPath);
             Require(path).Pin = pinState;
             targets = recurse ? _placeholders.Keys.Where(key => IsSameOrUnder(key, path)).ToArray() : [path];
             foreach (var target in targets)
@@ -214,7 +234,8 @@ public sealed class FileSystemCloudFilesPlatform(ICloudFileHydrationSource hydra
         var path = Resolve(syncRootPath, relativePath);
         lock (_gate)
         {
-            if ((!File.Exists(path) && !Directory.Exists(path)) || !_placeholders.TryGetValue(path, out var placeholder))
+            using var save = Saving(syncRootPath);
+            if ((!File.Exists(path) && !Directory.Exists(path)) || (!_placeholders.TryGetValue(path, out var placeholder) && (placeholder = Relocate(path)) is null))
             {
                 return Task.FromResult<CloudFilesPlaceholderState?>(null);
             }
@@ -234,6 +255,7 @@ public sealed class FileSystemCloudFilesPlatform(ICloudFileHydrationSource hydra
         var path = Resolve(syncRootPath, placeholder.RelativePath);
         lock (_gate)
         {
+            using var save = Saving(syncRootPath);
             if (!File.Exists(path) && !Directory.Exists(path))
             {
                 throw new FileNotFoundException("Local item does not exist.", path);
@@ -245,7 +267,7 @@ public sealed class FileSystemCloudFilesPlatform(ICloudFileHydrationSource hydra
                 return Task.CompletedTask;
             }
 
-            var created = new Placeholder(placeholder.Identity, placeholder.LogicalSize) { InSync = markInSync };
+            var created = new Placeholder(placeholder.Identity, placeholder.LogicalSize) { InSync = markInSync, FileId = FileIdOf(path) };
             if (File.Exists(path))
             {
                 created.OnDisk = new FileInfo(path).Length;
@@ -263,6 +285,7 @@ public sealed class FileSystemCloudFilesPlatform(ICloudFileHydrationSource hydra
         var path = Resolve(syncRootPath, placeholder.RelativePath);
         lock (_gate)
         {
+            using var save = Saving(syncRootPath);
             Require(path);
             Update(path, placeholder, verifyInSync: false, dehydrate: false);
         }
@@ -275,6 +298,7 @@ public sealed class FileSystemCloudFilesPlatform(ICloudFileHydrationSource hydra
         var path = Resolve(syncRootPath, placeholder.RelativePath);
         lock (_gate)
         {
+            using var save = Saving(syncRootPath);
             Require(path);
             Update(path, placeholder, verifyInSync: true, dehydrate);
         }
@@ -287,6 +311,7 @@ public sealed class FileSystemCloudFilesPlatform(ICloudFileHydrationSource hydra
         var path = Resolve(syncRootPath, placeholder.RelativePath);
         lock (_gate)
         {
+            using var save = Saving(syncRootPath);
             Require(path);
             Update(path, placeholder, verifyInSync: false, dehydrate: true);
         }
@@ -345,11 +370,61 @@ public sealed class FileSystemCloudFilesPlatform(ICloudFileHydrationSource hydra
             File.WriteAllBytes(fullPath, content);
             placeholder.OnDisk = content.Length;
             Track(fullPath, placeholder);
+            SaveAll();
         }
 
         await hydrationSource.NotifyCompletedAsync(placeholder.Identity, 0, placeholder.LogicalSize, cancellationToken).ConfigureAwait(false);
         return content;
     }
+
+    /// <summary>
+    /// Writes the root's placeholder state beside it when the locked block ends, however it ends.
+    /// </summary>
+    private Saver Saving(string syncRootPath) => new(this, Path.GetFullPath(syncRootPath));
+
+    private readonly struct Saver(FileSystemCloudFilesPlatform platform, string root) : IDisposable
+    {
+        public void Dispose() => platform.Save(root);
+    }
+
+    private static string StatePath(string root) => Path.TrimEndingDirectorySeparator(root) + ".placeholders.json";
+
+    private void Load(string root)
+    {
+        if (!_loaded.Add(root) || !File.Exists(StatePath(root)))
+        {
+            return;
+        }
+
+        var state = JsonSerializer.Deserialize<RootState>(File.ReadAllText(StatePath(root)))!;
+        if (state.Registered)
+        {
+            _registered.Add(root);
+        }
+
+        foreach (var (relativePath, placeholder) in state.Placeholders)
+        {
+            _placeholders[Path.Combine(root, relativePath)] = placeholder;
+        }
+    }
+
+    private void Save(string root)
+    {
+        var placeholders = _placeholders
+            .Where(entry => IsSameOrUnder(entry.Key, root) && entry.Key.Length > root.Length)
+            .ToDictionary(entry => Path.GetRelativePath(root, entry.Key), entry => entry.Value);
+        File.WriteAllText(StatePath(root), JsonSerializer.Serialize(new RootState(_registered.Contains(root), placeholders)));
+    }
+
+    private void SaveAll()
+    {
+        foreach (var root in _loaded)
+        {
+            Save(root);
+        }
+    }
+
+    private sealed record RootState(bool Registered, Dictionary<string, Placeholder> Placeholders);
 
     private void Update(string path, CloudFilesPlaceholder placeholder, bool verifyInSync, bool dehydrate)
     {
@@ -366,6 +441,7 @@ public sealed class FileSystemCloudFilesPlatform(ICloudFileHydrationSource hydra
         if (File.Exists(path) && (dehydrate || current.OnDisk == 0))
         {
             WriteSparse(path, current.LogicalSize);
+            File.SetLastWriteTimeUtc(path, placeholder.ModifiedUtc.UtcDateTime);
             current.OnDisk = 0;
         }
         else if (File.Exists(path))
@@ -378,6 +454,49 @@ public sealed class FileSystemCloudFilesPlatform(ICloudFileHydrationSource hydra
             Track(path, current);
         }
     }
+
+    /// <summary>
+    /// On Windows a placeholder's identity travels with it when something else renames or moves
+    /// it. Here the state of a vanished placeholder follows the item that now has its file id.
+    /// </summary>
+    private Placeholder? Relocate(string path)
+    {
+        var fileId = FileIdOf(path);
+        var origin = _placeholders
+            .Where(entry => fileId != 0 && entry.Value.FileId == fileId && !File.Exists(entry.Key) && !Directory.Exists(entry.Key))
+            .Select(entry => entry.Key)
+            .FirstOrDefault();
+        if (origin is null)
+        {
+            return null;
+        }
+
+        foreach (var key in _placeholders.Keys.Where(key => IsSameOrUnder(key, origin)).ToArray())
+        {
+            _placeholders.Remove(key, out var moved);
+            _placeholders[path + key[origin.Length..]] = moved!;
+        }
+
+        return _placeholders[path];
+    }
+
+    /// <summary>
+    /// The file's inode number on Linux, which a rename or move keeps; 0 where it is not known.
+    /// </summary>
+    private static unsafe ulong FileIdOf(string path)
+    {
+        if (!OperatingSystem.IsLinux())
+        {
+            return 0;
+        }
+
+        // struct stat begins with st_dev and st_ino, 8 bytes each, on 64-bit Linux.
+        var buffer = stackalloc byte[256];
+        return stat(path, buffer) == 0 ? *(ulong*)(buffer + 8) : 0;
+    }
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern unsafe int stat(string path, byte* buffer);
 
     /// <summary>
     /// A file whose size or write time moved since the platform last touched it was written to:
@@ -401,6 +520,7 @@ public sealed class FileSystemCloudFilesPlatform(ICloudFileHydrationSource hydra
 
     private static Placeholder Track(string path, Placeholder placeholder)
     {
+        placeholder.FileId = FileIdOf(path);
         var info = new FileInfo(path);
         placeholder.TrackedLength = info.Length;
         placeholder.TrackedWriteTime = info.LastWriteTimeUtc;
@@ -418,9 +538,14 @@ public sealed class FileSystemCloudFilesPlatform(ICloudFileHydrationSource hydra
         stream.SetLength(length);
     }
 
-    private static string Resolve(string syncRootPath, string relativePath)
+    private string Resolve(string syncRootPath, string relativePath)
     {
         var root = Path.GetFullPath(syncRootPath);
+        lock (_gate)
+        {
+            Load(root);
+        }
+
         var path = Path.GetFullPath(Path.Combine(root, relativePath));
         return IsSameOrUnder(path, root) && path.Length > root.Length
             ? path
@@ -440,5 +565,6 @@ public sealed class FileSystemCloudFilesPlatform(ICloudFileHydrationSource hydra
         public long OnDisk { get; set; }
         public long TrackedLength { get; set; }
         public DateTime TrackedWriteTime { get; set; }
+        public ulong FileId { get; set; }
     }
 }
