@@ -321,10 +321,11 @@ public sealed class LocalReconciliationService : ILocalReconciliationService
                 uploads++;
         }
 
-        // Missing items are tracked, non-deleted, non-revoked, already-uploaded items that no
-        // local entry matched.
+        // Missing items are tracked, non-deleted, non-revoked, already-uploaded items that were
+        // synced once and that no local entry matched.
         var missing = originalItems
             .Where(item => !matchedItems.Contains(item.Id) &&
+                           item.InSyncState != Domain.InSyncState.Unknown &&
                            item.PlaceholderState != PlaceholderState.Deleted &&
                            !IsRevoked(item) &&
                            !IsUnderRevokedPath(item.RelativePath, revokedPrefixes) &&

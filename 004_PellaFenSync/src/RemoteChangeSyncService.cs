@@ -128,10 +128,9 @@ public sealed class RemoteChangeSyncService : IRemoteChangeSyncService
             if (folderAuthorization?.IsRestricted == true)
                 await authorization.RegisterRestrictedFolderAsync(item, folderAuthorization, cancellationToken).ConfigureAwait(false);
         }
-        // The item counts as having local state if it was edited locally, is marked in sync, or is
-        // hydrated. That flag travels in the job payload.
-        var localChanged = item.LocalModifiedUtc is not null || item.InSyncState == InSyncState.InSync
-            || item.PlaceholderState is PlaceholderState.Pinned or PlaceholderState.AvailableLocally;
+        // The item counts as changed locally if it was edited locally or is not in sync. That flag
+        // travels in the job payload.
+        var localChanged = item.LocalModifiedUtc is not null || item.InSyncState == InSyncState.NotInSync;
         var operation = change.ChangeType == CloudChangeType.Deleted ? SyncJobOperation.DeletePlaceholder
             : item.InSyncState == InSyncState.Unknown ? SyncJobOperation.CreatePlaceholder : SyncJobOperation.UpdatePlaceholder;
 

@@ -19,7 +19,7 @@ public static class SyncDecisionEngine
 {
     /// <summary>
     /// A change on both sides is a conflict; a change on one side wins; nothing on either side is
-    /// a no-op.
+    /// a no-op. An item present on one side only counts as a change there.
     /// </summary>
     public static SyncDecision Decide(SyncObservation observation)
     {
@@ -29,7 +29,8 @@ public static class SyncDecisionEngine
             return SyncDecision.NoOp;
         }
 
-        return (observation.LocalModified, observation.RemoteChanged) switch
+        var remoteChanged = observation.RemoteChanged || (observation.ExistsRemotely && !observation.ExistsLocally && !observation.LocalModified);
+        return (observation.LocalModified, remoteChanged) switch
         {
             (true, true) => SyncDecision.CreateConflict,
             (true, false) => SyncDecision.UploadLocal,

@@ -63,21 +63,31 @@ public sealed class SyncFixture : IAsyncDisposable
     /// <summary>
     /// Polls until the condition holds, for work the host's workers do in the background.
     /// </summary>
-    public static async Task EventuallyAsync(Func<Task<bool>> condition, int seconds = 30)
+    public async Task EventuallyAsync(Func<Task<bool>> condition, int seconds = 30)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!await condition())
         {
             if (DateTime.UtcNow > deadline)
             {
-                throw new TimeoutException("The condition did not hold in time." + Diagnostics?.Invoke());
+                throw new TimeoutException("The condition did not hold in time." + await DescribeAsync());
             }
 
             await Task.Delay(200);
         }
     }
 
-    public static Func<string>? Diagnostics;
+
+    /// <summary>
+    /// The jobs and items, for a failure message.
+    /// </summary>
+    private async Task<string> DescribeAsync()
+    {
+        var jobs = await Host.Get<ISyncJobRepository>().ListRecentAsync(AccountId, 50, CancellationToken.None);
+        var items = await Host.Get<ISyncItemRepository>().ListByAccountProviderAsync(AccountId, "google-drive", CancellationToken.None);
+        return "\nJobs:\n" + string.Join("\n", jobs.Select(job => $"{job.Operation} {job.Status} {job.AttemptCount} {job.LastError} {job.PayloadJson}"))
+            + "\nItems:\n" + string.Join("\n", items.Select(item => $"{item.RelativePath} {item.PlaceholderState} {item.InSyncState} {item.PinState}"));
+    }
 
     public async ValueTask DisposeAsync()
     {

@@ -63,13 +63,6 @@ public sealed class SyncJobTests
         await sync.ProjectAsync();
         await sync.Host.Platform.HydrateAsync(sync.LocalPath("Docs", "edit.txt"), CancellationToken.None);
         await sync.RestartAsync();
-        SyncFixture.Diagnostics = () =>
-        {
-            var jobs = sync.Host.Get<ISyncJobRepository>().ListRecentAsync(sync.AccountId, 50, CancellationToken.None).Result;
-            var items = sync.Host.Get<ISyncItemRepository>().ListByAccountProviderAsync(sync.AccountId, "google-drive", CancellationToken.None).Result;
-            var logs = string.Join("\n", Directory.GetFiles(Path.Combine(sync.Host.Directory, "AppData", "Logs"), "*.log").Select(path => { using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite); return new StreamReader(stream).ReadToEnd(); }));
-            return "\nJOBS\n" + string.Join("\n", jobs.Select(j => $"{j.Operation} {j.Status} {j.AttemptCount} {j.LastError} {j.PayloadJson}")) + "\nITEMS\n" + string.Join("\n", items.Select(i => $"{i.RelativePath} {i.PlaceholderState} {i.InSyncState} {i.PinState}")) + "\nLOGS\n" + logs;
-        };
 
         await File.WriteAllTextAsync(sync.LocalPath("Docs", "new.txt"), "brand new");
         await File.WriteAllTextAsync(sync.LocalPath("Docs", "edit.txt"), "new content");
@@ -77,11 +70,35 @@ public sealed class SyncJobTests
         File.Move(sync.LocalPath("Docs", "move.txt"), sync.LocalPath("Archive", "move.txt"));
         File.Delete(sync.LocalPath("Docs", "delete.txt"));
 
-        await SyncFixture.EventuallyAsync(() => Task.FromResult(
+        await sync.EventuallyAsync(() => Task.FromResult(
             sync.Google.Children(sync.Owner, docs.Id).Any(file => file.Name == "new.txt" && Encoding.UTF8.GetString(file.Content) == "brand new")
             && Encoding.UTF8.GetString(sync.Google.FindAny(edited.Id)!.Content) == "new content"
             && sync.Google.FindAny(renamed.Id)!.Name == "after.txt"
             && sync.Google.FindAny(moved.Id)!.Parents.SequenceEqual([archive.Id])
             && sync.Google.FindAny(deleted.Id)!.Trashed), seconds: 60);
+    }
+
+    [Fact]
+    public async Task RemoteChangesReachSyncRoot()
+    {
+        await using var sync = await SyncFixture.StartAsync();
+        var docs = sync.Google.Create(sync.Owner, "Docs", DriveStore.FolderMimeType, null, []);
+        var edited = sync.Google.Create(sync.Owner, "edit.txt", null, docs.Id, Encoding.UTF8.GetBytes("old"));
+        var renamed = sync.Google.Create(sync.Owner, "old-name.txt", null, docs.Id, Encoding.UTF8.GetBytes("rename me"));
+        var deleted = sync.Google.Create(sync.Owner, "gone.txt", null, docs.Id, Encoding.UTF8.GetBytes("delete me"));
+        await sync.ProjectAsync();
+        await sync.RestartAsync();
+
+        sync.Google.Create(sync.Owner, "remote.txt", null, docs.Id, Encoding.UTF8.GetBytes("made in the cloud"));
+        sync.Google.WriteContent(sync.Owner, edited, Encoding.UTF8.GetBytes("edited in the cloud"));
+        sync.Google.Update(sync.Owner, renamed, "new-name.txt", null, null, null, null);
+        sync.Google.Update(sync.Owner, deleted, null, true, null, null, null);
+
+        await sync.EventuallyAsync(() => Task.FromResult(
+            File.Exists(sync.LocalPath("Docs", "remote.txt"))
+            && new FileInfo(sync.LocalPath("Docs", "edit.txt")).Length == "edited in the cloud".Length
+            && File.Exists(sync.LocalPath("Docs", "new-name.txt")) && !File.Exists(sync.LocalPath("Docs", "old-name.txt"))
+            && !File.Exists(sync.LocalPath("Docs", "gone.txt"))), seconds: 60);
+        Assert.Equal("made in the cloud", Encoding.UTF8.GetString(await sync.Host.Platform.HydrateAsync(sync.LocalPath("Docs", "remote.txt"), CancellationToken.None)));
     }
 }

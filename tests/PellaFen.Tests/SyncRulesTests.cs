@@ -47,7 +47,8 @@ public sealed class SyncRulesTests
     [InlineData(true, true, true, false, SyncDecision.UploadLocal)]
     [InlineData(true, true, true, true, SyncDecision.CreateConflict)]
     [InlineData(true, false, true, true, SyncDecision.CreateConflict)]
-    [InlineData(false, true, false, true, SyncDecision.ApplyRemote)]
+    [InlineData(false, true, false, false, SyncDecision.ApplyRemote)]
+    [InlineData(false, true, true, false, SyncDecision.UploadLocal)]
     [InlineData(false, false, true, true, SyncDecision.NoOp)]
     public void DecisionTable(bool local, bool remote, bool localModified, bool remoteChanged, SyncDecision expected)
     {
