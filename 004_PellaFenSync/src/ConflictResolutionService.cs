@@ -75,6 +75,13 @@ public sealed class ConflictResolutionService : IConflictResolutionService
         // The stored relative path is checked against the root before any file is touched, so a
         // path that leaves the root is rejected.
         var fullPath = ResolvePath(root.LocalPath, item.RelativePath);
+        // The jobs deferred by the conflict are superseded by the decision.
+        await _jobRepository.CancelActiveForItemsAsync(
+            [item.Id],
+            Enum.GetValues<SyncJobOperation>(),
+            "Superseded by the conflict decision.",
+            _timeProvider.GetUtcNow(),
+            cancellationToken).ConfigureAwait(false);
         string? preservedCopy = null;
         if (resolution == ConflictResolution.KeepBoth)
         {
@@ -84,14 +91,14 @@ public sealed class ConflictResolutionService : IConflictResolutionService
             }
 
             // The copy is made before the cloud version is restored, so the local content survives
-            // the dehydrate queued below. overwrite: false makes a name taken in the meantime fail
+            // the cloud update queued below. overwrite: false makes a name taken in the meantime fail
             // rather than be replaced.
             preservedCopy = CreateConflictCopy(fullPath, _timeProvider.GetUtcNow());
             File.Copy(fullPath, preservedCopy, overwrite: false);
         }
 
         // Keep Cloud and Keep Both share the else branch: the item becomes an online-only
-        // placeholder and a dehydrate job drops the local content.
+        // placeholder and a placeholder update that forces the cloud copy drops the local content.
         if (resolution == ConflictResolution.KeepLocal)
         {
             await QueueKeepLocalAsync(item, root, fullPath, cancellationToken).ConfigureAwait(false);
@@ -109,7 +116,7 @@ public sealed class ConflictResolutionService : IConflictResolutionService
                 cancellationToken).ConfigureAwait(false);
             await _jobRepository.EnqueueRemoteChangeIfNotActiveAsync(
                 SyncJob.Create(
-                    SyncJobOperation.Dehydrate,
+                    SyncJobOperation.UpdatePlaceholder,
                     item.Id,
                     item.AccountId,
                     JsonSerializer.Serialize(new RemoteSyncJobPayload(item.RemoteId, false, true)),
@@ -209,12 +216,12 @@ public sealed class ConflictResolutionService : IConflictResolutionService
             item.RelativePath,
             string.IsNullOrEmpty(parent) ? null : parent,
             targetName);
-        // Only files carry content to upload. Rename and move are queued on their own only when
-        // the cloud name or parent differs, compared case-sensitively.
+        // Only files carry content to upload, over the cloud copy. Rename and move are queued on
+        // their own only when the cloud name or parent differs, compared case-sensitively.
         if (item.ItemType == CloudItemType.File)
         {
             await EnqueueAsync(
-                SyncJobOperation.Upload,
+                SyncJobOperation.UpdateRemote,
                 item,
                 remotePayload,
                 now,

@@ -471,7 +471,9 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
     private async Task RecordConflictAsync(SyncItem item, SyncConflictType type, CancellationToken cancellationToken)
     {
         var now = _timeProvider.GetUtcNow();
-        await _conflictRepository.AddAsync(
+        // An item is listed once however often its deferred job meets the conflict again.
+        if (!(await _conflictRepository.ListUnresolvedAsync(item.AccountId, cancellationToken).ConfigureAwait(false)).Any(conflict => conflict.ItemId == item.Id))
+            await _conflictRepository.AddAsync(
                 new SyncConflict(Guid.NewGuid(), item.Id, type, ConflictResolution.Unresolved,
                                  item.RelativePath, item.RemoteId, now, null),
                 cancellationToken)

@@ -300,8 +300,10 @@ public sealed class RemoteToLocalJobProcessor : IRemoteToLocalJobProcessor
     private async Task RecordConflictAsync(SyncItem item, SyncConflictType type, CancellationToken cancellationToken)
     {
         var now = _time.GetUtcNow();
-        // New conflicts default to keep-both and carry no resolution time.
-        await _conflicts.AddAsync(new SyncConflict(Guid.NewGuid(), item.Id, type, ConflictResolution.KeepBoth, item.RelativePath, item.RemoteId, now, null), cancellationToken).ConfigureAwait(false);
+        // New conflicts are unresolved until the user decides; an item is listed once however
+        // often its deferred job meets the conflict again.
+        if (!(await _conflicts.ListUnresolvedAsync(item.AccountId, cancellationToken).ConfigureAwait(false)).Any(conflict => conflict.ItemId == item.Id))
+            await _conflicts.AddAsync(new SyncConflict(Guid.NewGuid(), item.Id, type, ConflictResolution.Unresolved, item.RelativePath, item.RemoteId, now, null), cancellationToken).ConfigureAwait(false);
         await _items.UpsertAsync(item with { PlaceholderState = PlaceholderState.Conflict, InSyncState = InSyncState.NotInSync, UpdatedUtc = now }, cancellationToken).ConfigureAwait(false);
         throw new RemoteSyncConflictException("Local and cloud changes conflict; neither side was overwritten.");
     }

@@ -101,4 +101,54 @@ public sealed class SyncJobTests
             && !File.Exists(sync.LocalPath("Docs", "gone.txt"))), seconds: 60);
         Assert.Equal("made in the cloud", Encoding.UTF8.GetString(await sync.Host.Platform.HydrateAsync(sync.LocalPath("Docs", "remote.txt"), CancellationToken.None)));
     }
+
+    [Fact]
+    public async Task ConflictsAreListedAndResolvedAsTheirNamesSay()
+    {
+        // The local scan is left out: an edit it sees just before a Keep cloud decision is uploaded
+        // after the cloud copy is restored, which on Windows reads the restored content back
+        // through hydration; the stand-in cannot hydrate a plain read. The edits on both sides meet
+        // in the remote change path.
+        await using var sync = await SyncFixture.StartAsync(services =>
+            services.RemoveAll(descriptor => descriptor.ImplementationType == typeof(LocalChangeMonitor)));
+        var files = new[] { "local.txt", "cloud.txt", "both.txt" }
+            .Select(name => sync.Google.Create(sync.Owner, name, null, null, Encoding.UTF8.GetBytes("base " + name)))
+            .ToArray();
+        await sync.ProjectAsync();
+        foreach (var file in files)
+        {
+            await sync.Host.Platform.HydrateAsync(sync.LocalPath(file.Name), CancellationToken.None);
+        }
+
+        await sync.Host.StopAsync();
+        foreach (var file in files)
+        {
+            await File.WriteAllTextAsync(sync.LocalPath(file.Name), "local edit of " + file.Name);
+            sync.Google.WriteContent(sync.Owner, file, Encoding.UTF8.GetBytes("cloud edit of " + file.Name));
+        }
+
+        await sync.RestartAsync();
+        var conflicts = sync.Host.Get<IConflictResolutionService>();
+        IReadOnlyList<SyncConflict> listed = [];
+        await sync.EventuallyAsync(async () =>
+        {
+            listed = await conflicts.ListAsync(sync.AccountId, CancellationToken.None);
+            return listed.Select(conflict => conflict.RemoteId).Distinct().Count() == 3;
+        });
+        Assert.Equal(3, listed.Count);
+        SyncConflict For(DriveFile file) => listed.Single(conflict => conflict.RemoteId == file.Id);
+
+        await conflicts.ResolveAsync(sync.AccountId, For(files[0]).Id, ConflictResolution.KeepLocal, CancellationToken.None);
+        await conflicts.ResolveAsync(sync.AccountId, For(files[1]).Id, ConflictResolution.KeepCloud, CancellationToken.None);
+        var both = await conflicts.ResolveAsync(sync.AccountId, For(files[2]).Id, ConflictResolution.KeepBoth, CancellationToken.None);
+
+        Assert.Empty(await conflicts.ListAsync(sync.AccountId, CancellationToken.None));
+        Assert.Equal("local edit of both.txt", await File.ReadAllTextAsync(sync.LocalPath(both.PreservedCopyPath!)));
+        await sync.EventuallyAsync(async () =>
+            Encoding.UTF8.GetString(sync.Google.FindAny(files[0].Id)!.Content) == "local edit of local.txt"
+            && (await sync.Host.Get<ISyncJobRepository>().GetStatisticsAsync(sync.AccountId, CancellationToken.None)).Active == 0);
+        Assert.Equal("cloud edit of cloud.txt", Encoding.UTF8.GetString(await sync.Host.Platform.HydrateAsync(sync.LocalPath("cloud.txt"), CancellationToken.None)));
+        Assert.Equal("cloud edit of both.txt", Encoding.UTF8.GetString(await sync.Host.Platform.HydrateAsync(sync.LocalPath("both.txt"), CancellationToken.None)));
+        Assert.Equal("cloud edit of cloud.txt", Encoding.UTF8.GetString(sync.Google.FindAny(files[1].Id)!.Content));
+    }
 }
