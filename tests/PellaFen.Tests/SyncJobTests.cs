@@ -1,5 +1,8 @@
 using System.Text;
+using Microsoft.Data.Sqlite;
+using PellaFen.Application.Cloud;
 using PellaFen.Application.Persistence;
+using PellaFen.Application.SystemServices;
 using PellaFen.Domain;
 using PellaFen.Stubs.GoogleStandIn;
 using PellaFen.Sync;
@@ -150,5 +153,90 @@ public sealed class SyncJobTests
         Assert.Equal("cloud edit of cloud.txt", Encoding.UTF8.GetString(await sync.Host.Platform.HydrateAsync(sync.LocalPath("cloud.txt"), CancellationToken.None)));
         Assert.Equal("cloud edit of both.txt", Encoding.UTF8.GetString(await sync.Host.Platform.HydrateAsync(sync.LocalPath("both.txt"), CancellationToken.None)));
         Assert.Equal("cloud edit of cloud.txt", Encoding.UTF8.GetString(sync.Google.FindAny(files[1].Id)!.Content));
+    }
+
+    [Fact]
+    public async Task KeepOnDeviceHydratesAndPinsAndFreeUpSpaceDehydrates()
+    {
+        await using var sync = await SyncFixture.StartAsync();
+        var first = sync.Google.Create(sync.Owner, "first.txt", null, null, Encoding.UTF8.GetBytes("first file"));
+        var second = sync.Google.Create(sync.Owner, "second.txt", null, null, Encoding.UTF8.GetBytes("second"));
+        await sync.ProjectAsync();
+        var pinning = sync.Host.Get<ICloudPinningService>();
+
+        var kept = await pinning.AlwaysKeepOnDeviceAsync(sync.AccountId, CancellationToken.None);
+
+        Assert.Equal((2, 16L), (kept.FilesPinned, kept.LogicalBytesProcessed));
+        Assert.Equal("first file", await File.ReadAllTextAsync(sync.LocalPath("first.txt")));
+        var pinnedState = await sync.Host.Platform.GetPlaceholderStateAsync(sync.SyncRoot, "second.txt", CancellationToken.None);
+        Assert.Equal((PinState.Pinned, 6L), (pinnedState!.PinState, pinnedState.OnDiskDataSize));
+        Assert.Equal((PinState.Pinned, PlaceholderState.AvailableLocally), ((await sync.ItemAsync(first.Id))!.PinState, (await sync.ItemAsync(first.Id))!.PlaceholderState));
+
+        var freed = await pinning.FreeUpSpaceAsync(sync.AccountId, CancellationToken.None);
+
+        Assert.Equal((2, 2, 16L), (freed.FilesUnpinned, freed.FilesDehydrated, freed.LogicalBytesProcessed));
+        var freedState = await sync.Host.Platform.GetPlaceholderStateAsync(sync.SyncRoot, "second.txt", CancellationToken.None);
+        Assert.Equal((PinState.Unpinned, 0L), (freedState!.PinState, freedState.OnDiskDataSize));
+        Assert.Equal(PlaceholderState.CloudOnly, (await sync.ItemAsync(second.Id))!.PlaceholderState);
+    }
+
+    [Fact]
+    public async Task PrivateFolderIsCreatedSharedAndManagedByItsOwnerOnly()
+    {
+        await using var sync = await SyncFixture.StartAsync();
+        var team = sync.Google.Create(sync.Owner, "Team", DriveStore.FolderMimeType, null, []);
+        var member = sync.Google.User("member@example.com");
+        sync.Google.Grant(sync.Owner, team, "user", "writer", member.Email, null);
+        var theirs = sync.Google.Create(member, "Theirs", DriveStore.FolderMimeType, team.Id, []);
+        sync.Google.Update(member, theirs, null, null, true, null, null);
+        sync.Google.Grant(member, theirs, "user", "writer", sync.Owner.Email, null);
+        await sync.ProjectAsync();
+        var folders = sync.Host.Get<IPrivateFolderService>();
+        var access = sync.Host.Get<IFolderAccessService>();
+
+        var created = await folders.CreateAsync(
+            new CreatePrivateFolderRequest(sync.AccountId, "Finance", [new PrivateFolderMember("auditor@example.com", CloudPermissionRole.Viewer)]),
+            CancellationToken.None);
+
+        var folder = sync.Google.FindAny(created.RemoteId)!;
+        Assert.True(folder.InheritedPermissionsDisabled);
+        Assert.Equal("reader", sync.Google.RoleOf(sync.Google.User("auditor@example.com"), folder));
+        Assert.Contains(await folders.ListAsync(sync.AccountId, CancellationToken.None), summary => summary.RemoteId == created.RemoteId && summary.RelativePath == "Finance");
+        Assert.True(Directory.Exists(sync.LocalPath("Finance")));
+
+        await access.GrantAccessAsync(sync.AccountId, created.RemoteId, "partner@example.com", CloudPermissionRole.Viewer, CancellationToken.None);
+        var partner = (await access.GetPermissionsAsync(sync.AccountId, created.RemoteId, true, CancellationToken.None))
+            .Single(permission => permission.PrincipalEmail == "partner@example.com");
+        await access.ChangeRoleAsync(sync.AccountId, created.RemoteId, partner.ProviderPermissionId, CloudPermissionRole.Editor, CancellationToken.None);
+        Assert.Equal("writer", sync.Google.RoleOf(sync.Google.User("partner@example.com"), folder));
+        await access.RevokeAccessAsync(sync.AccountId, created.RemoteId, partner.ProviderPermissionId, CancellationToken.None);
+        Assert.Null(sync.Google.RoleOf(sync.Google.User("partner@example.com"), folder));
+        Assert.Equal(
+            [AccessAuditAction.Granted, AccessAuditAction.RoleChanged, AccessAuditAction.Revoked],
+            await AuditActionsAsync(sync, created.RemoteId, AccessAuditAction.Granted, AccessAuditAction.RoleChanged, AccessAuditAction.Revoked));
+
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() =>
+            access.GrantAccessAsync(sync.AccountId, theirs.Id, "partner@example.com", CloudPermissionRole.Viewer, CancellationToken.None));
+        Assert.Null(sync.Google.RoleOf(sync.Google.User("partner@example.com"), theirs));
+    }
+
+    /// <summary>
+    /// The allowed audit rows of the given actions written for a folder, oldest first.
+    /// </summary>
+    private static async Task<AccessAuditAction[]> AuditActionsAsync(SyncFixture sync, string remoteId, params AccessAuditAction[] actions)
+    {
+        await using var connection = new SqliteConnection($"Data Source={sync.Host.Get<IAppDataPaths>().DatabasePath}");
+        await connection.OpenAsync();
+        await using var command = connection.CreateCommand();
+        command.CommandText = "SELECT Action FROM AccessAuditLog WHERE RemoteId = $remoteId AND Allowed = 1 ORDER BY OccurredUtc;";
+        command.Parameters.AddWithValue("$remoteId", remoteId);
+        var found = new List<AccessAuditAction>();
+        await using var reader = await command.ExecuteReaderAsync();
+        while (await reader.ReadAsync())
+        {
+            found.Add((AccessAuditAction)reader.GetInt32(0));
+        }
+
+        return found.Where(actions.Contains).ToArray();
     }
 }
