@@ -6,6 +6,9 @@ using PellaFen.Application.SystemServices;
 using PellaFen.Domain;
 using PellaFen.Stubs.GoogleStandIn;
 using PellaFen.Sync;
+using PellaFen.WindowsIntegration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace PellaFen.Tests;
 
@@ -218,6 +221,82 @@ public sealed class SyncJobTests
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() =>
             access.GrantAccessAsync(sync.AccountId, theirs.Id, "partner@example.com", CloudPermissionRole.Viewer, CancellationToken.None));
         Assert.Null(sync.Google.RoleOf(sync.Google.User("partner@example.com"), theirs));
+    }
+
+    [Fact]
+    public async Task RevokedAccessRemovesSyncedPlaceholdersAndKeepsUnsyncedEdits()
+    {
+        await using var sync = await SyncFixture.StartAsync();
+        var team = sync.Google.Create(sync.Owner, "Team", DriveStore.FolderMimeType, null, []);
+        var member = sync.Google.User("member@example.com");
+        sync.Google.Grant(sync.Owner, team, "user", "writer", member.Email, null);
+        var shared = sync.Google.Create(member, "Shared", DriveStore.FolderMimeType, team.Id, []);
+        sync.Google.Update(member, shared, null, null, true, null, null);
+        sync.Google.Grant(member, shared, "user", "writer", sync.Owner.Email, null);
+        sync.Google.Create(member, "synced.txt", null, shared.Id, Encoding.UTF8.GetBytes("synced"));
+        var edited = sync.Google.Create(member, "edited.txt", null, shared.Id, Encoding.UTF8.GetBytes("original"));
+        await sync.ProjectAsync();
+        await sync.Host.Platform.HydrateAsync(sync.LocalPath("Team", "Shared", "edited.txt"), CancellationToken.None);
+        await File.WriteAllTextAsync(sync.LocalPath("Team", "Shared", "edited.txt"), "unsynced local edit");
+
+        var ownerPermission = sync.Google.Permissions(shared).Single(entry => entry.Permission.EmailAddress == sync.Owner.Email && !entry.Inherited);
+        sync.Google.Revoke(member, shared, ownerPermission.Permission.Id);
+        var result = await sync.Host.Get<IPermissionReconciliationService>().ReconcileAsync(sync.AccountId, CancellationToken.None);
+
+        // The edit and the folder that holds it stay.
+        Assert.Equal((1, 2), (result.AccessRevoked, result.UnsyncedItemsPreserved));
+        Assert.False(File.Exists(sync.LocalPath("Team", "Shared", "synced.txt")));
+        Assert.Equal("unsynced local edit", await File.ReadAllTextAsync(sync.LocalPath("Team", "Shared", "edited.txt")));
+        Assert.Equal(PlaceholderState.AccessRevoked, (await sync.ItemAsync(edited.Id))!.PlaceholderState);
+        Assert.Equal(1, (await sync.Host.Get<IProductDashboardService>().GetSnapshotAsync(sync.AccountId, CancellationToken.None)).AccessWarnings);
+    }
+
+    [Fact]
+    public async Task PausedWorkersWaitAndQueuedWorkRunsAfterResume()
+    {
+        // The real availability service, set ready by hand: its hosted start listens to Windows
+        // power events and is left out.
+        await using var sync = await SyncFixture.StartAsync(services => services.Replace(
+            ServiceDescriptor.Singleton<IRuntimeAvailabilityService>(provider => provider.GetRequiredService<RuntimeAvailabilityService>())));
+        sync.Google.Create(sync.Owner, "Docs", DriveStore.FolderMimeType, null, []);
+        await sync.ProjectAsync();
+        await sync.RestartAsync();
+        var availability = sync.Host.Get<RuntimeAvailabilityService>();
+        availability.SetForTest(networkAvailable: true, suspended: false);
+        await availability.SetUserPausedAsync(true, CancellationToken.None);
+
+        await File.WriteAllTextAsync(sync.LocalPath("Docs", "queued.txt"), "waits for resume");
+        var jobs = sync.Host.Get<ISyncJobRepository>();
+        await sync.EventuallyAsync(async () => (await jobs.GetStatisticsAsync(sync.AccountId, CancellationToken.None)).Pending == 1);
+        await Task.Delay(TimeSpan.FromSeconds(5));
+        Assert.Equal(1, (await jobs.GetStatisticsAsync(sync.AccountId, CancellationToken.None)).Pending);
+        Assert.DoesNotContain(sync.Google.Children(sync.Owner, "root").SelectMany(folder => sync.Google.Children(sync.Owner, folder.Id)), file => file.Name == "queued.txt");
+
+        await availability.SetUserPausedAsync(false, CancellationToken.None);
+
+        await sync.EventuallyAsync(() => Task.FromResult(
+            sync.Google.Children(sync.Owner, "root").SelectMany(folder => sync.Google.Children(sync.Owner, folder.Id)).Any(file => file.Name == "queued.txt")));
+    }
+
+    [Fact]
+    public async Task DashboardAndActivityReflectWhatRan()
+    {
+        await using var sync = await SyncFixture.StartAsync();
+        var docs = sync.Google.Create(sync.Owner, "Docs", DriveStore.FolderMimeType, null, []);
+        sync.Google.Create(sync.Owner, "cloud.txt", null, docs.Id, Encoding.UTF8.GetBytes("0123456789"));
+        await sync.ProjectAsync();
+        await sync.RestartAsync();
+        await File.WriteAllTextAsync(sync.LocalPath("Docs", "local.txt"), "abcde");
+        var dashboard = sync.Host.Get<IProductDashboardService>();
+        await sync.EventuallyAsync(async () => (await dashboard.GetSnapshotAsync(sync.AccountId, CancellationToken.None)).Jobs.Succeeded > 0);
+
+        var snapshot = await dashboard.GetSnapshotAsync(sync.AccountId, CancellationToken.None);
+
+        Assert.Equal((2, 1, 15L, 5L), (snapshot.Files, snapshot.Folders, snapshot.CloudLogicalBytes, snapshot.OfflineLogicalBytes));
+        Assert.Equal((2, 0, 0), (snapshot.CloudOnlyItems, snapshot.UnresolvedConflicts, snapshot.Jobs.Active));
+        Assert.Equal(sync.SyncRoot, snapshot.LocalPath);
+        var upload = Assert.Single(await dashboard.ListRecentActivityAsync(sync.AccountId, 10, CancellationToken.None));
+        Assert.Equal((SyncJobOperation.Upload, SyncJobStatus.Succeeded), (upload.Operation, upload.Status));
     }
 
     /// <summary>
