@@ -12,7 +12,7 @@ public sealed partial class SensitiveDataRedactor : ISensitiveDataRedactor
     public const string Mask = "[REDACTED]";
 
     private static readonly string[] SensitiveNameParts =
-        ["token", "secret", "password", "authorization", "credential", "code", "key", "cookie", "email"];
+        ["token", "secret", "password", "authorization", "credential", "cookie", "email"];
 
     public string Redact(string value)
     {
@@ -30,7 +30,7 @@ public sealed partial class SensitiveDataRedactor : ISensitiveDataRedactor
         !string.IsNullOrEmpty(propertyName) &&
         SensitiveNameParts.Any(part => propertyName.Contains(part, StringComparison.OrdinalIgnoreCase));
 
-    [GeneratedRegex(@"(?<name>[A-Za-z_]*(?:token|secret|password|code|key|credential)[A-Za-z_]*)(?<separator>""?\s*[:=]\s*""?)[^\s&"",;]+", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"(?<name>\b[A-Za-z_]*(?:token|secret|password|credential)[A-Za-z_]*|\bcode|\bapi_?key)(?<separator>""?\s*[:=]\s*""?)[^\s&"",;]+", RegexOptions.IgnoreCase)]
     private static partial Regex NamedValuePattern();
 
     [GeneratedRegex(@"Bearer\s+[A-Za-z0-9\-._~+/]+=*", RegexOptions.IgnoreCase)]
