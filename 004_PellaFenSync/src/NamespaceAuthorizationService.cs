@@ -81,18 +81,7 @@ public sealed class NamespaceAuthorizationService(
                 InheritedPermissionsDisabled = authorization.IsRestricted
             };
         await restrictedFolderRepository.UpsertAsync(folder, cancellationToken).ConfigureAwait(false);
-        var permissions = authorization.Permissions.Select(permission => new FolderPermission(permission.Email, permission.Role, permission.PermissionId, authorization.VerifiedUtc)
-        {
-            Id = Guid.NewGuid(),
-            RestrictedFolderId = folder.Id,
-            RemoteFolderId = folder.RemoteId,
-            PrincipalType = permission.PrincipalType,
-            PrincipalId = permission.PrincipalId,
-            IsDirect = permission.IsDirect,
-            IsInherited = permission.IsInherited,
-            CreatedUtc = now,
-            UpdatedUtc = now
-        }).ToArray();
+        var permissions = PrivateFolderService.MapPermissions(folder.Id, folder.RemoteId, authorization.Permissions, authorization.VerifiedUtc);
         await folderAccessRepository.ReplaceAsync(folder.Id, folder.RemoteId, permissions, authorization.VerifiedUtc, cancellationToken).ConfigureAwait(false);
     }
 }

@@ -384,7 +384,7 @@ public sealed class PrivateFolderService(
         return account;
     }
 
-    private static FolderPermission[] MapPermissions(
+    internal static FolderPermission[] MapPermissions(
         Guid folderId,
         string remoteFolderId,
         IReadOnlyList<CloudFolderPermission> permissions,

@@ -9,8 +9,5 @@ public sealed class CfApiException : IOException
     public CfApiException(string operation, int hresult)
         : base($"{operation} failed with HRESULT 0x{hresult:X8}.", hresult)
     {
-        Operation = operation;
     }
-
-    public string Operation { get; }
 }
