@@ -301,8 +301,13 @@ public sealed class CloudToPlaceholderService : ICloudToPlaceholderService
             removalFailures = 0;
         }
 
-        // The cursor is stored even when the walk was incomplete.
-        await _providerStateRepository.SetAsync(account.Id, account.Provider, ChangesCursorStateKey, changes.NextCursor, _timeProvider.GetUtcNow(), cancellationToken).ConfigureAwait(false);
+        // The cursor is stored even when the walk was incomplete. When an item was left alone, an
+        // earlier cursor is kept, so the remote change path still brings that item up to date.
+        if (failures == 0 || await _providerStateRepository.GetAsync(account.Id, account.Provider, ChangesCursorStateKey, cancellationToken).ConfigureAwait(false) is null)
+        {
+            await _providerStateRepository.SetAsync(account.Id, account.Provider, ChangesCursorStateKey, changes.NextCursor, _timeProvider.GetUtcNow(), cancellationToken).ConfigureAwait(false);
+        }
+
         return new CloudProjectionResult(syncRoot.Id, syncRoot.LocalPath, directories, files, unchanged, removed, preserved, failures + removalFailures, changes.NextCursor)
         {
             HiddenUnauthorizedItems = hidden,

@@ -54,6 +54,13 @@ public sealed class SyncJobTests
         Assert.Equal("quarterly numbers", Encoding.UTF8.GetString(content));
         Assert.Equal("quarterly numbers", await File.ReadAllTextAsync(sync.LocalPath("report.txt")));
         Assert.Equal(PlaceholderState.AvailableLocally, (await sync.ItemAsync(report.Id))!.PlaceholderState);
+
+        // A Drive edit of the opened file that Sync now leaves alone still arrives.
+        var version = (await sync.ItemAsync(report.Id))!.RemoteVersion;
+        sync.Google.WriteContent(sync.Owner, report, Encoding.UTF8.GetBytes("QUARTERLY NUMBERS"));
+        await sync.ProjectAsync();
+        await sync.EventuallyAsync(async () => (await sync.ItemAsync(report.Id)) is { InSyncState: InSyncState.InSync } item && item.RemoteVersion != version);
+        Assert.Equal("QUARTERLY NUMBERS", Encoding.UTF8.GetString(await sync.Host.Platform.HydrateAsync(sync.LocalPath("report.txt"), CancellationToken.None)));
     }
 
     [Fact]
@@ -63,7 +70,7 @@ public sealed class SyncJobTests
         var docs = sync.Google.Create(sync.Owner, "Docs", DriveStore.FolderMimeType, null, []);
         var archive = sync.Google.Create(sync.Owner, "Archive", DriveStore.FolderMimeType, null, []);
         var edited = sync.Google.Create(sync.Owner, "edit.txt", null, docs.Id, Encoding.UTF8.GetBytes("old"));
-        var renamed = sync.Google.Create(sync.Owner, "before.txt", null, docs.Id, Encoding.UTF8.GetBytes("rename me"));
+        var renamed = sync.Google.Create(sync.Owner, "日本語メモ.txt", null, docs.Id, Encoding.UTF8.GetBytes("rename me"));
         var moved = sync.Google.Create(sync.Owner, "move.txt", null, docs.Id, Encoding.UTF8.GetBytes("move me"));
         var deleted = sync.Google.Create(sync.Owner, "delete.txt", null, docs.Id, Encoding.UTF8.GetBytes("delete me"));
         await sync.ProjectAsync();
@@ -72,16 +79,26 @@ public sealed class SyncJobTests
 
         await File.WriteAllTextAsync(sync.LocalPath("Docs", "new.txt"), "brand new");
         await File.WriteAllTextAsync(sync.LocalPath("Docs", "edit.txt"), "new content");
-        File.Move(sync.LocalPath("Docs", "before.txt"), sync.LocalPath("Docs", "after.txt"));
+        File.Move(sync.LocalPath("Docs", "日本語メモ.txt"), sync.LocalPath("Docs", "日本語メモ (改訂).txt"));
         File.Move(sync.LocalPath("Docs", "move.txt"), sync.LocalPath("Archive", "move.txt"));
         File.Delete(sync.LocalPath("Docs", "delete.txt"));
 
         await sync.EventuallyAsync(() => Task.FromResult(
             sync.Google.Children(sync.Owner, docs.Id).Any(file => file.Name == "new.txt" && Encoding.UTF8.GetString(file.Content) == "brand new")
             && Encoding.UTF8.GetString(sync.Google.FindAny(edited.Id)!.Content) == "new content"
-            && sync.Google.FindAny(renamed.Id)!.Name == "after.txt"
+            && sync.Google.FindAny(renamed.Id)!.Name == "日本語メモ (改訂).txt"
             && sync.Google.FindAny(moved.Id)!.Parents.SequenceEqual([archive.Id])
             && sync.Google.FindAny(deleted.Id)!.Trashed), seconds: 60);
+
+        // A renamed or moved item is in sync once Drive has it, so a later Drive edit reaches it.
+        await sync.EventuallyAsync(async () =>
+            (await sync.ItemAsync(renamed.Id))!.InSyncState == InSyncState.InSync
+            && (await sync.ItemAsync(moved.Id))!.InSyncState == InSyncState.InSync);
+        sync.Google.WriteContent(sync.Owner, sync.Google.FindAny(renamed.Id)!, Encoding.UTF8.GetBytes("edited in the cloud"));
+        await sync.EventuallyAsync(async () =>
+            new FileInfo(sync.LocalPath("Docs", "日本語メモ (改訂).txt")).Length == "edited in the cloud".Length
+            && (await sync.ItemAsync(renamed.Id))!.InSyncState == InSyncState.InSync);
+        Assert.Empty(await sync.Host.Get<IConflictResolutionService>().ListAsync(sync.AccountId, CancellationToken.None));
     }
 
     [Fact]
