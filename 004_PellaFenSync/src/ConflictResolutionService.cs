@@ -75,13 +75,6 @@ public sealed class ConflictResolutionService : IConflictResolutionService
         // The stored relative path is checked against the root before any file is touched, so a
         // path that leaves the root is rejected.
         var fullPath = ResolvePath(root.LocalPath, item.RelativePath);
-        // The jobs deferred by the conflict are superseded by the decision.
-        await _jobRepository.CancelActiveForItemsAsync(
-            [item.Id],
-            Enum.GetValues<SyncJobOperation>(),
-            "Superseded by the conflict decision.",
-            _timeProvider.GetUtcNow(),
-            cancellationToken).ConfigureAwait(false);
         string? preservedCopy = null;
         if (resolution == ConflictResolution.KeepBoth)
         {
@@ -96,6 +89,15 @@ public sealed class ConflictResolutionService : IConflictResolutionService
             preservedCopy = CreateConflictCopy(fullPath, _timeProvider.GetUtcNow());
             File.Copy(fullPath, preservedCopy, overwrite: false);
         }
+
+        // The jobs deferred by the conflict are superseded by the decision, once Keep Both can no
+        // longer refuse it.
+        await _jobRepository.CancelActiveForItemsAsync(
+            [item.Id],
+            Enum.GetValues<SyncJobOperation>(),
+            "Superseded by the conflict decision.",
+            _timeProvider.GetUtcNow(),
+            cancellationToken).ConfigureAwait(false);
 
         // Keep Cloud and Keep Both share the else branch: the item becomes an online-only
         // placeholder and a placeholder update that forces the cloud copy drops the local content.

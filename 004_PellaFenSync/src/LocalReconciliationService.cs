@@ -240,6 +240,11 @@ public sealed class LocalReconciliationService : ILocalReconciliationService
                     continue;
                 }
 
+                // A row that changed during the wait, for example by a conflict decision, is left
+                // to a later pass rather than overwritten with the copy read at the start.
+                if (await itemRepository.GetAsync(current.Id, cancellationToken).ConfigureAwait(false) != current)
+                    continue;
+
                 // The stored modification time comes from the file's last write time, taken as
                 // UTC.
                 var localInfo = new FileInfo(entry.FullPath);

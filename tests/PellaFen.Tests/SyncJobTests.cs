@@ -128,10 +128,10 @@ public sealed class SyncJobTests
     [Fact]
     public async Task ConflictsAreListedAndResolvedAsTheirNamesSay()
     {
-        // The local scan is left out: an edit it sees just before a Keep cloud decision is uploaded
-        // after the cloud copy is restored, which on Windows reads the restored content back
-        // through hydration; the stand-in cannot hydrate a plain read. The edits on both sides meet
-        // in the remote change path.
+        // The local scan's worker is left out: an edit it sees just before a Keep cloud decision is
+        // uploaded after the cloud copy is restored, which on Windows reads the restored content
+        // back through hydration; the stand-in cannot hydrate a plain read. The edits on both sides
+        // meet in the remote change path, and one scan pass runs while the decisions are made.
         await using var sync = await SyncFixture.StartAsync(services =>
             services.RemoveAll(descriptor => descriptor.ImplementationType == typeof(LocalChangeMonitor)));
         var files = new[] { "local.txt", "cloud.txt", "both.txt" }
@@ -161,9 +161,20 @@ public sealed class SyncJobTests
         Assert.Equal(3, listed.Count);
         SyncConflict For(DriveFile file) => listed.Single(conflict => conflict.RemoteId == file.Id);
 
+        // Keep both refused for want of the local file leaves the conflict's deferred job queued.
+        var away = Path.Combine(sync.Host.Directory, "both.txt");
+        File.Move(sync.LocalPath("both.txt"), away);
+        await Assert.ThrowsAsync<IOException>(() => conflicts.ResolveAsync(sync.AccountId, For(files[2]).Id, ConflictResolution.KeepBoth, CancellationToken.None));
+        Assert.True(await sync.Host.Get<ISyncJobRepository>().HasActiveOperationAsync(For(files[2]).ItemId, SyncJobOperation.UpdatePlaceholder, CancellationToken.None));
+        File.Move(away, sync.LocalPath("both.txt"));
+
+        var pass = sync.Host.Get<ILocalReconciliationService>().ReconcileAsync(sync.AccountId, CancellationToken.None);
+        await Task.Delay(300);
+
         await conflicts.ResolveAsync(sync.AccountId, For(files[0]).Id, ConflictResolution.KeepLocal, CancellationToken.None);
         await conflicts.ResolveAsync(sync.AccountId, For(files[1]).Id, ConflictResolution.KeepCloud, CancellationToken.None);
         var both = await conflicts.ResolveAsync(sync.AccountId, For(files[2]).Id, ConflictResolution.KeepBoth, CancellationToken.None);
+        await pass;
 
         Assert.Empty(await conflicts.ListAsync(sync.AccountId, CancellationToken.None));
         Assert.Equal("local edit of both.txt", await File.ReadAllTextAsync(sync.LocalPath(both.PreservedCopyPath!)));
