@@ -187,6 +187,8 @@ public partial class MainWindow : Window
 
     private async Task RefreshAsync()
     {
+        // The settings load first, so they show even when the dashboard cannot.
+        await RefreshSettingsAsync();
         var status = await _authenticationService.GetStatusAsync(CancellationToken.None);
         ShowAccount(status);
         DashboardListBox.Items.Clear();
@@ -211,8 +213,6 @@ public partial class MainWindow : Window
                 ConflictsListBox.Items.Add(new ConflictChoice(conflict));
             }
         }
-
-        await RefreshSettingsAsync();
     }
 
     private async Task RefreshSettingsAsync()

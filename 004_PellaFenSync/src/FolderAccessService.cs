@@ -89,6 +89,8 @@ public sealed class FolderAccessService(
     public async Task GrantAccessAsync(Guid accountId, string remoteFolderId, string email, CloudPermissionRole role, CancellationToken cancellationToken)
     {
         ValidateExplicitRole(role);
+        // A pasted address is trimmed, as the provider trims the address it grants.
+        email = email.Trim();
         var folder = await GetFolderAsync(accountId, remoteFolderId, cancellationToken).ConfigureAwait(false);
         var actor = await EnsureOwnerAsync(folder, cancellationToken).ConfigureAwait(false);
         var permissions = permissionServiceFactory.Create(folder.Provider);

@@ -175,11 +175,15 @@ public sealed class InfrastructureTests
             logs = host.Get<IAppDataPaths>().LogsDirectory;
             var logger = host.Get<Microsoft.Extensions.Logging.ILoggerFactory>().CreateLogger("Test");
             Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(logger, "Token {AccessToken} for {Name}", "ya29.secret", "plain");
+            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(logger, new InvalidOperationException("refresh_token=1//abc.def for someone@example.com"), "Failed");
             await host.StopAsync();
             var text = string.Concat(Directory.GetFiles(logs, "pellafen-*.log").Select(File.ReadAllText));
             Assert.Contains("Applied database migration 4", text);
             Assert.Contains("plain", text);
+            Assert.Contains("InvalidOperationException", text);
             Assert.DoesNotContain("ya29.secret", text);
+            Assert.DoesNotContain("1//abc.def", text);
+            Assert.DoesNotContain("someone@example.com", text);
         }
     }
 

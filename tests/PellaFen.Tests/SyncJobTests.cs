@@ -235,7 +235,7 @@ public sealed class SyncJobTests
         Assert.Contains(await folders.ListAsync(sync.AccountId, CancellationToken.None), summary => summary.RemoteId == created.RemoteId && summary.RelativePath == "Finance");
         Assert.True(Directory.Exists(sync.LocalPath("Finance")));
 
-        await access.GrantAccessAsync(sync.AccountId, created.RemoteId, "partner@example.com", CloudPermissionRole.Viewer, CancellationToken.None);
+        await access.GrantAccessAsync(sync.AccountId, created.RemoteId, " partner@example.com ", CloudPermissionRole.Viewer, CancellationToken.None);
         var partner = (await access.GetPermissionsAsync(sync.AccountId, created.RemoteId, true, CancellationToken.None))
             .Single(permission => permission.PrincipalEmail == "partner@example.com");
         await access.ChangeRoleAsync(sync.AccountId, created.RemoteId, partner.ProviderPermissionId, CloudPermissionRole.Editor, CancellationToken.None);

@@ -14,7 +14,7 @@ public static class LoggingRegistration
 {
     /// <summary>
     /// Log files under LogsDirectory, rolled at FileSizeLimitBytes with RetainedFileCountLimit files
-    /// kept; every message and property passes the redactor first.
+    /// kept; every message, property and exception passes the redactor first.
     /// </summary>
     public static IServiceCollection AddPellaFenLogging(this IServiceCollection services)
     {
@@ -32,7 +32,7 @@ public static class LoggingRegistration
                     fileSizeLimitBytes: options.FileSizeLimitBytes,
                     rollOnFileSizeLimit: true,
                     retainedFileCountLimit: options.RetainedFileCountLimit,
-                    outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {SourceContext}: {RedactedMessage}{NewLine}{Exception}")
+                    outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {SourceContext}: {RedactedMessage}{NewLine}{RedactedException}")
                 .CreateLogger();
             return new Serilog.Extensions.Logging.SerilogLoggerProvider(logger, dispose: true);
         });
@@ -59,6 +59,10 @@ public static class LoggingRegistration
             }
 
             logEvent.AddOrUpdateProperty(propertyFactory.CreateProperty("RedactedMessage", _redactor.Redact(logEvent.RenderMessage())));
+            if (logEvent.Exception is not null)
+            {
+                logEvent.AddOrUpdateProperty(propertyFactory.CreateProperty("RedactedException", _redactor.Redact(logEvent.Exception.ToString()) + Environment.NewLine));
+            }
         }
     }
 }
