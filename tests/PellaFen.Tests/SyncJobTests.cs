@@ -169,7 +169,7 @@ public sealed class SyncJobTests
         File.Move(away, sync.LocalPath("both.txt"));
 
         var pass = sync.Host.Get<ILocalReconciliationService>().ReconcileAsync(sync.AccountId, CancellationToken.None);
-        await Task.Delay(300);
+        await Task.Delay(500);
 
         await conflicts.ResolveAsync(sync.AccountId, For(files[0]).Id, ConflictResolution.KeepLocal, CancellationToken.None);
         await conflicts.ResolveAsync(sync.AccountId, For(files[1]).Id, ConflictResolution.KeepCloud, CancellationToken.None);
