@@ -77,7 +77,9 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
                 await _jobRepository.MarkSucceededAsync(job.Id, _timeProvider.GetUtcNow(), cancellationToken).ConfigureAwait(false);
                 // A rename or move leaves the item in sync once no other cloud mutation is active.
                 if (job.Operation is SyncJobOperation.RenameRemote or SyncJobOperation.MoveRemote)
+                {
                     await FinalizeMetadataOperationAsync(job.ItemId!.Value, cancellationToken).ConfigureAwait(false);
+                }
             }
             catch (SyncConflictDetectedException exception)
             {
