@@ -635,11 +635,18 @@ public sealed class CfApiSyncProvider : IDisposable
         CF_CALLBACK_PARAMETERS* callbackParameters)
     {
         // A cancel for a transfer key that is not, or no longer, in the table is ignored; the
-        // worker's finally block may already have removed it.
+        // worker's finally block may already have removed and disposed it.
         if (TryGetProvider(callbackInfo, out CfApiSyncProvider? provider)
             && provider!._activeTransfers.TryGetValue(callbackInfo->TransferKey, out CancellationTokenSource? transfer))
         {
-            transfer.Cancel();
+            try
+            {
+                transfer.Cancel();
+            }
+            catch
+            {
+                // Never let managed exceptions cross the native callback boundary.
+            }
         }
     }
 

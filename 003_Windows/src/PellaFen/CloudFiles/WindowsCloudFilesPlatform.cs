@@ -314,10 +314,11 @@ public sealed partial class WindowsCloudFilesPlatform : ICloudFilesPlatform, IDi
         }
 
         // An item that is already a placeholder is updated instead of converted, which makes this
-        // call safe to repeat.
+        // call safe to repeat; markInSync applies to the update as it does to the conversion.
         if (File.GetAttributes(path).HasFlag(FileAttributes.ReparsePoint))
         {
-            return UpdatePlaceholderAfterUploadAsync(syncRootPath, placeholder, cancellationToken);
+            UpdatePlaceholder(path, placeholder, verifyInSync: false, dehydrate: false, cancellationToken, markInSync);
+            return Task.CompletedTask;
         }
 
         ConvertLocalItem(path, placeholder.Identity, markInSync, cancellationToken);
@@ -769,7 +770,8 @@ public sealed partial class WindowsCloudFilesPlatform : ICloudFilesPlatform, IDi
         CloudFilesPlaceholder placeholder,
         bool verifyInSync,
         bool dehydrate,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        bool markInSync = true)
     {
         byte[] identityBytes = SerializeIdentity(placeholder.Identity);
         ThrowIfFailed(
@@ -807,9 +809,10 @@ public sealed partial class WindowsCloudFilesPlatform : ICloudFilesPlatform, IDi
 
                 fixed (byte* identityPointer = identityBytes)
                 {
-                    // Every update marks the item in sync. ALLOW_PARTIAL lets CfAPI update a file
-                    // that is only partly hydrated instead of failing.
-                    CF_UPDATE_FLAGS flags = CF_UPDATE_FLAGS.CF_UPDATE_FLAG_MARK_IN_SYNC |
+                    // Every update marks the item in sync unless the caller says otherwise.
+                    // ALLOW_PARTIAL lets CfAPI update a file that is only partly hydrated instead
+                    // of failing.
+                    CF_UPDATE_FLAGS flags = (markInSync ? CF_UPDATE_FLAGS.CF_UPDATE_FLAG_MARK_IN_SYNC : 0) |
                         CF_UPDATE_FLAGS.CF_UPDATE_FLAG_ALLOW_PARTIAL;
                     if (verifyInSync)
                     {
