@@ -153,14 +153,15 @@ public sealed class CloudToPlaceholderService : ICloudToPlaceholderService
                 }
                 var existing = await _itemRepository.GetByRemoteIdAsync(account.Id, account.Provider, item.RemoteId, cancellationToken).ConfigureAwait(false);
                 // An item is unchanged only if its path, size, ETag, version and modified time all
-                // match. It skips every write but still has its folder walked, since its children
-                // may have changed.
+                // match, and it is not a record whose placeholder apply failed. It skips every
+                // write but still has its folder walked, since its children may have changed.
                 if (existing is not null
                     && string.Equals(existing.RelativePath, relativePath, StringComparison.Ordinal)
                     && existing.LogicalSize == item.LogicalSize
                     && string.Equals(existing.RemoteETag, item.ETag, StringComparison.Ordinal)
                     && string.Equals(existing.RemoteVersion, item.Version, StringComparison.Ordinal)
-                    && existing.RemoteModifiedUtc == item.ModifiedUtc)
+                    && existing.RemoteModifiedUtc == item.ModifiedUtc
+                    && !(existing.InSyncState == InSyncState.NotInSync && CanReplacePlaceholder(existing)))
                 {
                     // Restricted folders are registered again even when unchanged, using the fresh
                     // authorization result.

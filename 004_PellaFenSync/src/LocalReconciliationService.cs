@@ -1,3 +1,4 @@
+using System.IO.Enumeration;
 using System.Text.Json;
 using PellaFen.Application.CloudFiles;
 using PellaFen.Application.Persistence;
@@ -405,11 +406,12 @@ public sealed class LocalReconciliationService : ILocalReconciliationService
         var entries = new Dictionary<string, LocalEntry>(StringComparer.OrdinalIgnoreCase);
         var ignored = 0;
         var hadErrors = false;
-        foreach (var fullPath in Directory.EnumerateFileSystemEntries(
-                     root.LocalPath,
-                     "*",
-                     SearchOption.AllDirectories))
+        // A folder that cannot be opened while recursing is counted as ignored too; the
+        // enumerator goes on past it.
+        using var scan = new ScanEnumerator(root.LocalPath);
+        while (scan.MoveNext())
         {
+            var fullPath = scan.Current;
             cancellationToken.ThrowIfCancellationRequested();
             var name = Path.GetFileName(fullPath);
             FileAttributes attributes;
@@ -454,7 +456,8 @@ public sealed class LocalReconciliationService : ILocalReconciliationService
                 placeholderState);
         }
 
-        return (entries, ignored, hadErrors);
+        ignored += scan.Errors;
+        return (entries, ignored, hadErrors || scan.Errors > 0);
     }
 
     private async Task<bool> QueueAsync(
@@ -544,6 +547,20 @@ public sealed class LocalReconciliationService : ILocalReconciliationService
         // Depth is the number of separators, so "a\b\c.txt" has depth 2 and a root-level name has
         // 0.
         return path.Count(character => character is '/' or '\\');
+    }
+
+    private sealed class ScanEnumerator(string rootPath)
+        : FileSystemEnumerator<string>(rootPath, new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 })
+    {
+        public int Errors { get; private set; }
+
+        protected override string TransformEntry(ref FileSystemEntry entry) => entry.ToFullPath();
+
+        protected override bool ContinueOnError(int error)
+        {
+            Errors++;
+            return true;
+        }
     }
 
     private sealed record LocalEntry(

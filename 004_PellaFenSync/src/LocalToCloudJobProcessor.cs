@@ -120,7 +120,7 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
                         _timeProvider.GetUtcNow(),
                         "Cancelled during service cancellation.",
                         _timeProvider.GetUtcNow(),
-                        cancellationToken)
+                        CancellationToken.None)
                     .ConfigureAwait(false);
                 throw;
             }

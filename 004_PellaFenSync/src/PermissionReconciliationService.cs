@@ -180,6 +180,9 @@ public sealed class PermissionReconciliationService : IPermissionReconciliationS
         // them. Example: "a\b\c" (depth 2) goes before "a\b" (depth 1).
         foreach (var item in subtree.Where(value => !unsafeItems.Contains(value.Id)).OrderByDescending(value => PathDepth(value.RelativePath)))
         {
+            // The order was fixed before the loop, so a folder that a failed removal below has
+            // since preserved is skipped here.
+            if (unsafeItems.Contains(item.Id)) continue;
             try
             {
                 var local = Path.Combine(root.LocalPath, item.RelativePath);

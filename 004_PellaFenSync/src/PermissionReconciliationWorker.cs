@@ -17,6 +17,12 @@ public sealed class PermissionReconciliationWorker : BackgroundService
             new EventId(7402, nameof(LogFailure)),
             "Permission reconciliation failed for account {AccountId}.");
 
+    private static readonly Action<ILogger, Exception?> LogListFailure =
+        LoggerMessage.Define(
+            LogLevel.Warning,
+            new EventId(7403, nameof(LogListFailure)),
+            "Permission reconciliation could not list the enabled sync roots.");
+
     private readonly IRuntimeAvailabilityService _runtimeAvailability;
     private ISyncRootRepository _syncRootRepository;
     private IPermissionReconciliationService _reconciliationService;
@@ -50,7 +56,18 @@ public sealed class PermissionReconciliationWorker : BackgroundService
         {
             await _runtimeAvailability.WaitUntilReadyAsync(stoppingToken).ConfigureAwait(false);
 
-            var roots = await _syncRootRepository.ListEnabledAsync(stoppingToken).ConfigureAwait(false);
+            IReadOnlyList<Domain.SyncRoot> roots;
+            try
+            {
+                roots = await _syncRootRepository.ListEnabledAsync(stoppingToken).ConfigureAwait(false);
+            }
+            catch (Exception exception) when (!stoppingToken.IsCancellationRequested)
+            {
+                // A failed listing is logged, and the next tick tries again.
+                LogListFailure(_logger, exception);
+                continue;
+            }
+
             // An account with several enabled roots is reconciled once per pass; an empty list
             // skips straight to the next tick.
             foreach (var accountId in roots.Select(value => value.AccountId).Distinct())

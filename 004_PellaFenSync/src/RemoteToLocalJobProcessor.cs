@@ -170,16 +170,21 @@ public sealed class RemoteToLocalJobProcessor : IRemoteToLocalJobProcessor
                 && (item.LogicalSize != remote.LogicalSize
                     || !string.Equals(item.RemoteETag, remote.ETag, StringComparison.Ordinal)
                     || (item.RemoteETag is null && remote.ETag is null && !string.Equals(item.RemoteVersion, remote.Version, StringComparison.Ordinal)));
-            // Pinned items must stay fully local, so the new content is downloaded over the file
-            // rather than dehydrating it.
-            if ((contentChanged || forceCloud) && localState is { PinState: PinState.Pinned })
+            // Pinned files must stay fully local, so the new content is downloaded over the file
+            // rather than dehydrating it. A pinned folder has no content and is only updated.
+            if ((contentChanged || forceCloud) && remote.ItemType == CloudItemType.File && localState is { PinState: PinState.Pinned })
             {
                 await using var stream = await provider.OpenReadAsync(remote.RemoteId, cancellationToken).ConfigureAwait(false);
+                // The download lands in a temporary file first, so a failed or cancelled transfer
+                // leaves the pinned copy as it was.
+                await using var download = new FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None, 1_048_576, FileOptions.DeleteOnClose | FileOptions.Asynchronous);
+                await stream.CopyToAsync(download, 1_048_576, cancellationToken).ConfigureAwait(false);
+                download.Position = 0;
                 // FileMode.Create truncates an existing file, so longer stale content cannot
                 // survive past the new length.
                 await using var output = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, 1_048_576, FileOptions.SequentialScan | FileOptions.Asynchronous);
-                await stream.CopyToAsync(output, 1_048_576, cancellationToken).ConfigureAwait(false);
-                await output.FlushAsync(cancellationToken).ConfigureAwait(false);
+                await download.CopyToAsync(output, 1_048_576, CancellationToken.None).ConfigureAwait(false);
+                await output.FlushAsync(CancellationToken.None).ConfigureAwait(false);
                 await _cloudFiles.UpdatePlaceholderAfterUploadAsync(root.LocalPath, placeholder, cancellationToken).ConfigureAwait(false);
             }
             else if (forceCloud && remote.ItemType == CloudItemType.File)

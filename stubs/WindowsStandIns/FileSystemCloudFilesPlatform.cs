@@ -428,7 +428,7 @@ public sealed class FileSystemCloudFilesPlatform(ICloudFileHydrationSource hydra
 
     private void Update(string path, CloudFilesPlaceholder placeholder, bool verifyInSync, bool dehydrate)
     {
-        var current = _placeholders[path];
+        var current = Require(path);
         Observe(path, current);
         if (verifyInSync && !current.InSync)
         {

@@ -39,6 +39,14 @@ public sealed class SyncJobTests
 
         Assert.False(File.Exists(sync.LocalPath("Docs", "note.txt")));
         Assert.Null(await sync.Host.Get<ISyncItemRepository>().GetByRemoteIdAsync(sync.AccountId, "google-drive", note.Id, CancellationToken.None));
+
+        // A placeholder whose apply failed, here for a plain file in its way, is applied once the way is clear.
+        sync.Google.Create(sync.Owner, "late.txt", null, docs.Id, Encoding.UTF8.GetBytes("late"));
+        await File.WriteAllTextAsync(sync.LocalPath("Docs", "late.txt"), "in the way");
+        Assert.Equal(1, (await sync.ProjectAsync()).FailedItems);
+        File.Delete(sync.LocalPath("Docs", "late.txt"));
+        Assert.Equal(0, (await sync.ProjectAsync()).FailedItems);
+        Assert.Equal(4, new FileInfo(sync.LocalPath("Docs", "late.txt")).Length);
     }
 
     [Fact]
