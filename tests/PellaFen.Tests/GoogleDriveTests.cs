@@ -1,6 +1,9 @@
 using System.Text;
+using Google.Apis.Auth.OAuth2.Responses;
 using PellaFen.Application.Cloud;
 using PellaFen.Application.Persistence;
+using PellaFen.Application.SystemServices;
+using PellaFen.GoogleDrive.Authentication;
 using PellaFen.Domain;
 using PellaFen.Stubs.GoogleStandIn;
 
@@ -46,6 +49,15 @@ public sealed class GoogleDriveTests
         var reconnected = await authentication.ReconnectAsync(CancellationToken.None);
         Assert.Equal((CloudAuthenticationState.Connected, connected.AccountId), (reconnected.State, reconnected.AccountId));
 
+        // A stored refresh token that Google reports expired or revoked falls back to the browser.
+        var tokens = host.Get<SecureGoogleDataStore>();
+        var session = await host.Get<ISettingsRepository>().GetAsync("authentication.google.active-session", CancellationToken.None);
+        var token = await tokens.GetAsync<TokenResponse>(session!);
+        token!.RefreshToken = "expired";
+        await tokens.StoreAsync(session!, token);
+        reconnected = await authentication.ReconnectAsync(CancellationToken.None);
+        Assert.Equal((CloudAuthenticationState.Connected, connected.AccountId), (reconnected.State, reconnected.AccountId));
+
         await authentication.LogoutAsync(CancellationToken.None);
 
         Assert.False(google.Store.HasActiveGrant("owner@example.com"));
@@ -62,6 +74,10 @@ public sealed class GoogleDriveTests
 
         await configuration.SaveAsync(" id.apps.example ", "secret", CancellationToken.None);
         Assert.Equal(new OAuthClientConfigurationStatus(true, true), await configuration.GetStatusAsync(CancellationToken.None));
+
+        // A damaged entry reads as present but invalid.
+        await host.Get<ISecureCredentialStore>().StoreAsync("google-oauth-client", "desktop-client", Encoding.UTF8.GetBytes("{damaged"), CancellationToken.None);
+        Assert.Equal(new OAuthClientConfigurationStatus(false, true), await configuration.GetStatusAsync(CancellationToken.None));
 
         await configuration.ClearAsync(CancellationToken.None);
         Assert.Equal(new OAuthClientConfigurationStatus(false, false), await configuration.GetStatusAsync(CancellationToken.None));

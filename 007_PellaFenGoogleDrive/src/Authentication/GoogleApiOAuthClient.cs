@@ -64,9 +64,18 @@ public sealed class GoogleApiOAuthClient : IGoogleOAuthClient
             if (token is not null && !string.IsNullOrWhiteSpace(token.RefreshToken))
             {
                 var existing = new UserCredential(flow, sessionKey, token);
-                // A false result means the refresh was refused; control falls through to a fresh
-                // browser sign-in.
-                if (await existing.RefreshTokenAsync(cancellationToken).ConfigureAwait(false))
+                // A false result, or a refresh token the server reports expired or revoked, means
+                // the refresh was refused; control falls through to a fresh browser sign-in.
+                bool refreshed;
+                try
+                {
+                    refreshed = await existing.RefreshTokenAsync(cancellationToken).ConfigureAwait(false);
+                }
+                catch (TokenResponseException exception) when (exception.Error?.Error == "invalid_grant")
+                {
+                    refreshed = false;
+                }
+                if (refreshed)
                     return await GetGrantAsync(existing, cancellationToken).ConfigureAwait(false);
             }
 

@@ -90,6 +90,11 @@ public sealed class SecureGoogleOAuthConfigurationService : IGoogleOAuthConfigur
             // match the record exactly.
             return JsonSerializer.Deserialize<StoredOAuthClient>(payload);
         }
+        catch (JsonException)
+        {
+            // A damaged entry is present but invalid.
+            return new StoredOAuthClient(null, null);
+        }
         finally
         {
             CryptographicOperations.ZeroMemory(payload);
