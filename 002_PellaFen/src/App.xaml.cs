@@ -67,12 +67,13 @@ public partial class App : System.Windows.Application, IDisposable
         }
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         if (_host is not null)
         {
-            // Hosted services get up to 10 seconds to stop before the host is disposed.
-            await _host.StopAsync(TimeSpan.FromSeconds(10)).ConfigureAwait(true);
+            // Hosted services get up to 10 seconds to stop before the host is disposed; the wait
+            // is synchronous so that everything below runs before the process ends.
+            _host.StopAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult();
             _host.Dispose();
         }
         DispatcherUnhandledException -= HandleDispatcherUnhandledExceptionAsync;
@@ -84,9 +85,10 @@ public partial class App : System.Windows.Application, IDisposable
 
     private async void HandleDispatcherUnhandledExceptionAsync(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
     {
-        var report = await TryReportCrashAsync(e.Exception, "WPF Dispatcher").ConfigureAwait(true);
-        // The exception is marked handled, but the app still shuts down with exit code -1.
+        // The exception is marked handled before the first await, where WPF reads the flag, but
+        // the app still shuts down with exit code -1.
         e.Handled = true;
+        var report = await TryReportCrashAsync(e.Exception, "WPF Dispatcher").ConfigureAwait(true);
         MessageBox.Show("PellaFen mengalami kesalahan dan akan ditutup untuk melindungi data." + (report is null ? string.Empty : $"\n\nLaporan: {report}"), "PellaFen", MessageBoxButton.OK, MessageBoxImage.Error);
         Shutdown(-1);
     }

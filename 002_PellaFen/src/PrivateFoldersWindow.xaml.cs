@@ -48,18 +48,26 @@ public partial class PrivateFoldersWindow : Window
 
     private async void HandleLoadedAsync(object sender, RoutedEventArgs e)
     {
-        var status = await _authenticationService.GetStatusAsync(CancellationToken.None);
-        if (!status.IsConnected || status.AccountId is null)
+        // A failed status or folder listing is shown in the status line, like a failed click.
+        try
         {
-            SetStatus("Hubungkan akun Google terlebih dahulu.");
-            // With no connected account every mutating button stays disabled, and nothing else
-            // re-enables them until the folders are listed.
-            SetMutationButtons(false);
-            return;
-        }
+            var status = await _authenticationService.GetStatusAsync(CancellationToken.None);
+            if (!status.IsConnected || status.AccountId is null)
+            {
+                SetStatus("Hubungkan akun Google terlebih dahulu.");
+                // With no connected account every mutating button stays disabled, and nothing else
+                // re-enables them until the folders are listed.
+                SetMutationButtons(false);
+                return;
+            }
 
-        _accountId = status.AccountId;
-        await RefreshFoldersAsync();
+            _accountId = status.AccountId;
+            await RefreshFoldersAsync();
+        }
+        catch (Exception exception)
+        {
+            SetStatus(exception.Message);
+        }
     }
 
     private void HandleStageMember(object sender, RoutedEventArgs e)
@@ -157,8 +165,8 @@ public partial class PrivateFoldersWindow : Window
             await _folderAccessService.GrantAccessAsync(accountId, folder.RemoteId, ManageEmailTextBox.Text, role.Role, CancellationToken.None);
             // The list is reloaded after every change so the shown entries come from the server,
             // not from local guesses.
-            await RefreshPermissionsAsync();
-            SetStatus("Akses pengguna berhasil ditambahkan dan diverifikasi di Google Drive.");
+            if (await RefreshPermissionsAsync())
+                SetStatus("Akses pengguna berhasil ditambahkan dan diverifikasi di Google Drive.");
         });
     }
 
@@ -178,8 +186,8 @@ public partial class PrivateFoldersWindow : Window
         await RunMutationAsync(async () =>
         {
             await _folderAccessService.ChangeRoleAsync(accountId, folder.RemoteId, permission.PermissionId, role.Role, CancellationToken.None);
-            await RefreshPermissionsAsync();
-            SetStatus("Role pengguna berhasil diubah dan diverifikasi.");
+            if (await RefreshPermissionsAsync())
+                SetStatus("Role pengguna berhasil diubah dan diverifikasi.");
         });
     }
 
@@ -200,8 +208,8 @@ public partial class PrivateFoldersWindow : Window
         await RunMutationAsync(async () =>
         {
             await _folderAccessService.RevokeAccessAsync(accountId, folder.RemoteId, permission.PermissionId, CancellationToken.None);
-            await RefreshPermissionsAsync();
-            SetStatus("Akses pengguna berhasil dihapus dan diverifikasi.");
+            if (await RefreshPermissionsAsync())
+                SetStatus("Akses pengguna berhasil dihapus dan diverifikasi.");
         });
     }
 
@@ -232,18 +240,27 @@ public partial class PrivateFoldersWindow : Window
             SetStatus("Belum ada private folder terkelola.");
     }
 
-    private async Task RefreshPermissionsAsync()
+    /// <summary>
+    /// False when no folder is selected or the reload failed, so a caller does not report a change
+    /// as verified.
+    /// </summary>
+    private async Task<bool> RefreshPermissionsAsync()
     {
         // Clear before the guards so an empty list is shown whenever no account or folder is
         // selected, never the previous folder's entries.
         _permissions.Clear();
         if (_accountId is not { } accountId ||
             FolderComboBox.SelectedItem is not FolderChoice folder)
-            return;
+            return false;
 
         try
         {
             var permissions = await _folderAccessService.GetPermissionsAsync(accountId, folder.RemoteId, true, CancellationToken.None);
+            // A load that a later folder selection overtook shows nothing, and the list is cleared
+            // again here so that overlapping loads of one folder never append twice.
+            if (!ReferenceEquals(FolderComboBox.SelectedItem, folder))
+                return true;
+            _permissions.Clear();
             // Owners sort by enum order of the role, then by email ignoring case; entries with a
             // null email sort together under the string comparer.
             foreach (var permission in permissions
@@ -254,10 +271,12 @@ public partial class PrivateFoldersWindow : Window
             }
 
             SetStatus($"ACL '{folder.Name}' diverifikasi: {_permissions.Count} permission.");
+            return true;
         }
         catch (Exception exception)
         {
             SetStatus(exception.Message);
+            return false;
         }
     }
 
