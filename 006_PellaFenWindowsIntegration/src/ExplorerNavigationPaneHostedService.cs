@@ -104,9 +104,10 @@ public sealed partial class ExplorerNavigationPaneHostedService : IHostedService
 
         const string desktopNamespacePath =
             $@"Software\Microsoft\Windows\CurrentVersion\Explorer\Desktop\NameSpace\{NavigationPaneClsid}";
-        // Any desktop namespace entry is removed so the folder shows under the navigation pane and
-        // This PC, not on the desktop.
-        Registry.CurrentUser.DeleteSubKeyTree(desktopNamespacePath, throwOnMissingSubKey: false);
+        // The desktop namespace entry puts the folder at the root of the navigation pane; the
+        // HideDesktopIcons values below keep it off the desktop itself.
+        using var desktopNamespace = CreateKey(desktopNamespacePath);
+        desktopNamespace.SetValue(null, "PellaFen", RegistryValueKind.String);
 
         using var computerNamespace = CreateKey(
             $@"Software\Microsoft\Windows\CurrentVersion\Explorer\MyComputer\NameSpace\{NavigationPaneClsid}");

@@ -142,8 +142,12 @@ public sealed class RuntimeAvailabilityService :
         // The setting is persisted before the in-memory state changes, so a failed write leaves
         // the status unchanged.
         await settingsRepository.SetAsync(UserPausedSetting, paused ? "true" : "false", cancellationToken).ConfigureAwait(false);
-        var current = Status;
-        Update(current.NetworkAvailable, current.Suspended, paused);
+        // The other fields are read under the same lock as the update, so a concurrent network or
+        // power change is never written back stale.
+        lock (_gate)
+        {
+            Update(_status.NetworkAvailable, _status.Suspended, paused);
+        }
     }
 
     public void Dispose()
@@ -167,23 +171,30 @@ public sealed class RuntimeAvailabilityService :
         object? sender,
         NetworkAvailabilityEventArgs e)
     {
-        // Reads Status separately for each field, so a concurrent update between reads can mix old
-        // and new values.
-        Update(e.IsAvailable, Status.Suspended, Status.UserPaused);
+        // The other fields are read under the same lock as the update, so a concurrent pause
+        // change is never reverted.
+        lock (_gate)
+        {
+            Update(e.IsAvailable, _status.Suspended, _status.UserPaused);
+        }
     }
 
     private void HandlePowerModeChanged(object? sender, PowerModeChangedEventArgs e)
     {
-        switch (e.Mode)
+        // The other fields are read under the same lock as the update, as for network changes.
+        lock (_gate)
         {
-            case PowerModes.Suspend:
-                Update(Status.NetworkAvailable, true, Status.UserPaused);
-                break;
-            case PowerModes.Resume:
-                // Network is re-queried on resume because changes during sleep may not raise an
-                // event.
-                Update(NetworkInterface.GetIsNetworkAvailable(), false, Status.UserPaused);
-                break;
+            switch (e.Mode)
+            {
+                case PowerModes.Suspend:
+                    Update(_status.NetworkAvailable, true, _status.UserPaused);
+                    break;
+                case PowerModes.Resume:
+                    // Network is re-queried on resume because changes during sleep may not raise an
+                    // event.
+                    Update(NetworkInterface.GetIsNetworkAvailable(), false, _status.UserPaused);
+                    break;
+            }
         }
     }
 
