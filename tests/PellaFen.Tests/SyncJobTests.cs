@@ -308,6 +308,14 @@ public sealed class SyncJobTests
         Assert.Equal(1, (await jobs.GetStatisticsAsync(sync.AccountId, CancellationToken.None)).Pending);
         Assert.DoesNotContain(sync.Google.Children(sync.Owner, "root").SelectMany(folder => sync.Google.Children(sync.Owner, folder.Id)), file => file.Name == "queued.txt");
 
+        // A shutdown during the job's stability wait records it for a retry rather than leaving it claimed.
+        using (var shutdown = new CancellationTokenSource(TimeSpan.FromMilliseconds(300)))
+        {
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => sync.Host.Get<ILocalToCloudJobProcessor>().ProcessBatchAsync(1, shutdown.Token));
+        }
+        var statistics = await jobs.GetStatisticsAsync(sync.AccountId, CancellationToken.None);
+        Assert.Equal((0, 1), (statistics.Running, statistics.RetryScheduled));
+
         await availability.SetUserPausedAsync(false, CancellationToken.None);
 
         await sync.EventuallyAsync(() => Task.FromResult(
