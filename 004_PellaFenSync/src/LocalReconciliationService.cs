@@ -554,7 +554,7 @@ public sealed class LocalReconciliationService : ILocalReconciliationService
     {
         public int Errors { get; private set; }
 
-        protected override string TransformEntry(ref FileSystemEntry entry) => entry.ToFullPath();
+        protected override string TransformEntry(ref FileSystemEntry entry) => entry.ToSpecifiedFullPath();
 
         protected override bool ContinueOnError(int error)
         {
