@@ -49,7 +49,7 @@ public partial class PrivateFoldersWindow : Window
     private async void HandleLoadedAsync(object sender, RoutedEventArgs e)
     {
         // A failed status or folder listing is shown in the status line, like a failed click.
-        try
+        await RunMutationAsync(async () =>
         {
             var status = await _authenticationService.GetStatusAsync(CancellationToken.None);
             if (!status.IsConnected || status.AccountId is null)
@@ -63,11 +63,7 @@ public partial class PrivateFoldersWindow : Window
 
             _accountId = status.AccountId;
             await RefreshFoldersAsync();
-        }
-        catch (Exception exception)
-        {
-            SetStatus(exception.Message);
-        }
+        });
     }
 
     private void HandleStageMember(object sender, RoutedEventArgs e)
