@@ -22,16 +22,14 @@ public interface IRuntimeAvailabilityService
 {
     RuntimeAvailabilityStatus Status { get; }
     /// <summary>
-    /// Completes once the status is ready; cancellation ends the wait by throwing.
-    /// Completes once the runtime reports ready; a user pause set through SetUserPausedAsync is
-    /// part of that status.
+    /// Completes once the status is ready, a user pause set through SetUserPausedAsync included;
+    /// cancellation ends the wait by throwing.
     /// </summary>
     Task WaitUntilReadyAsync(CancellationToken cancellationToken);
 
     /// <summary>
-    /// Явная локальная пауза перенесена как настоящий флаг состояния. Это не
-    /// заглушка: флаг не ведёт себя как отсутствующая сеть и не обходится
-    /// разрушающими действиями.
+    /// Явная локальная пауза — настоящий флаг состояния: флаг не ведёт себя
+    /// как отсутствующая сеть и не обходится разрушающими действиями.
     /// </summary>
     Task SetUserPausedAsync(bool paused, CancellationToken cancellationToken);
 }
