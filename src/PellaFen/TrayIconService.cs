@@ -1,8 +1,8 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
-using WindowsControls = System.Windows;
-using WindowsServices = System.Windows.Application;
+using Wpf = System.Windows;
+using WpfApplication = System.Windows.Application;
 using System.Windows.Forms;
 using PellaFen.Application.SystemServices;
 using Microsoft.Extensions.DependencyInjection;
@@ -16,7 +16,7 @@ namespace PellaFen;
 /// </summary>
 public sealed class TrayIconService : IHostedService, IDisposable
 {
-    private readonly IServiceProvider serviceProvider;
+    private readonly IServiceProvider _serviceProvider;
     private NotifyIcon? _notifyIcon;
     private Icon? _applicationIcon;
     private MainWindow? _window;
@@ -27,19 +27,19 @@ public sealed class TrayIconService : IHostedService, IDisposable
 
     public TrayIconService(IServiceProvider serviceProvider)
     {
-        this.serviceProvider = serviceProvider;
+        _serviceProvider = serviceProvider;
     }
 
     public async Task StartAsync(CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
 
-        _preferences = serviceProvider.GetRequiredService<IApplicationPreferencesService>();
+        _preferences = _serviceProvider.GetRequiredService<IApplicationPreferencesService>();
         // ConfigureAwait(true) resumes on the starting context, so the window and tray icon below
         // are created there.
         await _preferences.LoadAsync(cancellationToken).ConfigureAwait(true);
 
-        _window = serviceProvider.GetRequiredService<MainWindow>();
+        _window = _serviceProvider.GetRequiredService<MainWindow>();
         _window.Closing += HandleWindowClosing;
 
         ContextMenuStrip menu = new();
@@ -111,7 +111,7 @@ public sealed class TrayIconService : IHostedService, IDisposable
         {
             // Set before Shutdown, because Shutdown closes the window and raises Closing again.
             _exitRequested = true;
-            WindowsServices.Current.Shutdown();
+            WpfApplication.Current.Shutdown();
             return;
         }
 
@@ -133,7 +133,7 @@ public sealed class TrayIconService : IHostedService, IDisposable
     {
         // Tray menu events may arrive off the WPF dispatcher thread, and window members must be
         // touched on that thread.
-        WindowsServices.Current.Dispatcher.Invoke(() =>
+        WpfApplication.Current.Dispatcher.Invoke(() =>
         {
             if (_window is null)
                 return;
@@ -144,22 +144,20 @@ public sealed class TrayIconService : IHostedService, IDisposable
             }
             // Show alone does not restore a minimized window, so Activate would not bring it into
             // view.
-            if (_window.WindowState == WindowsControls.WindowState.Minimized)
-                _window.WindowState = WindowsControls.WindowState.Normal;
+            if (_window.WindowState == Wpf.WindowState.Minimized)
+                _window.WindowState = Wpf.WindowState.Normal;
             _window.Activate();
         });
     }
 
     private static void OpenSyncFolder()
     {
-        string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PellaFen");
-        Directory.CreateDirectory(path);
-        Process.Start(new ProcessStartInfo("explorer.exe", path) { UseShellExecute = true });
+        Directory.CreateDirectory(MainWindow.SyncRootPath);
+        Process.Start(new ProcessStartInfo("explorer.exe", MainWindow.SyncRootPath) { UseShellExecute = true });
     }
 
     private async Task SetPausedAsync(bool paused)
     {
-        IRuntimeAvailabilityService availability = serviceProvider.GetRequiredService<IRuntimeAvailabilityService>();
         // Going through the window lets it update its own state; the service is called directly
         // only once the window has been released by Dispose.
         if (_window is not null)
@@ -168,7 +166,7 @@ public sealed class TrayIconService : IHostedService, IDisposable
         }
         else
         {
-            await availability.SetUserPausedAsync(paused, CancellationToken.None).ConfigureAwait(true);
+            await _serviceProvider.GetRequiredService<IRuntimeAvailabilityService>().SetUserPausedAsync(paused, CancellationToken.None).ConfigureAwait(true);
         }
 
         // Reads UserPaused back from the service instead of trusting the requested value, so menu
@@ -180,7 +178,7 @@ public sealed class TrayIconService : IHostedService, IDisposable
 
     private void RefreshPauseMenu()
     {
-        bool paused = serviceProvider.GetRequiredService<IRuntimeAvailabilityService>().Status.UserPaused;
+        bool paused = _serviceProvider.GetRequiredService<IRuntimeAvailabilityService>().Status.UserPaused;
         if (_pauseItem is not null)
             _pauseItem.Enabled = !paused;
         if (_resumeItem is not null)
@@ -192,17 +190,17 @@ public sealed class TrayIconService : IHostedService, IDisposable
         // The returned task is discarded, so an exception thrown by the menu action is not
         // observed here; Unwrap makes the outer task track the async operation rather than just
         // its start.
-        _ = WindowsServices.Current.Dispatcher.InvokeAsync(operation).Task.Unwrap();
+        _ = WpfApplication.Current.Dispatcher.InvokeAsync(operation).Task.Unwrap();
     }
 
     private void ExitApplication()
     {
-        WindowsServices.Current.Dispatcher.Invoke(() =>
+        WpfApplication.Current.Dispatcher.Invoke(() =>
         {
             // Set inside the dispatcher call so HandleWindowClosing, which runs during Shutdown on
             // that thread, sees it.
             _exitRequested = true;
-            WindowsServices.Current.Shutdown();
+            WpfApplication.Current.Shutdown();
         });
     }
 }
