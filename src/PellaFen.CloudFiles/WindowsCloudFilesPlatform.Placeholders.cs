@@ -43,7 +43,7 @@ public sealed partial class WindowsCloudFilesPlatform
                             LastAccessTime = placeholder.ModifiedUtc.ToFileTime(),
                             LastWriteTime = placeholder.ModifiedUtc.ToFileTime(),
                             ChangeTime = placeholder.ModifiedUtc.ToFileTime(),
-                            FileAttributes = isFolder ? 0x10u : 0x80u
+                            FileAttributes = (uint)(isFolder ? FileAttributes.Directory : FileAttributes.Normal)
                         },
                         FileSize = isFolder ? 0 : placeholder.LogicalSize
                     },

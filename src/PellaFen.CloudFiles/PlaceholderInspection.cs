@@ -1,5 +1,3 @@
-using System.IO;
-
 namespace PellaFen.CloudFiles;
 
 public sealed record PlaceholderInspection(

@@ -1,10 +1,6 @@
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.IO;
 using System.Runtime.InteropServices;
 using PellaFen.Application.CloudFiles;
 using PellaFen.Domain;
-using Microsoft.Win32.SafeHandles;
 using Windows.Win32;
 using Windows.Win32.Foundation;
 using Windows.Win32.Storage.CloudFilters;
@@ -121,7 +117,7 @@ public sealed partial class WindowsCloudFilesPlatform : ICloudFilesPlatform, IDi
             var provider = new CfApiSyncProvider(
                 new ApplicationHydrationSource(_hydrationSource),
                 path,
-                "PellaFen",
+                CfApiSyncProvider.ProductName,
                 "0.9.0-milestone9",
                 CfApiSyncProvider.ProviderGuid);
             // The provider is added to the map only after Connect succeeds, and it is disposed if
@@ -408,7 +404,7 @@ public sealed partial class WindowsCloudFilesPlatform : ICloudFilesPlatform, IDi
         }
         finally
         {
-            (probe as IDisposable)?.Dispose();
+            probe.Dispose();
         }
     }
 
@@ -672,7 +668,7 @@ public sealed partial class WindowsCloudFilesPlatform : ICloudFilesPlatform, IDi
                     // The identity bytes are a variable-length blob that begins at the
                     // FileIdentity field and continues past the fixed struct. For example, an
                     // offset of 80 and a length of 20 need at least 100 returned bytes.
-                    int identityOffset = checked((int)Marshal.OffsetOf<CF_PLACEHOLDER_STANDARD_INFO>("FileIdentity"));
+                    int identityOffset = checked((int)Marshal.OffsetOf<CF_PLACEHOLDER_STANDARD_INFO>(nameof(CF_PLACEHOLDER_STANDARD_INFO.FileIdentity)));
                     int identityLength = checked((int)standard.FileIdentityLength);
                     // An empty or truncated identity is rejected, because deserializing bytes
                     // beyond what CfAPI wrote would read stale buffer contents.
@@ -685,8 +681,6 @@ public sealed partial class WindowsCloudFilesPlatform : ICloudFilesPlatform, IDi
                         buffer.AsSpan(identityOffset, identityLength));
                     CloudFileIdentity identity = MapIdentity(native);
 
-                    long size = standard.OnDiskDataSize;
-                    long modifiedSize = standard.ModifiedDataSize;
                     // Pin states other than pinned and unpinned, such as inherited or excluded,
                     // are reported as Unspecified.
                     PinState pinState = standard.PinState switch
@@ -703,8 +697,8 @@ public sealed partial class WindowsCloudFilesPlatform : ICloudFilesPlatform, IDi
 
                     return new CloudFilesPlaceholderState(
                         identity,
-                        size,
-                        modifiedSize,
+                        standard.OnDiskDataSize,
+                        standard.ModifiedDataSize,
                         pinState,
                         syncState);
                 }
@@ -800,7 +794,7 @@ public sealed partial class WindowsCloudFilesPlatform : ICloudFilesPlatform, IDi
                     LastAccessTime = placeholder.ModifiedUtc.ToFileTime(),
                     LastWriteTime = placeholder.ModifiedUtc.ToFileTime(),
                     ChangeTime = placeholder.ModifiedUtc.ToFileTime(),
-                    FileAttributes = placeholder.ItemType == CloudItemType.Folder ? 0x10u : 0x80u
+                    FileAttributes = (uint)(placeholder.ItemType == CloudItemType.Folder ? FileAttributes.Directory : FileAttributes.Normal)
                 };
                 // Folders always get a size of zero, whatever LogicalSize holds.
                 metadata.FileSize = placeholder.ItemType == CloudItemType.Folder
