@@ -1,8 +1,3 @@
-using PellaFen.Application.Cloud;
-using PellaFen.Application.CloudFiles;
-using PellaFen.Application.Persistence;
-using PellaFen.Domain;
-
 namespace PellaFen.Sync;
 
 /// <summary>

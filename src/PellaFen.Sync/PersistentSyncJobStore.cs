@@ -8,8 +8,8 @@ namespace PellaFen.Sync;
 /// </summary>
 public sealed class PersistentSyncJobStore : ISyncJobStore
 {
-    private ISyncJobRepository _repository;
-    private TimeProvider _timeProvider;
+    private readonly ISyncJobRepository _repository;
+    private readonly TimeProvider _timeProvider;
 
     public PersistentSyncJobStore(ISyncJobRepository repository, TimeProvider timeProvider)
     {

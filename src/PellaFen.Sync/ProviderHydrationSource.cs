@@ -84,7 +84,7 @@ public sealed class ProviderHydrationSource(
         var (_, item) = await AuthorizeAsync(identity, cancellationToken).ConfigureAwait(false);
         if (IsRevoked(item))
             return;
-        // A cancelled download returns the item to PlaceholderOnly, so it counts as cloud-only
+        // A cancelled download returns the item to CloudOnly, so it counts as cloud-only
         // again.
         await itemRepository.UpsertAsync(item with { PlaceholderState = PlaceholderState.CloudOnly, UpdatedUtc = timeProvider.GetUtcNow() }, cancellationToken).ConfigureAwait(false);
     }

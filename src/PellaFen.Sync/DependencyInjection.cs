@@ -1,5 +1,5 @@
 using PellaFen.Application.Cloud;
-using PellaFen.Sync;
+using PellaFen.Application.CloudFiles;
 using Microsoft.Extensions.DependencyInjection;
 namespace PellaFen.Sync;
 public static class DependencyInjection
@@ -32,7 +32,7 @@ public static class DependencyInjection
         services.AddSingleton<FolderAccessService>();
         services.AddSingleton<IFolderAccessService>(provider => provider.GetRequiredService<FolderAccessService>());
         services.AddSingleton<IAccessAuthorizationService>(provider => provider.GetRequiredService<FolderAccessService>());
-        services.AddSingleton<PellaFen.Application.CloudFiles.ICloudFileHydrationSource, ProviderHydrationSource>();
+        services.AddSingleton<ICloudFileHydrationSource, ProviderHydrationSource>();
         // Hosted services start in the order they are registered, so the cloud files connection is
         // registered before the monitor and workers that use it.
         services.AddHostedService<CloudFilesConnectionHostedService>();

@@ -111,8 +111,8 @@ public sealed class CloudToPlaceholderService : ICloudToPlaceholderService
         var queue = new Queue<(string RemoteId, string RelativeParentPath)>();
         queue.Enqueue((syncRoot.RemoteRootId, string.Empty));
         var visited = new HashSet<string>(StringComparer.Ordinal);
-        int directories = 0;
-        int files = 0;
+        int metadataItems = 0;
+        int applied = 0;
         int unchanged = 0;
         int failures = 0;
         int hidden = 0;
@@ -130,7 +130,7 @@ public sealed class CloudToPlaceholderService : ICloudToPlaceholderService
             foreach (var item in children.OrderBy(item => item.ItemType)
                                          .ThenBy(item => mappedNames[item.RemoteId], StringComparer.OrdinalIgnoreCase))
             {
-                directories++;
+                metadataItems++;
                 // An item counts as seen even if it is later skipped or fails. Seen items are
                 // never treated as stale, so a transient failure cannot delete them.
                 seenRemoteIds.Add(item.RemoteId);
@@ -194,7 +194,7 @@ public sealed class CloudToPlaceholderService : ICloudToPlaceholderService
                 // no remote times, both values equal the run timestamp.
                 var createdUtc = item.CreatedUtc ?? item.ModifiedUtc ?? timestamp;
                 var modifiedUtc = item.ModifiedUtc ?? createdUtc;
-                // The record is first stored as Sparse/NotInSync with the prior LocalModifiedUtc.
+                // The record is first stored as CloudOnly/NotInSync with the prior LocalModifiedUtc.
                 // If the platform calls below fail, it stays in that state, and
                 // CanReplacePlaceholder still accepts it on the next run as long as
                 // LocalModifiedUtc is null.
@@ -258,7 +258,7 @@ public sealed class CloudToPlaceholderService : ICloudToPlaceholderService
                             createdUtc,
                             modifiedUtc),
                         cancellationToken).ConfigureAwait(false);
-                    // The item is marked Full/InSync only after the placeholder was applied
+                    // The item is marked InSync only after the placeholder was applied
                     // without an exception.
                     var committed = domain with
                     {
@@ -267,7 +267,7 @@ public sealed class CloudToPlaceholderService : ICloudToPlaceholderService
                         UpdatedUtc = _timeProvider.GetUtcNow(),
                     };
                     await _itemRepository.UpsertAsync(committed, cancellationToken).ConfigureAwait(false);
-                    files++;
+                    applied++;
                     if (item.ItemType == CloudItemType.Folder)
                     {
                         queue.Enqueue((item.RemoteId, relativePath));
@@ -309,7 +309,7 @@ public sealed class CloudToPlaceholderService : ICloudToPlaceholderService
             await _providerStateRepository.SetAsync(account.Id, account.Provider, ChangesCursorStateKey, changes.NextCursor, _timeProvider.GetUtcNow(), cancellationToken).ConfigureAwait(false);
         }
 
-        return new CloudProjectionResult(syncRoot.Id, syncRoot.LocalPath, directories, files, unchanged, removed, preserved, failures + removalFailures, changes.NextCursor)
+        return new CloudProjectionResult(syncRoot.Id, syncRoot.LocalPath, metadataItems, applied, unchanged, removed, preserved, failures + removalFailures, changes.NextCursor)
         {
             HiddenUnauthorizedItems = hidden,
         };
@@ -354,7 +354,7 @@ public sealed class CloudToPlaceholderService : ICloudToPlaceholderService
 
     /// <summary>
     /// A record is replaceable only when the local copy holds nothing beyond cloud data. That means
-    /// either an untouched Sparse placeholder that was never modified locally, or a Full
+    /// either an untouched placeholder that is not in sync and was never modified locally, or a
     /// placeholder that is in sync. A null item and any other state count as not replaceable.
     /// </summary>
     private static bool CanReplacePlaceholder(SyncItem? item) => item is not null && item.InSyncState switch

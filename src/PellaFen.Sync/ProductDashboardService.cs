@@ -37,7 +37,7 @@ public sealed class ProductDashboardService(
         // Only File items feed the size totals and the file count; every other item type counts as
         // a folder.
         var cloudFiles = items.Where(value => value.ItemType == CloudItemType.File).ToArray();
-        // Device storage counts every file that is not PlaceholderOnly, so Hydrating and Conflict
+        // Device storage counts every file that is not CloudOnly, so Hydrating and Conflict
         // files add their full logical size.
         var localStorage = cloudFiles.Where(value => value.PlaceholderState != PlaceholderState.CloudOnly).Sum(value => value.LogicalSize);
         var status = _runtimeAvailability.Status;

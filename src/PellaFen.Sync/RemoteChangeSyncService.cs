@@ -22,8 +22,8 @@ public sealed class RemoteChangeSyncService : IRemoteChangeSyncService
     {
         accounts = accountRepository;
         roots = syncRootRepository;
-        this.items = itemRepository;
-        this.jobs = jobRepository;
+        items = itemRepository;
+        jobs = jobRepository;
         providerStates = providerStateRepository;
         providers = providerFactory;
         authorization = namespaceAuthorizationService;
@@ -40,7 +40,7 @@ public sealed class RemoteChangeSyncService : IRemoteChangeSyncService
             ?? throw new InvalidOperationException("Cloud sync root was not found.");
         var provider = providers.Create(account.Provider);
         await provider.AuthenticateAsync(cancellationToken).ConfigureAwait(false);
-        var cursor = await providerStates.GetAsync(account.Id, account.Provider, "changes.cursor", cancellationToken).ConfigureAwait(false);
+        var cursor = await providerStates.GetAsync(account.Id, account.Provider, CloudToPlaceholderService.ChangesCursorStateKey, cancellationToken).ConfigureAwait(false);
         // With no stored cursor, the first call only records a starting cursor. Nothing is
         // ingested and the result reports zero counts.
         if (string.IsNullOrWhiteSpace(cursor))
@@ -185,5 +185,5 @@ public sealed class RemoteChangeSyncService : IRemoteChangeSyncService
     }
 
     private Task SaveCursorAsync(CloudAccount account, string cursor, CancellationToken cancellationToken) =>
-        providerStates.SetAsync(account.Id, account.Provider, "changes.cursor", cursor, clock.GetUtcNow(), cancellationToken);
+        providerStates.SetAsync(account.Id, account.Provider, CloudToPlaceholderService.ChangesCursorStateKey, cursor, clock.GetUtcNow(), cancellationToken);
 }

@@ -1,10 +1,3 @@
-using System.Text.Json;
-using PellaFen.Application.Cloud;
-using PellaFen.Application.CloudFiles;
-using PellaFen.Application.Persistence;
-using PellaFen.Domain;
-using Microsoft.Extensions.Logging;
-
 namespace PellaFen.Sync;
 
 /// <summary>

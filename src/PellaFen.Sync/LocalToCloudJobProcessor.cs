@@ -285,7 +285,7 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
                 remote = await provider.UploadAsync(fullPath, parentId, null, cancellationToken).ConfigureAwait(false);
             }
 
-            // The cloud identity is saved while the item is still marked UploadInProgress. If the
+            // The cloud identity is saved while the item is still marked Uploading. If the
             // placeholder conversion below fails, a retry takes the reload branch rather than
             // creating the item again.
             item = ApplyRemoteMetadata(item, remote) with
@@ -353,7 +353,7 @@ public sealed class LocalToCloudJobProcessor : ILocalToCloudJobProcessor
             PlaceholderState = PlaceholderState.Uploading,
             UpdatedUtc = _timeProvider.GetUtcNow()
         };
-        // UploadInProgress is saved before the provider call so that an interrupted update is
+        // Uploading is saved before the provider call so that an interrupted update is
         // visible as in progress.
         await _itemRepository.UpsertAsync(uploading, cancellationToken).ConfigureAwait(false);
         var remote = await provider.UpdateAsync(item.RemoteId, fullPath, null, cancellationToken)

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Text.Json;
 using PellaFen.Application.CloudFiles;
 using PellaFen.Application.Cloud;

@@ -88,7 +88,7 @@ public sealed class CloudPinningService : ICloudPinningService
     {
         var (_, root, items) = await LoadAsync(accountId, cancellationToken).ConfigureAwait(false);
         var unpinned = 0;
-        // Only files whose stored state is PinnedLocally are unpinned; the rest are left to the
+        // Only files whose stored state is Pinned are unpinned; the rest are left to the
         // dehydration pass.
         foreach (var item in items.Where(static value => value.ItemType == CloudItemType.File && value.PinState == PinState.Pinned))
         {
@@ -99,7 +99,6 @@ public sealed class CloudPinningService : ICloudPinningService
                 await itemRepository.UpsertAsync(item with
                 {
                     PinState = PinState.Unpinned,
-                    PlaceholderState = item.PlaceholderState == PlaceholderState.AvailableLocally ? PlaceholderState.AvailableLocally : item.PlaceholderState,
                     UpdatedUtc = timeProvider.GetUtcNow()
                 }, cancellationToken).ConfigureAwait(false);
                 unpinned++;

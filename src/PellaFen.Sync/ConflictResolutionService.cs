@@ -1,4 +1,3 @@
-using System.IO;
 using System.Text.Json;
 using PellaFen.Application.Cloud;
 using PellaFen.Application.Persistence;
@@ -213,10 +212,9 @@ public sealed class ConflictResolutionService : IConflictResolutionService
         };
         await _itemRepository.UpsertAsync(baseline, cancellationToken).ConfigureAwait(false);
 
-        var parent = targetParentPath;
         var remotePayload = new LocalSyncJobPayload(
             item.RelativePath,
-            string.IsNullOrEmpty(parent) ? null : parent,
+            string.IsNullOrEmpty(targetParentPath) ? null : targetParentPath,
             targetName);
         // Only files carry content to upload, over the cloud copy. Rename and move are queued on
         // their own only when the cloud name or parent differs, compared case-sensitively.

@@ -24,10 +24,10 @@ public sealed class PermissionReconciliationWorker : BackgroundService
             "Permission reconciliation could not list the enabled sync roots.");
 
     private readonly IRuntimeAvailabilityService _runtimeAvailability;
-    private ISyncRootRepository _syncRootRepository;
-    private IPermissionReconciliationService _reconciliationService;
-    private TimeProvider _timeProvider;
-    private ILogger<PermissionReconciliationWorker> _logger;
+    private readonly ISyncRootRepository _syncRootRepository;
+    private readonly IPermissionReconciliationService _reconciliationService;
+    private readonly TimeProvider _timeProvider;
+    private readonly ILogger<PermissionReconciliationWorker> _logger;
 
     public PermissionReconciliationWorker(
         ISyncRootRepository syncRootRepository,
