@@ -4,6 +4,7 @@ using PellaFen.Infrastructure.Configuration;
 using PellaFen.Infrastructure.Foundation;
 using PellaFen.Infrastructure.Logging;
 using PellaFen.Infrastructure.Persistence;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace PellaFen.Infrastructure;
@@ -12,7 +13,7 @@ public static class DependencyInjection
 {
     public static IServiceCollection AddPellaFenInfrastructure(
         this IServiceCollection services,
-        Microsoft.Extensions.Configuration.IConfiguration configuration)
+        IConfiguration configuration)
     {
         ArgumentNullException.ThrowIfNull(services);
         ArgumentNullException.ThrowIfNull(configuration);
