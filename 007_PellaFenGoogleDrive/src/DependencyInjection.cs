@@ -71,4 +71,4 @@ public static class DependencyInjection
 
 public sealed record GoogleDriveModuleStatus(
     bool AuthenticationConfigured,
-    string Milestone);
+    string Description);

@@ -28,9 +28,9 @@ public sealed class RuntimeAvailabilityService :
             new EventId(6002, nameof(LogSystemEventsUnavailable)),
             "Windows power notifications are unavailable; network recovery remains active.");
 
-    private readonly TimeProvider timeProvider;
-    private readonly ILogger<RuntimeAvailabilityService> logger;
-    private readonly ISettingsRepository settingsRepository;
+    private readonly TimeProvider _timeProvider;
+    private readonly ILogger<RuntimeAvailabilityService> _logger;
+    private readonly ISettingsRepository _settingsRepository;
     /// <summary>
     /// Guards _status and _ready together; event handlers run on system threads concurrently with
     /// callers.
@@ -55,9 +55,9 @@ public sealed class RuntimeAvailabilityService :
         ILogger<RuntimeAvailabilityService> logger,
         ISettingsRepository settingsRepository)
     {
-        this.timeProvider = timeProvider;
-        this.logger = logger;
-        this.settingsRepository = settingsRepository;
+        _timeProvider = timeProvider;
+        _logger = logger;
+        _settingsRepository = settingsRepository;
         _gate = new object();
         // Starts unpaused until StartAsync reads the stored pause setting, so IsReady may be
         // briefly true before start.
@@ -93,13 +93,13 @@ public sealed class RuntimeAvailabilityService :
         }
         catch (Exception exception) when (exception is InvalidOperationException or System.Runtime.InteropServices.ExternalException)
         {
-            LogSystemEventsUnavailable(logger, exception);
+            LogSystemEventsUnavailable(_logger, exception);
         }
 
         // Only a stored value of "true", in any case, pauses; a missing or other value means not
         // paused.
         var userPaused = string.Equals(
-            await settingsRepository.GetAsync(UserPausedSetting, cancellationToken).ConfigureAwait(false),
+            await _settingsRepository.GetAsync(UserPausedSetting, cancellationToken).ConfigureAwait(false),
             "true",
             StringComparison.OrdinalIgnoreCase);
         Update(NetworkInterface.GetIsNetworkAvailable(), false, userPaused);
@@ -141,7 +141,7 @@ public sealed class RuntimeAvailabilityService :
     {
         // The setting is persisted before the in-memory state changes, so a failed write leaves
         // the status unchanged.
-        await settingsRepository.SetAsync(UserPausedSetting, paused ? "true" : "false", cancellationToken).ConfigureAwait(false);
+        await _settingsRepository.SetAsync(UserPausedSetting, paused ? "true" : "false", cancellationToken).ConfigureAwait(false);
         // The other fields are read under the same lock as the update, so a concurrent network or
         // power change is never written back stale.
         lock (_gate)
@@ -219,7 +219,7 @@ public sealed class RuntimeAvailabilityService :
             _status = new RuntimeAvailabilityStatus(
                 networkAvailable,
                 suspended,
-                timeProvider.GetUtcNow(),
+                _timeProvider.GetUtcNow(),
                 userPaused);
             if (_status.IsReady)
             {
@@ -230,7 +230,7 @@ public sealed class RuntimeAvailabilityService :
                 _ready = NewSignal();
             }
 
-            LogAvailability(logger, networkAvailable, suspended, null);
+            LogAvailability(_logger, networkAvailable, suspended, null);
         }
     }
 
@@ -239,5 +239,4 @@ public sealed class RuntimeAvailabilityService :
         // Continuations run asynchronously so waiters never run inside Update while _gate is held.
         return new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
     }
-
 }

@@ -13,11 +13,11 @@ public sealed class DpapiCredentialStore : ISecureCredentialStore
     /// Every file starts with this header so a foreign or truncated file is rejected before
     /// decryption.
     /// </summary>
-    private static readonly byte[] FileHeader = [.. "GCDP\u0001"u8.ToArray()];
+    private static readonly byte[] FileHeader = "GCDP\u0001"u8.ToArray();
     /// <summary>
     /// Fixed entropy derived once; changing the string makes every stored credential undecryptable.
     /// </summary>
-    private static readonly byte[] OptionalEntropy = [.. SHA256.HashData("PellaFen.DpapiCredentialStore.v1"u8.ToArray())];
+    private static readonly byte[] OptionalEntropy = SHA256.HashData("PellaFen.DpapiCredentialStore.v1"u8);
 
     private readonly IAppDataPaths paths;
 

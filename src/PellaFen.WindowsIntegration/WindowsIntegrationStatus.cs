@@ -5,4 +5,4 @@ namespace PellaFen.WindowsIntegration;
 /// </summary>
 public sealed record WindowsIntegrationStatus(
     bool StartupRegistrationEnabled,
-    string Milestone);
+    string Description);

@@ -95,11 +95,11 @@ public sealed partial class ExplorerNavigationPaneHostedService : IHostedService
         instance.SetValue("CLSID", FolderShortcutClsid, RegistryValueKind.String);
 
         using var properties = CreateKey($@"{path}\Instance\InitPropertyBag");
-        properties.SetValue("Attributes", unchecked((int)0x00000011), RegistryValueKind.DWord);
+        properties.SetValue("Attributes", 0x00000011, RegistryValueKind.DWord);
         properties.SetValue("TargetFolderPath", syncRootPath, RegistryValueKind.ExpandString);
 
         using var folderState = CreateKey($@"{path}\ShellFolder");
-        folderState.SetValue("FolderValueFlags", unchecked((int)0x00000028), RegistryValueKind.DWord);
+        folderState.SetValue("FolderValueFlags", 0x00000028, RegistryValueKind.DWord);
         folderState.SetValue("Attributes", unchecked((int)0xF080004D), RegistryValueKind.DWord);
 
         const string desktopNamespacePath =

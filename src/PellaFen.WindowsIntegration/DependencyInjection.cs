@@ -17,7 +17,7 @@ public static class DependencyInjection
 
         services.AddSingleton(new WindowsIntegrationStatus(
             StartupRegistrationEnabled: true,
-            Milestone: "Production runtime integration"));
+            Description: "Production runtime integration"));
         services.AddSingleton<ISecureCredentialStore, DpapiCredentialStore>();
         services.AddSingleton<RuntimeAvailabilityService>();
         // Both the interface and the hosted service resolve to the same singleton, so the instance
