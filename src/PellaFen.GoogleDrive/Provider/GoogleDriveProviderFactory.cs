@@ -7,8 +7,6 @@ namespace PellaFen.GoogleDrive.Provider;
 /// </summary>
 public sealed class GoogleDriveProviderFactory(GoogleDriveProvider provider) : ICloudProviderFactory
 {
-    private GoogleDriveProvider provider = provider;
-
     /// <inheritdoc />
     public ICloudProvider Create(string providerId)
     {

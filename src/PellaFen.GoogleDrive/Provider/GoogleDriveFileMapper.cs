@@ -1,6 +1,7 @@
 using System.Globalization;
 using Google.Apis.Drive.v3.Data;
 using PellaFen.Domain;
+using PellaFen.GoogleDrive.Authentication;
 
 namespace PellaFen.GoogleDrive.Provider;
 
@@ -25,7 +26,7 @@ public static class GoogleDriveFileMapper
             : CloudItemType.File;
 
         return new CloudItem(
-            Provider: "google-drive",
+            Provider: GoogleAuthenticationService.GoogleDriveProviderId,
             RemoteId: file.Id,
             RemoteParentId: file.Parents?.FirstOrDefault(),
             Name: file.Name,

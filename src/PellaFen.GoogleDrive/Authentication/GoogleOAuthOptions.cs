@@ -1,5 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
-
 namespace PellaFen.GoogleDrive.Authentication;
 
 public sealed class GoogleOAuthOptions

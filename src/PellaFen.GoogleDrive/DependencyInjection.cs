@@ -19,7 +19,7 @@ public static class DependencyInjection
         // Values from the "GoogleDrive:OAuth" section are bound first; a valid stored client pair
         // then overrides them, so the credential store wins over configuration.
         services.AddOptions<GoogleOAuthOptions>()
-            .Bind(configuration.GetSection("GoogleDrive:OAuth"))
+            .Bind(configuration.GetSection(GoogleOAuthOptions.SectionName))
             .Configure<ISecureCredentialStore>(static (options, credentialStore) =>
             {
                 // Blocks on the async load because options configuration callbacks are
@@ -39,7 +39,7 @@ public static class DependencyInjection
             });
 
         // Named client used by the OAuth client; requests that take longer than 30 seconds fail.
-        services.AddHttpClient("GoogleApiOAuthClient", static client =>
+        services.AddHttpClient(nameof(GoogleApiOAuthClient), static client =>
         {
             client.Timeout = TimeSpan.FromSeconds(30);
             client.DefaultRequestHeaders.UserAgent.ParseAdd("PellaFen/0.2");

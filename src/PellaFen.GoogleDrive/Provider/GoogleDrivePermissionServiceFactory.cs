@@ -1,5 +1,5 @@
 using PellaFen.Application.Cloud;
-using PellaFen.Domain;
+using PellaFen.GoogleDrive.Authentication;
 
 namespace PellaFen.GoogleDrive.Provider;
 
@@ -9,15 +9,13 @@ namespace PellaFen.GoogleDrive.Provider;
 public sealed class GoogleDrivePermissionServiceFactory(GoogleDrivePermissionService service)
     : ICloudPermissionServiceFactory
 {
-    private GoogleDrivePermissionService service = service;
-
     /// <inheritdoc />
     public ICloudPermissionService Create(string providerId)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(providerId);
         // Only "google-drive" is accepted, in any letter case. Every call returns the same
         // injected service, so all callers share its per-folder locks.
-        if (!string.Equals(providerId, "google-drive", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(providerId, GoogleAuthenticationService.GoogleDriveProviderId, StringComparison.OrdinalIgnoreCase))
         {
             throw new NotSupportedException($"Cloud permission provider '{providerId}' is not registered.");
         }

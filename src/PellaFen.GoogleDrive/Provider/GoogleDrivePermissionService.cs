@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Mail;
 using PellaFen.Application.Cloud;
 using PellaFen.Domain;
+using PellaFen.GoogleDrive.Authentication;
 using Google;
 using Google.Apis.Drive.v3;
 using GoogleData = Google.Apis.Drive.v3.Data;
@@ -14,11 +15,6 @@ namespace PellaFen.GoogleDrive.Provider;
 /// </summary>
 public sealed class GoogleDrivePermissionService(IGoogleDriveServiceFactory serviceFactory) : ICloudPermissionService
 {
-    /// <summary>
-    /// The factory is kept for the lifetime of this instance, and each operation asks it for a
-    /// fresh DriveService that is disposed when that operation ends.
-    /// </summary>
-    private IGoogleDriveServiceFactory serviceFactory = serviceFactory;
     private const string PermissionFields = "id,type,emailAddress,role,deleted,permissionDetails(inherited,inheritedFrom,permissionType,role)";
     private const string FolderPolicyFields = "id,mimeType,inheritedPermissionsDisabled,capabilities(canDisableInheritedPermissions,canEnableInheritedPermissions,canListChildren)";
     /// <summary>
@@ -29,7 +25,7 @@ public sealed class GoogleDrivePermissionService(IGoogleDriveServiceFactory serv
     private readonly ConcurrentDictionary<string, SemaphoreSlim> _folderLocks = new(StringComparer.Ordinal);
 
     /// <inheritdoc />
-    public string ProviderId => "google-drive";
+    public string ProviderId => GoogleAuthenticationService.GoogleDriveProviderId;
 
     /// <inheritdoc />
     public async Task<IReadOnlyList<CloudFolderPermission>> ListPermissionsAsync(

@@ -10,10 +10,10 @@ namespace PellaFen.GoogleDrive.Authentication;
 /// </summary>
 public sealed class GoogleAuthenticationService : ICloudAuthenticationService
 {
-    private IGoogleOAuthClient _oauthClient;
-    private ICloudAccountRepository _accounts;
-    private ISettingsRepository _settings;
-    private TimeProvider _timeProvider;
+    private readonly IGoogleOAuthClient _oauthClient;
+    private readonly ICloudAccountRepository _accounts;
+    private readonly ISettingsRepository _settings;
+    private readonly TimeProvider _timeProvider;
     public const string GoogleDriveProviderId = "google-drive";
     internal const string ActiveSessionSetting = "authentication.google.active-session";
     internal const string ActiveAccountSetting = "authentication.google.active-account";

@@ -1,4 +1,3 @@
-using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Reflection;
@@ -16,8 +15,8 @@ namespace PellaFen.GoogleDrive.Authentication;
 /// </summary>
 public sealed class GoogleApiOAuthClient : IGoogleOAuthClient
 {
-    private SecureGoogleDataStore _dataStore;
-    private IHttpClientFactory _httpClientFactory;
+    private readonly SecureGoogleDataStore _dataStore;
+    private readonly IHttpClientFactory _httpClientFactory;
     private readonly GoogleOAuthOptions _options;
 
     public GoogleApiOAuthClient(IOptions<GoogleOAuthOptions> options, SecureGoogleDataStore dataStore, IHttpClientFactory httpClientFactory)
