@@ -1,8 +1,8 @@
 namespace PellaFen.Domain;
 
 /// <summary>
-/// Members are stored by name only, so no explicit numeric values are assigned; inserting a member
-/// mid-list shifts the values of all later members if they are persisted as integers.
+/// The audit log stores members as integers and no explicit values are assigned, so a new member
+/// goes at the end; inserting one mid-list would shift the values of all later members.
 /// </summary>
 public enum AccessAuditAction
 {

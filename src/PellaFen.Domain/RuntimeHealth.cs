@@ -1,7 +1,7 @@
 namespace PellaFen.Domain;
 
 /// <summary>
-/// Four independent flags; the shown code does not derive Ready from the other three.
+/// Four independent flags; Ready is not derived here from the other three.
 /// </summary>
 public sealed record RuntimeHealth(
     bool NetworkAvailable,

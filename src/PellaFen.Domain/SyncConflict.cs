@@ -1,5 +1,3 @@
-using System;
-
 namespace PellaFen.Domain;
 
 /// <summary>
