@@ -86,9 +86,9 @@ public sealed class LocalReconciliationService : ILocalReconciliationService
         var originalItems = await itemRepository
             .ListByAccountProviderAsync(account.Id, account.Provider, cancellationToken)
             .ConfigureAwait(false);
-        // Folders whose placeholder is AccessRevoked or AccessRevokedWithUnsyncedChanges act as fences. Everything at or
-        // beneath them is marked matched and skipped, so no rename, move, update or delete is
-        // queued for that subtree.
+        // Folders whose placeholder is AccessRevoked or AccessRevokedWithUnsyncedChanges act as
+        // fences. Everything at or beneath them is marked matched and skipped, so no rename, move,
+        // update or delete is queued for that subtree.
         var revokedPrefixes = originalItems
             .Where(item => item.PlaceholderState is PlaceholderState.AccessRevoked or PlaceholderState.AccessRevokedWithUnsyncedChanges)
             .Where(item => item.ItemType == CloudItemType.Folder)
